@@ -1,0 +1,12 @@
+using System;
+
+namespace Dorvinor.Provisioning.Storage
+{
+	/// <summary>
+	/// Carries no details; Message is the default text from Exception.
+	/// </summary>
+	public class LDAPException : Exception
+	{
+		public LDAPException() : base() {}
+	}
+}

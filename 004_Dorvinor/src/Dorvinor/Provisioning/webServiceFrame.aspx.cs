@@ -1,0 +1,53 @@
+using System;
+using System.ComponentModel;
+using System.Web;
+using System.Web.SessionState;
+using System.Web.UI;
+using System.Web.UI.WebControls;
+using System.Web.UI.HtmlControls;
+
+namespace Dorvinor.Provisioning
+{
+	/// <summary>
+	///		Summary description for webServiceFrame.
+	/// </summary>
+	public class webServiceFrame : System.Web.UI.Page, IRequiresSessionState
+	{
+		protected System.Web.Profile.DefaultProfile Profile { get { return (System.Web.Profile.DefaultProfile)Context.Profile; } }
+protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) Context.ApplicationInstance; } }
+		protected Migrated_AdminFrame AdminFrame1;
+
+		protected void Page_Load(object sender, System.EventArgs e)
+		{
+			// The shared admin frame supplies navigation and a placeholder; this page marks
+			// Settings and the web service account item as selected.
+			AdminFrame frame = AdminFrame.GetFrame( this );
+			frame.SelectedTopNav = AdminFrame.TopNav.Settings;
+			frame.SelectedSubNav = AdminFrame.SubNav.Settings_WebServiceAccount;
+
+			// The page holds no content of its own; webservice.ascx is loaded into the frame
+			// placeholder on every request.
+			UserControl uc = (UserControl) this.LoadControl( "webservice.ascx" );
+			frame.PlaceHolder.Controls.Add( uc );
+		}
+
+		#region Web Form Designer generated code
+		override protected void OnInit(EventArgs e)
+		{
+			//
+			// CODEGEN: This call is required by the ASP.NET Web Form Designer.
+			//
+			InitializeComponent();
+			base.OnInit(e);
+		}
+		
+		/// <summary>
+		///		Required method for Designer support - do not modify
+		///		the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{
+		}
+		#endregion
+	}
+}

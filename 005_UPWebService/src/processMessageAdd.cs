@@ -1,0 +1,90 @@
+#region
+
+using System;
+using System.Diagnostics;
+using Dorvinor.Provisioning;
+using Dorvinor.Provisioning.Resources;
+using Dorvinor.Provisioning.Storage;
+
+
+#endregion
+
+/// <summary>
+///    Summary description for ProcessMessageAdd
+/// </summary>
+namespace UPWebService
+{
+    /// <summary>
+    /// Handles an add request; creates the user when absent and stores the message as an add
+    /// instruction.
+    /// </summary>
+    public class ProcessMessageAdd : ProcessMessageBase
+    {
+        private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.ADD;
+
+        public ProcessMessageAdd()
+        {
+        }
+
+        public ProcessMessageAdd(string strCommand, string strGuid)
+            : base(strCommand, strGuid)
+        {
+        }
+
+        public override void ProcessRequest(IStorage iStor)
+        {
+            // As in the modify handler, ssoMsg becomes the stored instruction, so these fields are
+            // taken out first.
+            ssoMsg.Remove(NAME_OBJECTCLASS);
+            ssoMsg.Remove(NAME_LANGUAGE);
+            ssoMsg.Remove(NAME_SSOUSERID);
+            ssoMsg.Add(KEY_INSTRUCTION_TYPE, VALUE.INSTR_TYPE_ADD);
+
+            String strUID = strUserId; 
+
+            IUser mod = iStor.GetUser(strUserId);
+            if (mod.Exists == false)
+            {
+                // Only a new user's name is checked. IsValidName takes strUID by reference, so the
+                // error shows strUID as it returns it, while CreateUser still gets strUserId.
+                if (!iStor.IsValidName(ref strUID))
+                {
+                    string strEr = LocalizationManager.GetString("WebService~Error.InvalidChar");
+                    throw new WebSrvException(strEr + strUID);
+                }
+
+                // create new user if not exist
+                mod = iStor.CreateUser(strUserId);
+            }
+
+            string strUserRootPath = UPBase.AdjustUserPath(mod.UserPath);
+            Application app = null;
+            string strAppID = ssoMsg.GetString(NAME_CONFIGKEY);
+
+
+            app = iStor.GetApplication(strUserRootPath, strAppID);
+            if (app == null)
+            {
+                string strText1 = LocalizationManager.GetString("Storage~Error.MissingApp").Replace(TOKEN_SETTING, strAppID);
+                throw new ProvisioningException(strText1);
+            }
+
+            Debug.Assert(app != null);
+
+            // Unlike modify, the add field rules apply even when the user already has a logon for
+            // this application.
+            if (!CheckAppFieldsForAdd(app))
+            {
+                String strText33 = LocalizationManager.GetString("Storage~Error.FieldsMismatch").Replace(TOKEN_SETTING, strAppID);
+                throw new ProvisioningException(strText33);
+            }
+
+            mod.AddInstruction(ssoMsg);
+        }
+
+        public override Dorvinor.Provisioning.EventLog.EventType Type
+        {
+            get { return TYPE; }
+        }
+    }
+}
