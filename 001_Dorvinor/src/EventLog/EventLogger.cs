@@ -3,7 +3,7 @@ using System.Data.Sql;
 using Dorvinor.Provisioning.EventLog;
 using Dorvinor.Provisioning.Resources;
 
-namespace EventLog
+namespace Dorvinor.Provisioning.EventLog
 {
 	/// <summary>
 	/// Summary description for EventLogger.

@@ -50,7 +50,7 @@ namespace Dorvinor.Provisioning.Resources
 			get 
 			{
 				string strPath = Assembly.GetExecutingAssembly().CodeBase;
-				strPath = strPath.Substring(strPath.IndexOf("///")+3);
+				strPath = strPath.Substring(strPath.IndexOf("///") + (System.IO.Path.DirectorySeparatorChar == '/' ? 2 : 3));
 				strPath = strPath.Substring(0, strPath.LastIndexOf('/'));
 				strPath = strPath.Substring(0, strPath.LastIndexOf('/'));
 				strPath += "/Resources/";

@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Resources;
 
-using Dorvinor.Provisioning.Resources.LocalizedStrings;
+using static Dorvinor.Provisioning.Resources.LocalizedStrings;
 
 namespace Dorvinor.Provisioning.Resources
 {
@@ -54,7 +54,7 @@ namespace Dorvinor.Provisioning.Resources
 				AddResource(typeof(AddNewUser), "AddNewUser");
 				AddResource(typeof(AdvancedDelete), "AdvancedDelete");
 				AddResource(typeof(EditUser), "EditUser");
-				AddResource(typeof(EventLog), "EventLog");
+				AddResource(typeof(LocalizedStrings.EventLog), "EventLog");
 				AddResource(typeof(EventLogSettings), "EventLogSettings");
 				AddResource(typeof(FindUsers), "FindUsers");
 				AddResource(typeof(Logon), "Logon");

@@ -425,7 +425,7 @@ namespace Dorvinor.Provisioning.Resources
                 key = Registry.LocalMachine.CreateSubKey("Software\\Dorvinor\\PM\\Server"
                     + @"\" + entry.RegPath);
 
-                if(entry.RegType == RegistryType.Number)
+                if(entry.RegType == RegistryType.Dword)
                     key.SetValue(entry.RegName, int.Parse(val.Value));
                 else
                     key.SetValue(entry.RegName, val.Value);

@@ -85,25 +85,6 @@ namespace Dorvinor.Provisioning.Resources
 	}
 
 	/// <summary>
-	/// Unknown is what RegistryTypeHelper returns for any text other than "string" or "dword".
-	/// </summary>
-	public enum RegistryType
-	{
-		String,
-		Dword,
-		Unknown
-	}
-
-	public enum RegistryFlags
-	{
-		None,
-		/// <summary>
-		/// Read from the Flags element as a number. Value 1 makes an entry Required.
-		/// </summary>
-		MustExist
-	}
-
-	/// <summary>
 	/// One registry value as described in XML: where it lives, its default, how it is shown, and
 	/// its data type.
 	/// </summary>
@@ -152,13 +133,13 @@ namespace Dorvinor.Provisioning.Resources
 			{
 				try
 				{
-					// Any numeric text is cast without a range check. For example "3" becomes
-					// value 3, which also counts as MustExist because bit 1 is set.
+					// Any numeric text is cast without a range check. For example "5" becomes
+					// value 5, which counts as Hidden and MustExist because bits 1 and 4 are set.
 					m_nFlags = (RegistryFlags)UInt32.Parse(flags.InnerText);
 				}
 				catch{/* ignore for now, will be none */}
 			}
-			// Tested as a bit, so any odd flag value makes the entry required.
+			// Tested as a bit, so any flag value with bit 4 set makes the entry required.
 			m_fRequired = (m_nFlags & RegistryFlags.MustExist) == RegistryFlags.MustExist;
 			XmlNode enumNode = oNode.SelectSingleNode("child::*[name()='Enum']");
 			// If an Enum element is present, any DataType element is ignored. DataType is only
