@@ -577,7 +577,7 @@ namespace Dorvinor.Provisioning.Storage
                             arrAppsUserHas.Clear();
                             foreach (SSOData data in oUser.Logons)
                             {
-                                string strAppName = data.GetString(INISections._APP_NAME);
+                                string strAppName = data.GetString(KEYS.APP_NAME);
                                 if (!arrAppsUserHas.ContainsKey(strAppName))
                                     arrAppsUserHas.Add(strAppName, string.Empty);
                             }
@@ -647,7 +647,7 @@ namespace Dorvinor.Provisioning.Storage
                         // becomes "a.b".
                         strUsername = strUsername.Replace(',', ' ');
                         strUsername = strUsername.Replace('\\', '.');
-                        strFilter += string.Format("({0}={1})", ADSchema._CN, strUsername);
+                        strFilter += string.Format("({0}={1})", LDAP.ATTR_CN, strUsername);
                     }
                 }
                 else if (crit is SearchByLogons)

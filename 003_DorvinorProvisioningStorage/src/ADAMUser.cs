@@ -361,7 +361,7 @@ namespace Dorvinor.Provisioning.Storage
 				}
 				
 				// KEYS entries share the container with instructions and are left out here.
-				DirectorySearcher search = new DirectorySearcher("(&(objectClass=vGOConfig)(!vGOConfigType=KEYS))");
+				DirectorySearcher search = new DirectorySearcher("(&(objectClass=vGOConfig)(!(vGOConfigType=KEYS)))");
 				search.SearchRoot = instructions;
 				search.SearchScope = SearchScope.OneLevel;
 				search.PropertiesToLoad.Add("CN");

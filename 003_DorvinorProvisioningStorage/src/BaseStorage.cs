@@ -723,10 +723,10 @@ namespace Dorvinor.Provisioning.Storage
 				// SearchLDAP, but both ask only for nTSecurityDescriptor at base scope.
 				if (this is ADStorage || this is ADAMStorage)
                 {
-					ehSearchResult = LdapHelper.SearchAD(ldap, strObjectDN, LdapHelper.SCOPE_BASE, "(objectClass=*)", new string[] { "nTSecurityDescriptor" }, false);
+					ehSearchResult = LdapHelper.SearchAD(ldap, strObjectDN, LDAP.LDAP_SCOPE_BASE, "(objectClass=*)", new string[] { "nTSecurityDescriptor" }, false);
 				}
 				else
-					ehSearchResult = LdapHelper.SearchLDAP(ldap, strObjectDN, LdapHelper.SCOPE_BASE, "(objectClass=*)", new string[] { "nTSecurityDescriptor" }, false);
+					ehSearchResult = LdapHelper.SearchLDAP(ldap, strObjectDN, LDAP.LDAP_SCOPE_BASE, "(objectClass=*)", new string[] { "nTSecurityDescriptor" }, false);
 
 				if (ehSearchResult == IntPtr.Zero)
 					throw new SetSecurityException();
@@ -745,7 +745,7 @@ namespace Dorvinor.Provisioning.Storage
 					throw new SetSecurityException();
 					
 				// Get the pointer to the security descriptor obj
-				szSecurity = Marshal.ReadIntPtr(new IntPtr(Marshal.ReadIntPtr(securityValue).ToInt32() + IntPtr.Size));
+				szSecurity = Marshal.ReadIntPtr(new IntPtr(Marshal.ReadIntPtr(securityValue).ToInt64() + IntPtr.Size));
 				var isValid = IsValidSecurityDescriptor(szSecurity);
 				if (isValid == false)
 					throw new SetSecurityException();

@@ -133,7 +133,7 @@ namespace Dorvinor.Provisioning.Storage
         /// Matches vGOConfig entries whose type is anything but KEYS, so it and FILTER_PUB_PRIV_KEY
         /// split vGOConfig entries into two disjoint sets.
         /// </summary>
-        public const string FILTER_INSTRUCTIONS = "(&(objectClass=vGOConfig)(!vGOConfigType=KEYS))";
+        public const string FILTER_INSTRUCTIONS = "(&(objectClass=vGOConfig)(!(vGOConfigType=KEYS)))";
 
         #region AD Constants
         public const int AD_FULL_ACCESS = 0x000F01FF;

@@ -819,10 +819,10 @@ namespace Dorvinor.Provisioning.Storage {
 
 			IntPtr pRes = IntPtr.Zero;
 			if(bIsAD) {
-				pRes = SearchAD(ldap, szDN, LDAP_Scope.SCOPE_ONELEVEL, filter, null, true);
+				pRes = SearchAD(ldap, szDN, LDAP.LDAP_SCOPE_ONELEVEL, filter, null, true);
 			}
 			else {
-				pRes = SearchLDAP(ldap, szDN, LDAP_Scope.SCOPE_ONELEVEL, filter, null, true);
+				pRes = SearchLDAP(ldap, szDN, LDAP.LDAP_SCOPE_ONELEVEL, filter, null, true);
 			}
 			if(pRes!=IntPtr.Zero) {
 				pEntry = (IntPtr)ldap_first_entry(ldap, pRes);
@@ -842,8 +842,9 @@ namespace Dorvinor.Provisioning.Storage {
 
 		/// <summary>
 		/// Builds a NULL-terminated LDAPMOD* array in unmanaged memory, e.g. 2 attributes give 3
-		/// pointer slots. Each mod's attribute name sits right after the 4-byte operation field,
-		/// and the value list follows one pointer later. Release only with FreeLDAPMod.
+		/// pointer slots. Each mod's attribute name sits one pointer after the start (the operation
+		/// field is padded to pointer alignment), and the value list follows one pointer later.
+		/// Release only with FreeLDAPMod.
 		/// </summary>
 		public static IntPtr AllocLDAPMod(uint mod_op, NameValueCollection attrValues) {
 			IntPtr pModList = Marshal.AllocHGlobal((attrValues.Count + 1)*IntPtr.Size);
@@ -851,10 +852,8 @@ namespace Dorvinor.Provisioning.Storage {
 			for (; i<attrValues.Count; i++) {
 				IntPtr pMod = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(LDAPMOD)));
 				Marshal.WriteInt32(pMod, (int)mod_op);
-				// This offset assumes the pointer field follows the int with no padding, which
-				// holds on 32-bit but not on a 64-bit layout that aligns pointers to 8.
-				Marshal.WriteIntPtr((IntPtr)(pMod.ToInt64() + Marshal.SizeOf(typeof(uint))), Marshal.StringToHGlobalAnsi(attrValues.GetKey(i)));
-				Marshal.WriteIntPtr((IntPtr)(pMod.ToInt64() + Marshal.SizeOf(typeof(uint)) + IntPtr.Size), AllocList(attrValues.GetValues(i)));
+				Marshal.WriteIntPtr((IntPtr)(pMod.ToInt64() + IntPtr.Size), Marshal.StringToHGlobalAnsi(attrValues.GetKey(i)));
+				Marshal.WriteIntPtr((IntPtr)(pMod.ToInt64() + IntPtr.Size + IntPtr.Size), AllocList(attrValues.GetValues(i)));
 				Marshal.WriteIntPtr((IntPtr)(pModList.ToInt64() + i*IntPtr.Size), pMod);
 			}
 			Marshal.WriteIntPtr((IntPtr)(pModList.ToInt64() + i*IntPtr.Size), IntPtr.Zero);
@@ -873,8 +872,8 @@ namespace Dorvinor.Provisioning.Storage {
 			int i = 0;
 			IntPtr pMod = Marshal.ReadIntPtr(pModList);
 			while (pMod != IntPtr.Zero) {
-				Marshal.FreeHGlobal(Marshal.ReadIntPtr((IntPtr)(pMod.ToInt64() + Marshal.SizeOf(typeof(uint)))));
-				LdapHelper.FreeList(Marshal.ReadIntPtr((IntPtr)(pMod.ToInt64() + Marshal.SizeOf(typeof(uint)) + IntPtr.Size)));
+				Marshal.FreeHGlobal(Marshal.ReadIntPtr((IntPtr)(pMod.ToInt64() + IntPtr.Size)));
+				LdapHelper.FreeList(Marshal.ReadIntPtr((IntPtr)(pMod.ToInt64() + IntPtr.Size + IntPtr.Size)));
 				Marshal.FreeHGlobal(pMod);
 				i++;
 				pMod = Marshal.ReadIntPtr((IntPtr)(pModList.ToInt64() + i*IntPtr.Size));

@@ -13,7 +13,7 @@ namespace Dorvinor.Provisioning.Storage
 
         public OracleLdapStorage(RegistryValueCollection oValues, ConnectAsId asId)
         {
-            this.m_DirectoryType = BaseStorage.DirectoryType.OracleInternetDirectory;
+            this.m_DirectoryType = DirectoryType.OracleInternetDirectory;
             m_chSpecial = InvalidChars.ToCharArray();
             m_chInvalid = new char[] { '=', '\\' };
 

@@ -13,7 +13,7 @@ namespace Dorvinor.Provisioning.Storage
 
         public NovellLdapStorage(RegistryValueCollection oValues, ConnectAsId asId)
         {
-            this.m_DirectoryType = BaseStorage.DirectoryType.eDirectory;
+            this.m_DirectoryType = DirectoryType.eDirectory;
             m_chSpecial = InvalidChars.ToCharArray();
             m_chInvalid = new char[] { '=', '\\' };
 
@@ -231,7 +231,7 @@ namespace Dorvinor.Provisioning.Storage
             try
             {
                 storage.Connect(out ldap);
-                results = LdapHelper.SearchLDAP(ldap, strDN, LdapHelper.LDAP_SCOPE_BASE, "(objectClass=*)", new string[] { "CN" }, false);
+                results = LdapHelper.SearchLDAP(ldap, strDN, LDAP.LDAP_SCOPE_BASE, "(objectClass=*)", new string[] { "CN" }, false);
                 if (results == IntPtr.Zero)
                 {
                     m_bExists = false;
@@ -346,7 +346,7 @@ namespace Dorvinor.Provisioning.Storage
             string strParent = "CN=SSOProvisioning," + m_strDN;
             try
             {
-                search = LdapHelper.SearchLDAP(ldap, m_strDN, LdapHelper.LDAP_SCOPE_ONELEVEL, "(objectClass=*)", new string[] { "CN" }, false);
+                search = LdapHelper.SearchLDAP(ldap, m_strDN, LDAP.LDAP_SCOPE_ONELEVEL, "(objectClass=*)", new string[] { "CN" }, false);
                 IntPtr entry = LdapHelper.GetFirstEntry(ldap, search);
                 strCN = string.Empty;
                 bool bFoundParentHolder = false;
@@ -374,7 +374,7 @@ namespace Dorvinor.Provisioning.Storage
             }
             try
             {
-                search = LdapHelper.SearchLDAP(ldap, strParent, LdapHelper.LDAP_SCOPE_ONELEVEL, "(&(objectClass=vGOConfig)(vGOConfigType=KEYS))", new string[] { "vGOConfigData" }, false);
+                search = LdapHelper.SearchLDAP(ldap, strParent, LDAP.LDAP_SCOPE_ONELEVEL, "(&(objectClass=vGOConfig)(vGOConfigType=KEYS))", new string[] { "vGOConfigData" }, false);
                 IntPtr entry = LdapHelper.GetFirstEntry(ldap, search);
                 strCN = string.Empty;
                 bool bFoundKeyHolder = false;
@@ -474,7 +474,7 @@ namespace Dorvinor.Provisioning.Storage
                 }
                 foreach (string strItem in arrSearchResult)
                 {
-                    search = LdapHelper.SearchLDAP(ldap, strItem, LdapHelper.LDAP_SCOPE_BASE, "(objectClass=*)", new string[0], false);
+                    search = LdapHelper.SearchLDAP(ldap, strItem, LDAP.LDAP_SCOPE_BASE, "(objectClass=*)", new string[0], false);
                     if (search == IntPtr.Zero)
                     {
                         m_oStorage.Disconnect(ldap);
@@ -566,7 +566,7 @@ namespace Dorvinor.Provisioning.Storage
                 string strInstructionType = string.Empty;
                 int iEntryCount = 0;
 
-                search = LdapHelper.SearchLDAP(ldap, strProvisioningAgent, LdapHelper.LDAP_SCOPE_ONELEVEL, "(&(objectClass=vGOConfig)(!vGOConfigType=KEYS))", null, false);
+                search = LdapHelper.SearchLDAP(ldap, strProvisioningAgent, LDAP.LDAP_SCOPE_ONELEVEL, "(&(objectClass=vGOConfig)(!(vGOConfigType=KEYS)))", null, false);
                 iEntryCount = LdapHelper.GetEntryCount(ldap, search);
                 if (iEntryCount == 0)
                 {
@@ -632,7 +632,7 @@ namespace Dorvinor.Provisioning.Storage
             string strProvisioningAgent = "CN=SSOProvisioning," + m_strDN;
             int iEntryCount = 0;
 
-            search = LdapHelper.SearchLDAP(ldap, strProvisioningAgent, LdapHelper.LDAP_SCOPE_ONELEVEL, "(objectClass=*)", new string[] { "CN", "vGOConfigData" }, false);
+            search = LdapHelper.SearchLDAP(ldap, strProvisioningAgent, LDAP.LDAP_SCOPE_ONELEVEL, "(objectClass=*)", new string[] { "CN", "vGOConfigData" }, false);
             iEntryCount = LdapHelper.GetEntryCount(ldap, search);
             if (iEntryCount == 0)
             {
@@ -667,7 +667,7 @@ namespace Dorvinor.Provisioning.Storage
             try
             {
                 int iRetCode = LdapHelper.LdapDelete(ldap, strDN);
-                if (iRetCode != (int)LdapHelper.Return.LDAP_SUCCESS)
+                if (iRetCode != LdapHelper.LDAP_SUCCESS)
                 {
                     throw new EntryNotFoundException();
                 }
