@@ -129,7 +129,7 @@ namespace UPWebService
             catch (RepositoryConfigurationException)
             {
                 string strEr = LocalizationManager.GetString("WebService~Error.CannotConnect");
-                throw new SecurityFault(strEr.Replace("$SETTING", BaseStorage.GetStorageType()));
+                throw new SecurityFault(strEr.Replace("$SETTING", BaseStorage.GetStorageType(null)));
             }
             catch (Exception)
             {
@@ -172,7 +172,7 @@ namespace UPWebService
                 string strType = null;
                 try
                 {
-                    strType = BaseStorage.GetStorageType();
+                    strType = BaseStorage.GetStorageType(null);
                 }
                 catch (Exception)
                 {

@@ -8,7 +8,7 @@ namespace UPWebService
 	public class ProcessMessageCancelRequest : ProcessMessageCommandRequest
 	{
 
-		new private static EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.CANCELREQUEST;
+		new private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.CancelRequest;
 		public ProcessMessageCancelRequest() : base()
 		{
 		}
@@ -105,7 +105,7 @@ namespace UPWebService
 
 		}
 		
-		public override EventLog.EventType Type
+		public override Dorvinor.Provisioning.EventLog.EventType Type
 		{
 			get
 			{

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Xml;
 using System.Xml.XPath;
 using Dorvinor.Provisioning.EventLog;
-using Dorvinor.Provisioning.Common;
 using Dorvinor.Provisioning.Storage;
 
 namespace UPWebService {
@@ -17,7 +16,7 @@ public abstract class ProcessMessageCommandRequest : ProcessMessageBase {
 	/// <summary>
 	/// Guid.Empty means not parsed yet; RequestId parses lazily and caches here.
 	/// </summary>
-	private Guid requestId = Guid.Empty;
+	private Guid requestId = System.Guid.Empty;
 
 	/// <summary>
 	/// Filled once per message by ParseNameAttribute; a second parse on the same object throws on
@@ -238,7 +237,7 @@ public abstract class ProcessMessageCommandRequest : ProcessMessageBase {
 	public Guid RequestId {
 		get {
 			// A request that really carries the all-zero GUID is re-parsed on every access.
-			if (requestId.Equals(Guid.Empty)) {
+			if (requestId.Equals(System.Guid.Empty)) {
 				// A missing key yields null, which the Guid constructor rejects with
 				// ArgumentNullException.
 				string strGuid = (string)htName[NAME_REQUESTID];

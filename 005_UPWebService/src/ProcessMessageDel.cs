@@ -34,9 +34,9 @@ namespace UPWebService
 	
 		}
 		
-		new private static EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.DELETE;
+		new private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.DeleteLogon;
 
-		public override EventLog.EventType Type
+		public override Dorvinor.Provisioning.EventLog.EventType Type
 		{
 			get
 			{

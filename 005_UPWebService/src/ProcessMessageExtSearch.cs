@@ -20,7 +20,7 @@ namespace UPWebService
 	{	
 		const string APPLICATION_OBJECT_NAME  = "userFromSearch";
 		
-		new private static EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.EXTSEARCH;
+		new private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.Unknown;
 
 		ArrayList arFilter;
 		ArrayList arOption;
@@ -235,7 +235,7 @@ namespace UPWebService
 						// Create the UID element.
 						resultEntryElem = xmlDoc.CreateElement(RESP_ATTRIBUTE);
 						resultEntryElem.SetAttribute(NAME_NAME, RESP_ID);
-						resultEntryElem.InnerText = objSSOData.GetString(KEY_UID).TrimEnd(padChar);
+						resultEntryElem.InnerText = objSSOData.GetString(KEYS.UID).TrimEnd(padChar);
 						xmlNode = attributesNode.AppendChild(resultEntryElem);
 
 						// Create the Application Name element.
@@ -291,7 +291,7 @@ namespace UPWebService
 						// Create the UID element.
 						resultEntryElem = xmlDoc.CreateElement(RESP_ATTRIBUTE);
 						resultEntryElem.SetAttribute(NAME_NAME, RESP_ID);
-						resultEntryElem.InnerText = objSSOData.GetString(KEY_UID).TrimEnd(padChar);
+						resultEntryElem.InnerText = objSSOData.GetString(KEYS.UID).TrimEnd(padChar);
 						xmlNode = attributesNode.AppendChild(resultEntryElem);
 							
 						// instruction type
@@ -302,7 +302,7 @@ namespace UPWebService
 
 						// instruction status
 						resultEntryElem = xmlDoc.CreateElement(RESP_ATTRIBUTE);
-						resultEntryElem.SetAttribute(NAME_NAME, NAME_STATUS);
+						resultEntryElem.SetAttribute(NAME_NAME, RESP_STATUS);
 						resultEntryElem.InnerText = objSSOData.GetString(KEY_STATUS).TrimEnd(padChar);
 						xmlNode = attributesNode.AppendChild(resultEntryElem);
 			
@@ -598,15 +598,15 @@ namespace UPWebService
 
 			returnLogons = GetRetOption(OPTION_RETURNLOGONS);
 			if (returnLogons)
-				searchOption = SearchOptions.ReturnLogons;
+				searchOption = SearchOptions.PreloadLogons;
 			returnInstructions = GetRetOption(OPTION_RETURNINSTRUCTIONS);
 			if (returnInstructions)
 			{
 				// Adds ReturnInstructions while keeping ReturnLogons if it was set.
-				if (searchOption == SearchOptions.ReturnLogons)
-					searchOption = SearchOptions.ReturnLogons | SearchOptions.ReturnInstructions;
+				if (searchOption == SearchOptions.PreloadLogons)
+					searchOption = SearchOptions.PreloadLogons | SearchOptions.PreloadInstructions;
 				else
-					searchOption = SearchOptions.ReturnInstructions;
+					searchOption = SearchOptions.PreloadInstructions;
 			}
 			
 			SearchCriteria[] srchCriteria;

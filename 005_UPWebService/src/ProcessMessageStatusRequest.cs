@@ -1,6 +1,5 @@
 using System;
 using System.Xml;
-using Dorvinor.Provisioning.Common;
 using Dorvinor.Provisioning.EventLog;
 using Dorvinor.Provisioning.Resources;
 using Dorvinor.Provisioning.Storage;
@@ -10,7 +9,7 @@ namespace UPWebService {
 		public ProcessMessageStatusRequest() {}
 		public ProcessMessageStatusRequest(string strCommand, string strGuid) 
 			: base(strCommand, strGuid) {}
-		static EventType TYPE = EventType.CallReceived;
+		static EventType TYPE = EventType.StatusRequest;
 		/// <summary>
 		/// Success is set only after the base call returns without throwing; a not-found keeps the
 		/// value set by the base.

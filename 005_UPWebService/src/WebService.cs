@@ -261,7 +261,7 @@ namespace UPWebService
                         break;
                 }
 
-                if (proMsg.Type != EventType.TYPE_NONE)
+                if (proMsg.Type != EventType.Unknown)
                 {
                     if (oResult == Result.RESULT_SUCCESS)
                     {
@@ -644,7 +644,7 @@ namespace UPWebService
                 {
                     try
                     {
-                        IEventLogger oEventLogger = EventLog.EventLogger.Create();
+                        IEventLogger oEventLogger = Dorvinor.Provisioning.EventLog.EventLogger.Create();
                         oEventLogger.InitializeDB();
                     }
                     catch (Exception ex)
@@ -938,7 +938,7 @@ namespace UPWebService
 
             try
             {
-                IEventLogger oEventLogger = EventLog.EventLogger.Create();
+                IEventLogger oEventLogger = Dorvinor.Provisioning.EventLog.EventLogger.Create();
                 oEventLogger.AddEvent(oItem);
             }
             catch (Exception)

@@ -19,7 +19,7 @@ namespace UPWebService
     /// </summary>
     public class ProcessGetRequestNonStorage : ProcessMessageBase
     {
-        static private Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.GET_REG;
+        static private Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.GetRequestNonStorage;
         public ProcessGetRequestNonStorage() : base()
         {
         }

@@ -20,7 +20,7 @@ namespace UPWebService
     /// </summary>
     public class ProcessMessageAdd : ProcessMessageBase
     {
-        private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.ADD;
+        private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.AddLogon;
 
         public ProcessMessageAdd()
         {
@@ -47,7 +47,7 @@ namespace UPWebService
             {
                 // Only a new user's name is checked. IsValidName takes strUID by reference, so the
                 // error shows strUID as it returns it, while CreateUser still gets strUserId.
-                if (!iStor.IsValidName(ref strUID))
+                if (!iStor.IsValidName(ref strUID, null))
                 {
                     string strEr = LocalizationManager.GetString("WebService~Error.InvalidChar");
                     throw new WebSrvException(strEr + strUID);

@@ -25,7 +25,7 @@ namespace UPWebService
     /// </summary>
     public class ProcessMessageDelUser : ProcessMessageBase
     {
-        private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.DEL_USER;
+        private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.DeleteUser;
 
         /// <summary>
         /// Holds the identifier values parsed by ParseNameAttribute, keyed by the NAME_ constants.

@@ -19,7 +19,7 @@ namespace UPWebService
     /// </summary>
     public class ProcessMessageMod : ProcessMessageBase
     {
-        private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.MOD_USER;
+        private static Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.ModifyLogon;
 
         public ProcessMessageMod()
         {

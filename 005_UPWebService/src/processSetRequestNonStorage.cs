@@ -19,7 +19,7 @@ namespace UPWebService
     /// </summary>
     public class ProcessSetRequestNonStorage : ProcessMessageBase
     {
-        static private Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.SET_REG;
+        static private Dorvinor.Provisioning.EventLog.EventType TYPE = Dorvinor.Provisioning.EventLog.EventType.SetRequestNonStorage;
 
         public ProcessSetRequestNonStorage()
             : base()
