@@ -9,16 +9,6 @@ using System.Text;
 using Microsoft.Win32;
 using System.Security;
 using System.Security.Principal;
-using Dorvinor.Ssprv4;
-using Dorvinor.Ssprv4.Model;
-using Dorvinor.Ssprv4.Esso.ADAM;
-using Dorvinor.Ssprv4.Esso.AZMAN;
-using Dorvinor.Ssprv4.Esso.ADSI;
-using Dorvinor.Ssprv4.Esso;
-using Dorvinor.Ssprv4.Storage;
-using Dorvinor.Ssprv4.Utils;
-using Dorvinor.Ssprv4.Log;
-using Dorvinor.Ssprv4.PasswordPolicyWCF;
 using System.IO.Compression;
 using System.DirectoryServices;
 
@@ -66,8 +56,8 @@ namespace Dorvinor.Provisioning
 
         public enum BannerImage { Logon, Autoplay };
         public enum BannerRegion { Pane, Main };
-        public enum TopNav { Status, Settings, Users, ReportsAndLogs, Logon };
-        public enum SubNav { Status_Overview,
+        public enum TopNav { None = -1, Status, Settings, Users, ReportsAndLogs, Logon };
+        public enum SubNav { None = -1, Status_Overview,
                              Settings_WebServiceAccount,
                              Settings_Storage,
                              Settings_EventLog,
@@ -490,6 +480,11 @@ namespace Dorvinor.Provisioning
             }
         }
     }
+
+    /// <summary>
+    /// The application's INI PassKeyType as the service sends it; 0 means not set.
+    /// </summary>
+    public enum PassKeyType { StaticPasscode = 1, HardwareToken, DynamicPasscode, HardwareDynamicToken }
 
     public class InvalidCredentialsException : Exception
 	{

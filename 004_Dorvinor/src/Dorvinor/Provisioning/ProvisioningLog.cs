@@ -24,7 +24,7 @@ namespace Dorvinor.Provisioning
         public LogItem()
         {
             this.TimeStamp = VALUE.NO_DATE;
-            this.EventType = EventType.Informational;
+            this.EventType = EventType.Unknown;
             this.User = "";
             this.Application = "";
             this.ExecuteDate = VALUE.NO_DATE;

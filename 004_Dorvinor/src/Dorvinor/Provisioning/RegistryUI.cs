@@ -34,7 +34,7 @@ namespace Dorvinor.Provisioning
         {
             // Entries flagged hidden get no row at all, so no control exists for them and they
             // never come back in the form post.
-            if ((oEntry.Flags & RegSchemaFlags.HiddenFromAdmin) == RegSchemaFlags.HiddenFromAdmin)
+            if ((oEntry.Flags & RegistryFlags.Hidden) == RegistryFlags.Hidden)
             {
                 return;
             }
@@ -61,7 +61,7 @@ namespace Dorvinor.Provisioning
 
                     break;
 
-                case PMDataType.Secret:
+                case PMDataType.Password:
                 case PMDataType.String:
 
                     TextBox oTextBox = new TextBox();
@@ -73,7 +73,7 @@ namespace Dorvinor.Provisioning
                     oControl = oTextBox;
 
                     // if its a password entry field, make it a password text box
-                    if (oEntry.DataType == PMDataType.Secret)
+                    if (oEntry.DataType == PMDataType.Password)
                     {
                         // Password mode does not render the stored text back to the browser, so a
                         // secret field can come back empty on post.
@@ -397,7 +397,7 @@ namespace Dorvinor.Provisioning
                     RegistryEntry oEntry = nodes.FindEntry(oValue.Path);
                     // FindEntry is assumed to find the entry here; a path that matches no schema
                     // entry would throw on oEntry.DataType.
-                    if (oEntry.DataType == PMDataType.Integer && (! AdminFrame.IsNumeric(oValue.Value)))
+                    if (oEntry.DataType == PMDataType.Int && (! AdminFrame.IsNumeric(oValue.Value)))
                     {
                         // Process the replacements of token values
                         return LM.GetString("Storage~Error.NumericValue").Replace(TOKEN_SETTING, oEntry.DisplayName);
@@ -409,7 +409,7 @@ namespace Dorvinor.Provisioning
                 // required field validation
                 RegistryEntry oEntry1 = nodes.FindEntry(oValue.Path);
                 // Here a null entry is tolerated, so an empty value for an unknown path passes.
-                if (oEntry1 != null && (oEntry1.Flags & RegSchemaFlags.Required) == RegSchemaFlags.Required)
+                if (oEntry1 != null && (oEntry1.Flags & RegistryFlags.MustExist) == RegistryFlags.MustExist)
                 {
                     // Process the replacements of token values
                     return LM.GetString("Storage~Error.MissingValue").Replace(TOKEN_SETTING, oEntry1.DisplayName);

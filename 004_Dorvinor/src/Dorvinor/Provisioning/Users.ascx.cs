@@ -53,9 +53,9 @@ namespace Dorvinor.Provisioning {
 			}
 		}
 
-		protected ASP.global_asax ApplicationInstance {
+		protected v_GO_PM_Console.Global ApplicationInstance {
 			get {
-				return ((ASP.global_asax)(this.Context.ApplicationInstance));
+				return ((v_GO_PM_Console.Global)(this.Context.ApplicationInstance));
 			}
 		}
 
@@ -131,7 +131,7 @@ namespace Dorvinor.Provisioning {
 			if (sender != null || e != null) {
 				hssSession["iMatchTypeIndex"] = cbMatchType.SelectedIndex;
 			}
-			bt_Click(SEARCH_MODE.FIND_BUTTON, sender, e);
+			bt_Click(SEARCH_MODE.EXT_SEARCH, sender, e);
 			// Exactly 1000 hits also enables Next. bt_Click only advances when the new start is
 			// within Count.
 			btNext.Enabled = iUsersCount < 1000 ? false : true;
@@ -139,14 +139,14 @@ namespace Dorvinor.Provisioning {
 		}
 
 		private void btNext_Click(object sender, System.EventArgs e) {
-			bt_Click(SEARCH_MODE.NEXT_BUTTON, sender, e);
+			bt_Click(SEARCH_MODE.EXT_SEARCH_NEXT, sender, e);
 			btNext.Enabled =  (iUsersStartIndex + MAX_USERS - 1 < iUsersCount) ? true : false;
 			btPrev.Enabled = true;
 
 		}
 
 		private void btPrev_Click(object sender, System.EventArgs e) {
-			bt_Click(SEARCH_MODE.PREV_BUTTON, sender, e);
+			bt_Click(SEARCH_MODE.EXT_SEARCH_PREV, sender, e);
 			btNext.Enabled = iUsersCount < MAX_USERS ? false : true;
 			btPrev.Enabled = iUsersStartIndex > 1 ? true : false;
 
@@ -172,7 +172,7 @@ namespace Dorvinor.Provisioning {
 				}
 
 				hssSession = Session;
-				if (in_eSearchMode == SEARCH_MODE.FIND_BUTTON) {
+				if (in_eSearchMode == SEARCH_MODE.EXT_SEARCH) {
 					WebResult oConsoleResult = new WebServiceProxy(ConsoleLogon.GetLogon(Session)).GetUsersPortion(in_eSearchMode, txtUserId.Text, fSubstring, scApps, ckLogons.Checked, ckInstructions.Checked);
 					if (oConsoleResult.Success == false) {
 						ShowError(Utils.GetFirstLine(oConsoleResult.ErrorMessage));
@@ -197,7 +197,7 @@ namespace Dorvinor.Provisioning {
 						hssSession.Add("userFromSearch", oUsers);
 					}
 				}
-				if (in_eSearchMode == SEARCH_MODE.NEXT_BUTTON) {
+				if (in_eSearchMode == SEARCH_MODE.EXT_SEARCH_NEXT) {
 					oUsers = (UserCollection)hssSession["userFromSearch"];
 					iUsersCount = oUsers.Count;
 
@@ -210,7 +210,7 @@ namespace Dorvinor.Provisioning {
 					oUsers.iFinishIndex = oUsers.iStartIndex + MAX_USERS - 1;
 					if (oUsers.iFinishIndex > oUsers.Count) oUsers.iFinishIndex = oUsers.Count;
 				}
-				if (in_eSearchMode == SEARCH_MODE.PREV_BUTTON) {
+				if (in_eSearchMode == SEARCH_MODE.EXT_SEARCH_PREV) {
 					oUsers = (UserCollection)hssSession["userFromSearch"];
 					iUsersCount = oUsers.Count;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Specialized;
 using System.Diagnostics;
-using System.Windows.Forms;
 using System.Xml;
 using System.Xml.XPath;
 using Microsoft.Web.Services3.Design;
@@ -581,7 +580,7 @@ namespace Dorvinor.Provisioning
         public WebResult GetUsers( string strUserId, bool bSubstring, StringCollection arrApps,
             bool bReturnLogons, bool bReturnInstructions )
         {
-            return GetUsersPortion( SEARCH_MODE.NORMAL, strUserId, bSubstring, arrApps,
+            return GetUsersPortion( SEARCH_MODE.EXT_SEARCH, strUserId, bSubstring, arrApps,
                 bReturnLogons, bReturnInstructions );
         }
         /// <summary>
@@ -652,13 +651,13 @@ namespace Dorvinor.Provisioning
             // nothing and an empty request is sent.
             switch( in_eSearchMode )
             {
-                case SEARCH_MODE.NORMAL:
+                case SEARCH_MODE.EXT_SEARCH:
                     strParameters = XML_EXT_SEARCH_REQUEST;
                     break;
-                case SEARCH_MODE.NEXT:
+                case SEARCH_MODE.EXT_SEARCH_NEXT:
                     strParameters = XML_EXT_SEARCH_NEXT_REQUEST;
                     break;
-                case SEARCH_MODE.PREV:
+                case SEARCH_MODE.EXT_SEARCH_PREV:
                     strParameters = XML_EXT_SEARCH_PREV_REQUEST;
                     break;
             }
@@ -675,13 +674,13 @@ namespace Dorvinor.Provisioning
             WebServiceProxy.OPERATION emOperation = WebServiceProxy.OPERATION.ADD_CREDENTIAL;
             switch( in_eSearchMode )
             {
-                case SEARCH_MODE.NORMAL:
+                case SEARCH_MODE.EXT_SEARCH:
                     emOperation = WebServiceProxy.OPERATION.EXT_SEARCH;
                     break;
-                case SEARCH_MODE.NEXT:
+                case SEARCH_MODE.EXT_SEARCH_NEXT:
                     emOperation = WebServiceProxy.OPERATION.EXT_SEARCH_NEXT;
                     break;
-                case SEARCH_MODE.PREV:
+                case SEARCH_MODE.EXT_SEARCH_PREV:
                     emOperation = WebServiceProxy.OPERATION.EXT_SEARCH_PREV;
                     break;
                 default:

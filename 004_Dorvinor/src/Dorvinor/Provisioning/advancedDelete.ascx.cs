@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Web;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
-using Dorvinor.Security;
 
 namespace Dorvinor.Provisioning
 {

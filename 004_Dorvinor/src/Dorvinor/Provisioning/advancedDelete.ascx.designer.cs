@@ -21,9 +21,9 @@ namespace Dorvinor.Provisioning {
         /// <remarks>
         /// Auto-generated property.
         /// </remarks>
-        protected global::ASP.global_asax ApplicationInstance {
+        protected global::v_GO_PM_Console.Global ApplicationInstance {
             get {
-                return ((global::ASP.global_asax)(this.Context.ApplicationInstance));
+                return ((global::v_GO_PM_Console.Global)(this.Context.ApplicationInstance));
             }
         }
     }

@@ -23,7 +23,7 @@ namespace Dorvinor.Provisioning
 		private const int SECONDS_IN_DAY = 60 * 60 * 24;
 
 		protected System.Web.Profile.DefaultProfile Profile { get { return (System.Web.Profile.DefaultProfile)Context.Profile; } }
-protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) Context.ApplicationInstance; } }
+protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Console.Global) Context.ApplicationInstance; } }
 		protected System.Web.UI.WebControls.Label labelMessage;
 		protected System.Web.UI.WebControls.TextBox txtFromDate;
 		protected System.Web.UI.WebControls.TextBox txtToDate;
@@ -45,8 +45,8 @@ protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) C
 				this.lbEventTypes.Items.Add( new ListItem(LM.GetString("EventLog~Event.AddLogon"), ((int)EventLog.EventType.AddLogon).ToString()) );
 				this.lbEventTypes.Items.Add( new ListItem(LM.GetString("EventLog~Event.ModifyLogon"), ((int)EventLog.EventType.ModifyLogon).ToString()) );
 				this.lbEventTypes.Items.Add( new ListItem(LM.GetString("EventLog~Event.DeleteLogon"), ((int)EventLog.EventType.DeleteLogon).ToString()) );
-				this.lbEventTypes.Items.Add( new ListItem(LM.GetString("EventLog~Event.DeleteUser"), ((int)EventLog.EventType.RemoveUser).ToString()) );
-				this.lbEventTypes.Items.Add( new ListItem(LM.GetString("EventLog~Event.CancelRequest"), ((int)EventLog.EventType.Cancel).ToString()) );
+				this.lbEventTypes.Items.Add( new ListItem(LM.GetString("EventLog~Event.DeleteUser"), ((int)EventLog.EventType.DeleteUser).ToString()) );
+				this.lbEventTypes.Items.Add( new ListItem(LM.GetString("EventLog~Event.CancelRequest"), ((int)EventLog.EventType.CancelRequest).ToString()) );
 			}
 		}
 
@@ -168,8 +168,10 @@ protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) C
 													this.tableResults.Rows[this.tableResults.Rows.Count-1]
 												  };
 
-			this.tableResults.Rows.Clear();
-			this.tableResults.Rows.AddRange( aRows );
+			// Only the rows between header and footer are removed: Mono's TableRowCollection does
+			// not take back a row once cleared.
+			while( this.tableResults.Rows.Count > aRows.Length + aRestRows.Length )
+				this.tableResults.Rows.RemoveAt( aRows.Length );
 
 			// Shading changes each time the day of year changes, so all rows of one day share a
 			// colour. Only DayOfYear is compared, so the same day in different years counts as
@@ -213,10 +215,8 @@ protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) C
 					this.AddCellToRow( "", row );
 				}
 
-				this.tableResults.Rows.Add( row );
+				this.tableResults.Rows.AddAt( this.tableResults.Rows.Count - aRestRows.Length, row );
 			}
-
-			this.tableResults.Rows.AddRange( aRestRows );
 		}
 
 		private void ProcessPostBack( string args )
@@ -380,7 +380,7 @@ protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) C
 		{
 			switch( type )
 			{
-				case EventLog.EventType.None:
+				case EventLog.EventType.Unknown:
 					return string.Empty;
 				case EventLog.EventType.AddLogon:
 					return LM.GetString("EventLog~Event.AddLogon");
@@ -388,9 +388,9 @@ protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) C
 					return LM.GetString("EventLog~Event.ModifyLogon");
 				case EventLog.EventType.DeleteLogon:
 					return LM.GetString("EventLog~Event.DeleteLogon");
-				case EventLog.EventType.RemoveUser:
+				case EventLog.EventType.DeleteUser:
 					return LM.GetString("EventLog~Event.DeleteUser");
-				case EventLog.EventType.Cancel:
+				case EventLog.EventType.CancelRequest:
 					return LM.GetString("EventLog~Event.CancelRequest");
 				case EventLog.EventType.StatusRequest:
 					return LM.GetString("EventLog~Event.StatusRequest");
@@ -414,9 +414,9 @@ protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) C
 				case EventLog.EventType.ModifyLogon:
 				case EventLog.EventType.DeleteLogon:
 					return true;
-				case EventLog.EventType.None:
-				case EventLog.EventType.RemoveUser:
-				case EventLog.EventType.Cancel:
+				case EventLog.EventType.Unknown:
+				case EventLog.EventType.DeleteUser:
+				case EventLog.EventType.CancelRequest:
 				case EventLog.EventType.StatusRequest:
 				default:
 					return false;

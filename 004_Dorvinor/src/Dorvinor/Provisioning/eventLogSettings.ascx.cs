@@ -15,7 +15,7 @@ namespace Dorvinor.Provisioning
 	public class eventLogSettings : System.Web.UI.UserControl
 	{
 		protected System.Web.Profile.DefaultProfile Profile { get { return (System.Web.Profile.DefaultProfile)Context.Profile; } }
-protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) Context.ApplicationInstance; } }
+protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Console.Global) Context.ApplicationInstance; } }
 		protected System.Web.UI.WebControls.Label labelMessage;
 		protected System.Web.UI.WebControls.Label labelDbType;
 		protected System.Web.UI.WebControls.DropDownList comboDbType;

@@ -1,5 +1,4 @@
 using System;
-using Dorvinor.Security;
 
 namespace Dorvinor.Provisioning
 {

@@ -105,9 +105,9 @@ namespace Dorvinor.Provisioning {
             return ((System.Web.Profile.DefaultProfile)(this.Context.Profile));
             }
     }
-    protected ASP.global_asax ApplicationInstance {
+    protected v_GO_PM_Console.Global ApplicationInstance {
     get {
-            return ((ASP.global_asax)(this.Context.ApplicationInstance));
+            return ((v_GO_PM_Console.Global)(this.Context.ApplicationInstance));
             }
     }
 }

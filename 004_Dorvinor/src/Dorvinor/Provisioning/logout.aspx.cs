@@ -21,11 +21,11 @@ namespace Dorvinor.Provisioning
 			}
 		}
 
-		protected ASP.global_asax ApplicationInstance
+		protected v_GO_PM_Console.Global ApplicationInstance
 		{
 			get
 			{
-				return ((ASP.global_asax)(this.Context.ApplicationInstance));
+				return ((v_GO_PM_Console.Global)(this.Context.ApplicationInstance));
 			}
 		}
 

@@ -72,8 +72,9 @@ namespace Dorvinor.Provisioning {
                                tableResults.Rows[1],
                                tableResults.Rows[2]};
 
-            tableResults.Rows.Clear();
-            tableResults.Rows.AddRange(oRows);
+            // Removed one by one: Mono's TableRowCollection does not take back a row once cleared.
+            while (tableResults.Rows.Count > oRows.Length)
+                tableResults.Rows.RemoveAt(oRows.Length);
 
 
             // Status
@@ -154,9 +155,9 @@ namespace Dorvinor.Provisioning {
             return ((System.Web.Profile.DefaultProfile)(this.Context.Profile));
             }
     }
-    protected ASP.global_asax ApplicationInstance {
+    protected v_GO_PM_Console.Global ApplicationInstance {
     get {
-            return ((ASP.global_asax)(this.Context.ApplicationInstance));
+            return ((v_GO_PM_Console.Global)(this.Context.ApplicationInstance));
             }
     }
 }

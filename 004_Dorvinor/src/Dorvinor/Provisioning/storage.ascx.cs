@@ -20,7 +20,7 @@ namespace Dorvinor.Provisioning
 		private RegistryNodeCollection m_oNodes;
 		private System.Web.UI.WebControls.ListBox m_oStorageTypeLB;
 		protected System.Web.Profile.DefaultProfile Profile { get { return (System.Web.Profile.DefaultProfile)Context.Profile; } }
-protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) Context.ApplicationInstance; } }
+protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Console.Global) Context.ApplicationInstance; } }
 		protected System.Web.UI.WebControls.Label labelMessage;
 		protected System.Web.UI.WebControls.Button btSubmit;
 		protected System.Web.UI.WebControls.Table tableSettings;

@@ -41,9 +41,9 @@ namespace Dorvinor.Provisioning {
 			get { return (System.Web.Profile.DefaultProfile) Context.Profile; }
 		}
 
-		protected new ASP.global_asax ApplicationInstance
+		protected new v_GO_PM_Console.Global ApplicationInstance
 		{
-			get { return (ASP.global_asax) Context.ApplicationInstance; }
+			get { return (v_GO_PM_Console.Global) Context.ApplicationInstance; }
 		}
 		#endregion
 

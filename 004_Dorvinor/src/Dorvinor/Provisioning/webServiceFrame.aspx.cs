@@ -14,7 +14,7 @@ namespace Dorvinor.Provisioning
 	public class webServiceFrame : System.Web.UI.Page, IRequiresSessionState
 	{
 		protected System.Web.Profile.DefaultProfile Profile { get { return (System.Web.Profile.DefaultProfile)Context.Profile; } }
-protected ASP.global_asax ApplicationInstance { get { return (ASP.global_asax) Context.ApplicationInstance; } }
+protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Console.Global) Context.ApplicationInstance; } }
 		protected Migrated_AdminFrame AdminFrame1;
 
 		protected void Page_Load(object sender, System.EventArgs e)

@@ -1,0 +1,1 @@
+<%@ Application Language="C#" Inherits="v_GO_PM_Console.Global" %>

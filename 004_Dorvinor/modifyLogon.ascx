@@ -1,0 +1,18 @@
+<%@ Control Language="C#" AutoEventWireup="true" Inherits="Dorvinor.Provisioning.ModifyLogon" %>
+<asp:Panel id="panelMain" runat="server">
+<h3><%= LM.GetString("ModifyLogon~Header.ModifyLogon") %></h3>
+<asp:Label id="labelError" runat="server" ForeColor="Red" />
+<table>
+<tr><td><%= LM.GetString("AddLogon~SSOUser") %></td><td><asp:Label id="labelSSOUser" runat="server" Font-Bold="true" /></td></tr>
+<tr><td><%= LM.GetString("AddLogon~Application") %></td><td><asp:Label id="labelApplication" runat="server" Font-Bold="true" /></td></tr>
+<tr><td colspan="2"><b><%= LM.GetString("ModifyLogon~Header.NewLogonInfo") %></b> <%= LM.GetString("ModifyLogon~Text.BlankFields") %></td></tr>
+<tr><td><%= LM.GetString("AddLogon~Description") %></td><td><asp:TextBox id="txtDesc" runat="server" /></td></tr>
+<tr id="rowUserId" runat="server"><td><asp:Label id="lblUserId" runat="server" /></td><td><asp:TextBox id="txtUserId" runat="server" /><asp:RequiredFieldValidator id="requireUserId" runat="server" ControlToValidate="txtUserId" Display="None" EnableClientScript="false" /></td></tr>
+<tr id="rowPassword" runat="server"><td><asp:Label id="lblPassword" runat="server" /></td><td><asp:TextBox id="txtPassword" runat="server" TextMode="Password" /></td></tr>
+<tr id="rowConfirm" runat="server"><td><asp:Label id="lblConfirm" runat="server" /></td><td><asp:TextBox id="txtConfirm" runat="server" TextMode="Password" /><asp:CompareValidator id="comparePasswords" runat="server" ControlToValidate="txtConfirm" ControlToCompare="txtPassword" Display="None" EnableClientScript="false" /></td></tr>
+<tr id="rowThirdField" runat="server"><td><asp:Label id="lblThirdField" runat="server" /></td><td><asp:TextBox id="txtThirdField" runat="server" /></td></tr>
+<tr id="rowFourthField" runat="server"><td><asp:Label id="lblFourthField" runat="server" /></td><td><asp:TextBox id="txtFourthField" runat="server" /></td></tr>
+<tr><td></td><td><asp:Button id="btSubmit" runat="server" /> <asp:Button id="btCancel" runat="server" CausesValidation="false" /></td></tr>
+</table>
+</asp:Panel>
+<asp:Panel id="panelError" runat="server" Visible="false"><asp:Label id="labelErrorFullPage" runat="server" ForeColor="Red" /></asp:Panel>
