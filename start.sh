@@ -35,7 +35,7 @@ start() {
 	stop
 	rm -rf "$STATE"; mkdir -p "$STATE/tmp" "$STATE/slapd" "$MONO_REGISTRY_PATH"
 	"$root/stubs/slapd/slapd.sh" start "$LDAP_PORT" "$STATE/slapd"
-	dotnet "$root/stubs/TdsServer/bin/Debug/net10.0/TdsServer.dll" "$SQL_PORT" "$STATE/sql" sa SqlPass1 >"$STATE/tds.log" 2>&1 &
+	dotnet "$root/stubs/TdsServer/bin/Debug/net10.0/TdsServer.dll" port=$SQL_PORT data="$STATE/sql" user=sa password=SqlPass1 >"$STATE/tds.log" 2>&1 &
 	echo $! > "$STATE/tds.pid"
 	if [ "${1:-}" != "--empty" ]; then
 		local s='Storage\SunOne' base=dc=dorvinor,dc=test
@@ -47,6 +47,7 @@ start() {
 		setting "$s" GroupDN "cn=PMAdmins,ou=Groups,$base"
 		setting EventLog DBType SQL
 		setting EventLog Server "127.0.0.1,$SQL_PORT"
+		setting EventLog ConnectionString 'Data Source=%SERVER%;Initial Catalog=%CATALOG%;User ID=sa;Password=SqlPass1'
 	fi
 	fastcgi-mono-server4 --socket=tcp:127.0.0.1:$FCGI_PORT \
 		--applications=/UPWebService:$root/005_UPWebService/,/Console:$root/004_Dorvinor/ >"$STATE/fastcgi.log" 2>&1 &
