@@ -37,6 +37,7 @@ start() {
 	"$root/stubs/slapd/slapd.sh" start "$LDAP_PORT" "$STATE/slapd"
 	dotnet "$root/stubs/TdsServer/bin/Debug/net10.0/TdsServer.dll" port=$SQL_PORT data="$STATE/sql" user=sa password=SqlPass1 >"$STATE/tds.log" 2>&1 &
 	echo $! > "$STATE/tds.pid"
+	for _ in $(seq 100); do grep -q listening "$STATE/tds.log" && break; sleep 0.1; done
 	if [ "${1:-}" != "--empty" ]; then
 		local s='Storage\SunOne' base=dc=dorvinor,dc=test
 		setting Storage StorageType SunOne

@@ -96,6 +96,16 @@ namespace Dorvinor.Tests
             return doc.SelectSingleNode("//*[local-name()='" + method + "Result']").InnerText;
         }
 
+        /// <summary>Writes settings (path, value, path, value, ...) into this process's registry, as SetSettings does.</summary>
+        public static void Settings(params string[] pathsAndValues)
+        {
+            new UPWebService.PMUsernameTokenManager();
+            var values = new Dorvinor.Provisioning.Resources.RegistryValueCollection();
+            for (int i = 0; i < pathsAndValues.Length; i += 2)
+                values.Add(new Dorvinor.Provisioning.Resources.RegistryValue(pathsAndValues[i], pathsAndValues[i + 1]));
+            Dorvinor.Provisioning.Resources.RegistryNodeCollection.Instance.SetMachineValues(values);
+        }
+
         static string SecurityElementEscape(string s) { return System.Security.SecurityElement.Escape(s); }
     }
 
