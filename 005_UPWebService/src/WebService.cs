@@ -528,13 +528,16 @@ namespace UPWebService
             try
             {
                 System.Threading.Monitor.Enter(typeof(UserProvisioning));
-                RegistryValueCollection settings = RegistryNodeCollection.Instance.GetMachineValues(true);
+                RegistryValueCollection settings = new RegistryValueCollection(RegistryNodeCollection.Instance.GetMachineValues(true));
 
-                //remove the UserPass password if it is there
-                string existingPasswordToken = RegistryNodeCollection.IsNodeExist(settings,
-                                                                 "SoldeFen", "UserPass");
-                if(existingPasswordToken != string.Empty)
-                    settings.Remove(existingPasswordToken);
+                //remove the UserPass passwords if they are there
+                foreach (string strStorageType in BaseStorage.STORAGE_ARRAY)
+                {
+                    string existingPasswordToken = RegistryNodeCollection.IsNodeExist(settings,
+                                                                     strStorageType, "UserPass");
+                    if(existingPasswordToken != string.Empty)
+                        settings.Remove(existingPasswordToken);
+                }
 
                 string strTmp = settings.Serialize();
 
