@@ -18,7 +18,7 @@ namespace Dorvinor.Tests
     {
         public const int WebPort = 18080, LdapPort = 13890, SqlPort = 14331, FcgiPort = 19000;
         public static readonly string Root = FindRoot();
-        public static readonly string State = Path.Combine(Path.GetTempPath(), "dorvinor-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string State = Path.Combine(Path.GetTempPath(), "dorvinor-tests");
 
         static Stack()
         {
