@@ -53,6 +53,7 @@ start() {
 	fastcgi-mono-server4 --socket=tcp:127.0.0.1:$FCGI_PORT \
 		--applications=/UPWebService:$root/005_UPWebService/,/Console:$root/004_Dorvinor/ >"$STATE/fastcgi.log" 2>&1 &
 	echo $! > "$STATE/fastcgi.pid"
+	for _ in $(seq 300); do (exec 3<>/dev/tcp/127.0.0.1/$FCGI_PORT) 2>/dev/null && break; sleep 0.1; done
 	sed -e "s|@STATE@|$STATE|g" -e "s|@ROOT@|$root|g" -e "s|@PORT@|$PORT|g" -e "s|@FCGI_PORT@|$FCGI_PORT|g" \
 		"$root/stubs/nginx.conf" > "$STATE/nginx.conf"
 	nginx -c "$STATE/nginx.conf"
