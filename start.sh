@@ -4,16 +4,16 @@
 # fastcgi-mono-server4 behind nginx.
 #   start.sh start [--empty]   (--empty: no settings, for first-time setup from the console)
 #   start.sh stop
-# Ports: PORT (web, 8080), LDAP_PORT (3890), SQL_PORT (14330), FCGI_PORT (9000).
+# Ports: PORT (web, 8080), LDAP_PORT (3890), SQL_PORT (14330).
 # State (settings registry, directory, logs) goes to STATE (default .run/).
 set -euo pipefail
 root=$(cd "$(dirname "$0")" && pwd)
-PORT=${PORT:-8080}; LDAP_PORT=${LDAP_PORT:-3890}; SQL_PORT=${SQL_PORT:-14330}; FCGI_PORT=${FCGI_PORT:-9000}
+PORT=${PORT:-8080}; LDAP_PORT=${LDAP_PORT:-3890}; SQL_PORT=${SQL_PORT:-14330}
 STATE=${STATE:-$root/.run}
 export MONO_REGISTRY_PATH=$STATE/registry
 export DORVINOR_ACCOUNTS=${DORVINOR_ACCOUNTS:-$root/stubs/accounts.txt}
 export LD_LIBRARY_PATH=$root/stubs/native/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
-export MONO_IOMAP=all
+export MONO_IOMAP=all MONO_THREADS_SUSPEND=preemptive
 
 # setting KEY\PATH NAME VALUE: writes one value of HKLM\Software\Dorvinor\PM\Server into Mono's registry.
 setting() {
@@ -48,13 +48,21 @@ start() {
 		setting "$s" GroupDN "cn=PMAdmins,ou=Groups,$base"
 		setting EventLog DBType SQL
 		setting EventLog Server "127.0.0.1,$SQL_PORT"
-		setting EventLog ConnectionString 'Data Source=%SERVER%;Initial Catalog=%CATALOG%;User ID=sa;Password=SqlPass1'
+		# Until the log is initialized its catalog is missing: no retry (10 s each) and no pool, which would
+		# keep answering that error for a while after the catalog is created.
+		setting EventLog ConnectionString 'Data Source=%SERVER%;Initial Catalog=%CATALOG%;User ID=sa;Password=SqlPass1;ConnectRetryCount=0;Pooling=false'
 	fi
-	fastcgi-mono-server4 --socket=tcp:127.0.0.1:$FCGI_PORT \
+	# Mono's LDAP client (under System.DirectoryServices) can fail on its reader thread when a connection
+	# closes; a copy of the host with the legacy unhandled-exception policy keeps the service up.
+	cp /usr/lib/mono/4.5/fastcgi-mono-server4.exe "$STATE/"
+	echo '<configuration><dllmap dll="fpm_helper" target="libfpm_helper.so"/><runtime><legacyUnhandledExceptionPolicy enabled="1"/></runtime></configuration>' \
+		> "$STATE/fastcgi-mono-server4.exe.config"
+	TMPDIR=$STATE/tmp mono "$STATE/fastcgi-mono-server4.exe" --socket=unix --filename=$STATE/fastcgi.sock \
 		--applications=/UPWebService:$root/005_UPWebService/,/Console:$root/004_Dorvinor/ >"$STATE/fastcgi.log" 2>&1 &
 	echo $! > "$STATE/fastcgi.pid"
-	for _ in $(seq 300); do (exec 3<>/dev/tcp/127.0.0.1/$FCGI_PORT) 2>/dev/null && break; sleep 0.1; done
-	sed -e "s|@STATE@|$STATE|g" -e "s|@ROOT@|$root|g" -e "s|@PORT@|$PORT|g" -e "s|@FCGI_PORT@|$FCGI_PORT|g" \
+	for _ in $(seq 300); do [ -S "$STATE/fastcgi.sock" ] && break; sleep 0.1; done
+	chmod 666 "$STATE/fastcgi.sock"
+	sed -e "s|@STATE@|$STATE|g" -e "s|@ROOT@|$root|g" -e "s|@PORT@|$PORT|g" \
 		"$root/stubs/nginx.conf" > "$STATE/nginx.conf"
 	nginx -c "$STATE/nginx.conf"
 	echo "service: http://127.0.0.1:$PORT/UPWebService/UserProvisioning.asmx  console: http://127.0.0.1:$PORT/Console/"

@@ -3,6 +3,7 @@
 <asp:Label id="labelMessage" runat="server" />
 <asp:Panel id="panel1" runat="server">
 <asp:Table id="tableSettings" runat="server">
-<asp:TableRow><asp:TableCell /><asp:TableCell /><asp:TableCell><asp:Button id="btSubmit" runat="server" /></asp:TableCell></asp:TableRow>
+<asp:TableRow />
 </asp:Table>
+<asp:Button id="btSubmit" runat="server" />
 </asp:Panel>

@@ -1327,11 +1327,14 @@ namespace Dorvinor.Provisioning.Storage
 		{
 			try
 			{
-				DirectoryEntry tmptestobj = new DirectoryEntry(strPath, m_strAdUser, m_strAdPass, AuthenticationTypes.None);
-				// Reading Name forces the bind and lookup. Any failure, including access denied,
-				// counts as not existing.
-				string dummmy = tmptestobj.Name;
-				return true;
+				// Disposed at once: a connection left to the finalizer can bring Mono down.
+				using (DirectoryEntry tmptestobj = new DirectoryEntry(strPath, m_strAdUser, m_strAdPass, AuthenticationTypes.None))
+				{
+					// Reading Name forces the bind and lookup. Any failure, including access denied,
+					// counts as not existing.
+					string dummmy = tmptestobj.Name;
+					return true;
+				}
 			}
 			catch
 			{

@@ -1,5 +1,7 @@
 using System;
 using Dorvinor.Provisioning.EventLog;
+using System.Linq;
+using System.Xml;
 using Xunit;
 
 namespace Dorvinor.Tests
@@ -44,6 +46,27 @@ namespace Dorvinor.Tests
             Assert.Equal(new[] { "bob" }, Users(found));
             Assert.Equal(EventType.DeleteUser, found[0].EventType);
             Assert.Equal("Payroll", found[0].Info.Application);
+        }
+
+        [Fact]
+        public void ServiceLogsEachOperationAndFindsThemByDateAndType()
+        {
+            string reply = Stack.Call("SetSettings", ServiceTests.Settings(@"EventLog\DBType", "SQL", @"EventLog\Server", "127.0.0.1," + Stack.SqlPort, @"EventLog\Initialize", "1"));
+            Assert.Equal("urn:oasis:names:tc:SPML:1:0#success", ServiceTests.Result(reply));
+            const string time = "2031-02-03 10:00:00.000Z";
+            string guid = ServiceTests.Add("jdoe", time);
+            Stack.Call("ModifyCredential", ServiceTests.Credential("modifyRequest", "jdoe", "Payroll", time, "password", "Pw2!"));
+            Stack.Call("CancelRequest", ServiceTests.Operation("cancelRequest", "cancelRequest", "jdoe", guid, time));
+            Stack.Call("DeleteUser", ServiceTests.Operation("extendedRequest", "delete", "jdoe", null, time));
+
+            string range = "<filter criteria=\"startDate\" operator=\"equal\">2031-02-03 00:00:00.000Z</filter><filter criteria=\"endDate\" operator=\"equal\">2031-02-03 23:59:59.999Z</filter>";
+            var events = ServiceTests.Reply(Stack.Call("ExtSearch", ServiceTests.Search("EventLog", range))).SelectNodes("//resultEntry/attributes");
+            Assert.Equal(new[] { "1", "2", "8", "16" }, events.Cast<XmlNode>().Select(e => e.SelectSingleNode("attribute[@name='eventType']").InnerText).OrderBy(t => int.Parse(t)));
+            Assert.All(events.Cast<XmlNode>(), e => Assert.Equal("jdoe", e.SelectSingleNode("attribute[@name='provisionedUser']").InnerText));
+
+            string deleteUser = range + "<filter criteria=\"eventType\" operator=\"equal\">8</filter>";
+            events = ServiceTests.Reply(Stack.Call("ExtSearch", ServiceTests.Search("EventLog", deleteUser))).SelectNodes("//resultEntry");
+            Assert.Equal(1, events.Count);
         }
 
         static string[] Users(LogItemCollection items)

@@ -18,7 +18,7 @@ namespace Dorvinor.Tests
             return "<attributes>" + attrs + "</attributes>";
         }
 
-        static string Credential(string root, string user, string application, string time, params string[] fields)
+        public static string Credential(string root, string user, string application, string time, params string[] fields)
         {
             string[] common = { "provisioningAgent", "Tests", "ssoUserId", user, "applicationId", application, "creationTime", time, "executionTime", time };
             string[] all = new string[common.Length + fields.Length];
@@ -27,12 +27,12 @@ namespace Dorvinor.Tests
             return "<" + root + ">" + Attrs(all) + "</" + root + ">";
         }
 
-        static string Operation(string root, string operation, string user, string requestId = null)
+        public static string Operation(string root, string operation, string user, string requestId = null, string time = "2030-01-01 00:00:00.000Z")
         {
             return "<" + root + "><providerIdentifier providerIDType=\"urn:oasis:names:tc:SPML:1:0#OID\"><providerID></providerID></providerIdentifier>"
                 + "<operationIdentifier operationIDType=\"urn:oasis:names:tc:SPML:1:0#URN\"><operationID>urn:dorvinor.com.SSOProvisioning.ops." + operation + "</operationID></operationIdentifier>"
                 + (requestId == null ? "" : "<requestIdentifier requestIDType=\"urn:oasis:names:tc:SPML:1:0#GenericString\"><requestID>" + requestId + "</requestID></requestIdentifier>")
-                + Attrs("provisioningAgent", "Tests", "ssoUserId", user, "creationTime", "2030-01-01 00:00:00.000Z", "executionTime", "2030-01-01 00:00:00.000Z") + "</" + root + ">";
+                + Attrs("provisioningAgent", "Tests", "ssoUserId", user, "creationTime", time, "executionTime", time) + "</" + root + ">";
         }
 
         public static string Settings(params string[] pathsAndValues)
@@ -43,7 +43,7 @@ namespace Dorvinor.Tests
             return "<setSettingRequest>" + Attrs("provisioningAgent", "Tests", "registryData", "<RegistryValues>" + values + "</RegistryValues>") + "</setSettingRequest>";
         }
 
-        static string Search(string catalog, string filters, string options = "")
+        public static string Search(string catalog, string filters, string options = "")
         {
             return "<extendedSearchRequest><catalog>" + catalog + "</catalog><filters>" + filters + "</filters>" + options + "</extendedSearchRequest>";
         }
@@ -57,7 +57,7 @@ namespace Dorvinor.Tests
 
         public static string Result(string xml) { return Reply(xml).SelectSingleNode("//@result").Value; }
 
-        static string Guid(string xml) { return Reply(xml).SelectSingleNode("//attr[@name='provisioningGuid']/value").InnerText; }
+        public static string Guid(string xml) { return Reply(xml).SelectSingleNode("//attr[@name='provisioningGuid']/value").InnerText; }
 
         static XmlNode Instruction(string user, string guid)
         {
@@ -66,7 +66,7 @@ namespace Dorvinor.Tests
             return Reply(reply).SelectSingleNode("//subEntries[@type='instruction']/subEntry[attributes/attribute[@name='id']='" + guid + "']/attributes");
         }
 
-        static string Add(string user, string time = "2030-01-01 00:00:00.000Z")
+        public static string Add(string user, string time = "2030-01-01 00:00:00.000Z")
         {
             string reply = Stack.Call("AddCredential", Credential("addRequest", user, "Payroll", time, "userId", user + "01", "password", "Pw1!"));
             Assert.Equal(Success, Result(reply));
@@ -111,7 +111,7 @@ namespace Dorvinor.Tests
                 string status = Stack.Call("StatusRequest", Operation("cancelRequest", "cancelRequest", "jdoe", guid));
                 Assert.Equal("PENDING", Reply(status).SelectSingleNode("//attr[@name='InstructionState']/value").InnerText);
                 string cancel = Stack.Call("CancelRequest", Operation("cancelRequest", "cancelRequest", "jdoe", guid));
-                Assert.Equal("urn:oasis:names:tc:SPML:1:0#canceled", Result(cancel));
+                Assert.Contains("result=\"urn:oasis:names:tc:SPML:1:0#canceled\"", cancel);
                 Assert.Null(Instruction("jdoe", guid));
                 Assert.Contains("noSuchRequest", Stack.Call("StatusRequest", Operation("cancelRequest", "cancelRequest", "jdoe", guid)));
             }

@@ -16,7 +16,7 @@ namespace Dorvinor.Tests
     /// </summary>
     public class Stack : IDisposable
     {
-        public const int WebPort = 18080, LdapPort = 13890, SqlPort = 14331, FcgiPort = 19000;
+        public const int WebPort = 18080, LdapPort = 13890, SqlPort = 14331;
         public static readonly string Root = FindRoot();
         public static readonly string State = Path.Combine(Path.GetTempPath(), "dorvinor-tests");
 
@@ -45,7 +45,6 @@ namespace Dorvinor.Tests
             psi.EnvironmentVariables["PORT"] = WebPort.ToString();
             psi.EnvironmentVariables["LDAP_PORT"] = LdapPort.ToString();
             psi.EnvironmentVariables["SQL_PORT"] = SqlPort.ToString();
-            psi.EnvironmentVariables["FCGI_PORT"] = FcgiPort.ToString();
             using (var p = Process.Start(psi))
             {
                 p.StandardOutput.ReadToEnd();
@@ -89,7 +88,8 @@ namespace Dorvinor.Tests
                 reply = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
             }
             var doc = new XmlDocument();
-            doc.LoadXml(reply);
+            try { doc.LoadXml(reply); }
+            catch (XmlException) { throw new Exception(reply); }
             XmlNode fault = doc.SelectSingleNode("//*[local-name()='Fault']/faultstring");
             if (fault != null)
                 throw new SoapFault(fault.InnerText);

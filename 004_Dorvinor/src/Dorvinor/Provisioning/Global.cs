@@ -326,6 +326,9 @@ namespace Dorvinor.Provisioning
 		{
 			int iIndex;
 			iIndex = strMessage.IndexOf("\n   at ");
+			// Mono indents its stack trace lines by two spaces.
+			if (iIndex < 0)
+				iIndex = strMessage.IndexOf("\n  at ");
 			return iIndex;
 		}
 
