@@ -16,9 +16,13 @@ namespace localhost {
     [System.Web.Services.WebServiceBindingAttribute(Name="UserProvisioningSoap", Namespace="http://dorvinor.com/UP/")]
     public partial class UserProvisioningWse : Microsoft.Web.Services3.WebServicesClientProtocol {
         
+        /// <remarks>Read once, before System.Web takes configuration over (outside a web host it
+        /// then reads the executable's file instead of the application's).</remarks>
+        private static readonly string ServiceUrl = System.Configuration.ConfigurationManager.AppSettings["localhost.UP"];
+
         /// <remarks/>
         public UserProvisioningWse() {
-            this.Url = System.Configuration.ConfigurationManager.AppSettings["localhost.UP"];
+            this.Url = ServiceUrl;
         }
         
         /// <remarks/>
