@@ -69,7 +69,7 @@ namespace Dorvinor.Tests
         public static string Add(string user, string time = "2030-01-01 00:00:00.000Z")
         {
             string reply = Stack.Call("AddCredential", Credential("addRequest", user, "Payroll", time, "userId", user + "01", "password", "Pw1!"));
-            Assert.Equal(Success, Result(reply));
+            Assert.True(Result(reply) == Success, reply);
             return Guid(reply);
         }
 
