@@ -85,7 +85,8 @@ namespace Dorvinor.Tests
             }
             catch (WebException e) when (e.Response != null)
             {
-                reply = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                // A fault answers 500; its response is closed too, or the connection stays taken.
+                using (var resp = e.Response) reply = new StreamReader(resp.GetResponseStream()).ReadToEnd();
             }
             var doc = new XmlDocument();
             try { doc.LoadXml(reply); }
