@@ -1325,20 +1325,25 @@ namespace Dorvinor.Provisioning.Storage
 		/// <returns>True if the entry can be read, false otherwise</returns>
 		public override bool DirectoryEntryExists(string strPath)
 		{
+			// Read with the directory client the rest of this class uses: Mono's
+			// System.DirectoryServices fails now and then when its connections close.
+			IntPtr ldap = IntPtr.Zero;
+			IntPtr pRes = IntPtr.Zero;
 			try
 			{
-				// Disposed at once: a connection left to the finalizer can bring Mono down.
-				using (DirectoryEntry tmptestobj = new DirectoryEntry(strPath, m_strAdUser, m_strAdPass, AuthenticationTypes.None))
-				{
-					// Reading Name forces the bind and lookup. Any failure, including access denied,
-					// counts as not existing.
-					string dummmy = tmptestobj.Name;
-					return true;
-				}
+				ldap = ConnectToServer(m_Server, m_strAdUser, m_strAdPass, m_bUseSSL).intPtr;
+				// Any failure, including access denied, counts as not existing.
+				pRes = LdapHelper.SearchLDAP(ldap, strPath.Substring(strPath.IndexOf('/', "LDAP://".Length) + 1), LDAP.LDAP_SCOPE_BASE, LDAP.NO_FILTER, null, false);
+				return pRes != IntPtr.Zero;
 			}
 			catch
 			{
 				return false;
+			}
+			finally
+			{
+				LdapHelper.Free(pRes);
+				LdapHelper.Disconnect(ldap);
 			}
 		}
 

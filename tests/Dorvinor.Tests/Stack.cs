@@ -41,7 +41,8 @@ namespace Dorvinor.Tests
         {
             var psi = new ProcessStartInfo("bash", Path.Combine(Root, "start.sh") + " " + string.Join(" ", args))
             { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["STATE"] = State;
+            // start.sh empties its state folder; this process's registry stays beside it.
+            psi.EnvironmentVariables["STATE"] = Path.Combine(State, "stack");
             psi.EnvironmentVariables["PORT"] = WebPort.ToString();
             psi.EnvironmentVariables["LDAP_PORT"] = LdapPort.ToString();
             psi.EnvironmentVariables["SQL_PORT"] = SqlPort.ToString();
