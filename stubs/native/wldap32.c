@@ -15,7 +15,10 @@ LDAP *ldap_sslinit(const char *host, int port, int secure)
 	char url[1024];
 	LDAP *ld = NULL;
 	snprintf(url, sizeof url, "%s://%s:%d", secure ? "ldaps" : "ldap", host, port);
-	return ldap_initialize(&ld, url) == LDAP_SUCCESS ? ld : NULL;
+	if (ldap_initialize(&ld, url) != LDAP_SUCCESS) return NULL;
+	/* Wait on through signals (Mono's own, a child's exit): libldap otherwise drops the connection. */
+	ldap_set_option(ld, LDAP_OPT_RESTART, LDAP_OPT_ON);
+	return ld;
 }
 
 static int real_get(LDAP *ld, int opt, void *out)
