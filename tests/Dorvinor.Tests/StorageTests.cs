@@ -89,23 +89,8 @@ namespace Dorvinor.Tests
 
         static void AddReadCancelAndDelete()
         {
-            // A registry of its own: Mono's registry caches keys per application domain, so two
-            // domains writing one folder overwrite each other's settings.
-            string registry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry + "-" + AppDomain.CurrentDomain.FriendlyName);
-            try
-            {
-                AddReadCancelAndDelete(AppDomain.CurrentDomain.FriendlyName == VALUE.CONFIG_AES_256);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
-            }
-        }
-
-        static void AddReadCancelAndDelete(bool aes)
-        {
             Assert.Equal(AppDomain.CurrentDomain.FriendlyName, ConfigurationManager.AppSettings[VALUE.CONFIG_ENCRYPTION]);
+            bool aes = AppDomain.CurrentDomain.FriendlyName == VALUE.CONFIG_AES_256;
             IStorage storage = Open();
             IUser user = storage.GetUser("jdoe");
             Assert.False(user.Exists);
