@@ -108,16 +108,6 @@ namespace Dorvinor.Tests
             Dorvinor.Provisioning.Resources.RegistryNodeCollection.Instance.SetMachineValues(values);
         }
 
-        /// <summary>
-        /// Runs code in a new application domain with the given configuration file (the domain stays
-        /// loaded: unloading it can crash Mono 6.8).
-        /// </summary>
-        public static void InDomain(string name, string configFile, CrossAppDomainDelegate body)
-        {
-            AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile })
-                .DoCallBack(body);
-        }
-
         static string SecurityElementEscape(string s) { return System.Security.SecurityElement.Escape(s); }
     }
 

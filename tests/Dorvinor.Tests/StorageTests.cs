@@ -84,7 +84,9 @@ namespace Dorvinor.Tests
             // EncryptionAlgorithm is an appSetting: run with a configuration that names the algorithm.
             string config = System.IO.Path.Combine(Stack.State, algorithm + ".config");
             System.IO.File.WriteAllText(config, "<configuration><appSettings><add key=\"" + VALUE.CONFIG_ENCRYPTION + "\" value=\"" + algorithm + "\" /></appSettings></configuration>");
-            Stack.InDomain(algorithm, config, AddReadCancelAndDelete);
+            // The domain stays loaded: unloading it can crash Mono 6.8.
+            AppDomain.CreateDomain(algorithm, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config })
+                .DoCallBack(AddReadCancelAndDelete);
         }
 
         static void AddReadCancelAndDelete()
