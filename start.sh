@@ -13,7 +13,6 @@ STATE=${STATE:-$root/.run}
 export MONO_REGISTRY_PATH=$STATE/registry
 export DORVINOR_ACCOUNTS=${DORVINOR_ACCOUNTS:-$root/stubs/accounts.txt}
 export LD_LIBRARY_PATH=$root/stubs/native/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}
-export MONO_IOMAP=all
 
 # setting KEY\PATH NAME VALUE: writes one value of HKLM\Software\Dorvinor\PM\Server into Mono's registry.
 setting() {

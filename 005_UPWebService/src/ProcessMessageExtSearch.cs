@@ -602,7 +602,7 @@ namespace UPWebService
 			returnInstructions = GetRetOption(OPTION_RETURNINSTRUCTIONS);
 			if (returnInstructions)
 			{
-				// Adds ReturnInstructions while keeping ReturnLogons if it was set.
+				// Adds PreloadInstructions while keeping PreloadLogons if it was set.
 				if (searchOption == SearchOptions.PreloadLogons)
 					searchOption = SearchOptions.PreloadLogons | SearchOptions.PreloadInstructions;
 				else

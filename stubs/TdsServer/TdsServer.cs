@@ -3,7 +3,7 @@
 // authentication, SQL batches, transaction manager requests) and hands the T-SQL on to SQLite, one
 // database file per catalog in a data folder. It knows only what the event log's statements need:
 // IF [NOT] EXISTS (...), BEGIN ... END, CREATE DATABASE, USE, dbo.sysdatabases / dbo.sysobjects,
-// [names], N'...', 'MM/dd/yyyy HH:mm:ss:fff' date literals (kept as ISO text), nvarchar(max).
+// [names], N'...', 'MM/dd/yyyy HH:mm:ss:fff' date literals (kept as ISO text).
 // Settings, as name=value arguments or else TDS_<NAME> environment variables:
 // port (1433), data (folder, "data"), user ("sa"), password ("").
 using System;
@@ -63,7 +63,7 @@ class TdsServer
 class Session
 {
     static readonly Regex Lexer = new Regex(@"--[^\n]*|/\*[\s\S]*?\*/|N?'(?:[^']|'')*'|\[(?:[^\]]|\]\])*\]|""[^""]*""|[\w@#$]+|[<>!]=|<>|\S");
-    static readonly HashSet<string> Starters = new HashSet<string> { ";", "IF", "ELSE", "BEGIN", "END", "USE", "CREATE", "ALTER", "DROP", "INSERT", "UPDATE", "DELETE", "SELECT" };
+    static readonly HashSet<string> Starters = new HashSet<string> { ";", "IF", "ELSE", "BEGIN", "END", "USE", "CREATE", "INSERT", "SELECT" };
     static readonly string[] DateFormats = { "M/d/yyyy H:mm:ss:fff", "M/d/yyyy H:mm:ss.fff", "M/d/yyyy H:mm:ss", "M/d/yyyy h:mm:ss tt", "yyyy-MM-dd HH:mm:ss.fff", "yyyy-MM-dd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss.fff", "yyyy-MM-ddTHH:mm:ss" };
     static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
     const int PacketSize = 4096;
@@ -309,16 +309,14 @@ class Session
         else
         {
             int e = p + 1;
-            for (int depth = 0, cases = 0; e < t.Count; e++)
+            for (int depth = 0; e < t.Count; e++)
             {
                 string u = t[e].ToUpperInvariant();
                 if (u == "(") depth++;
                 else if (u == ")") depth--;
-                else if (u == "CASE") cases++;
-                else if (u == "END" && cases > 0) cases--;
-                else if (depth == 0 && cases == 0 && Starters.Contains(u) && !(u == "SELECT" && (k is "INSERT" or "CREATE" || t[e - 1].ToUpperInvariant() is "UNION" or "ALL" or "EXCEPT" or "INTERSECT"))) break;
+                else if (depth == 0 && Starters.Contains(u) && !(u == "SELECT" && k is "INSERT" or "CREATE")) break;
             }
-            if (run) Execute(Sql(t, p, e), k is "INSERT" or "UPDATE" or "DELETE");
+            if (run) Execute(Sql(t, p, e), k == "INSERT");
             p = e;
         }
     }
@@ -331,9 +329,6 @@ class Session
         {
             string x = t[i], u = x.ToUpperInvariant(), next = i + 1 < b ? t[i + 1].ToUpperInvariant() : "";
             if ((u == "DBO" || u == "[DBO]") && next == ".") { i++; continue; }
-            if ((u == "ON" || u == "TEXTIMAGE_ON") && next == "[PRIMARY]") { i++; continue; }
-            if (u == "CLUSTERED" || u == "NONCLUSTERED") continue;
-            if (x == "(" && next == "MAX" && i + 2 < b && t[i + 2] == ")") { i += 2; continue; }
             if (x[0] == '[') x = "\"" + x[1..^1].Replace("]]", "]").Replace("\"", "\"\"") + "\"";
             else if (x[0] == '\'' || x.Length > 1 && x[1] == '\'') x = Literal(x);
             if (sb.Length > 0 && x != "." && sb[^1] != '.') sb.Append(' ');

@@ -39,7 +39,7 @@ namespace Dorvinor.Provisioning
                 return;
             }
 
-            // Data types without a case here (Integer, for example) leave the control null and add
+            // Data types without a case here (Int, for example) leave the control null and add
             // no row.
             WebControl oControl = null;
             switch (oEntry.DataType)

@@ -575,7 +575,7 @@ namespace Dorvinor.Provisioning
 
 
         /// <summary>
-        /// First page of a user search. It is the same as GetUsersPortion in NORMAL mode.
+        /// First page of a user search. It is the same as GetUsersPortion in EXT_SEARCH mode.
         /// </summary>
         public WebResult GetUsers( string strUserId, bool bSubstring, StringCollection arrApps,
             bool bReturnLogons, bool bReturnInstructions )
