@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.OleDb;
+using System.Globalization;
 using System.IO;
 using Dorvinor.Provisioning.Resources;
 
@@ -131,10 +132,10 @@ namespace Dorvinor.Provisioning.EventLog
 					(object) oItem.Info.Application : DBNull.Value);
 				oCmd.Parameters.AddWithValue(COL_USER, oItem.Info.User != null ? 
 					(object) oItem.Info.User : DBNull.Value);
-				// A null agent or guid is passed as null, not DBNull.Value, unlike Application and
-				// User.
-				oCmd.Parameters.AddWithValue(COL_PROV_AGENT, oItem.Info.ProvisioningAgent);
-				oCmd.Parameters.AddWithValue(COL_COMMAND_GUID, oItem.Info.CommandGuid);				
+				oCmd.Parameters.AddWithValue(COL_PROV_AGENT, oItem.Info.ProvisioningAgent != null ? 
+					(object) oItem.Info.ProvisioningAgent : DBNull.Value);
+				oCmd.Parameters.AddWithValue(COL_COMMAND_GUID, oItem.Info.CommandGuid != null ? 
+					(object) oItem.Info.CommandGuid : DBNull.Value);				
 				oCmd.ExecuteNonQuery();				
 			}
 			finally
@@ -203,7 +204,7 @@ namespace Dorvinor.Provisioning.EventLog
 				OleDbCommand oCmd = oConn.CreateCommand();
 				oCmd.CommandType = CommandType.Text;
 				// Dates and the event type come back as text, so they are parsed with Convert
-				// below using the current culture.
+				// below; the dates month-first, as the invariant culture reads them.
 				oCmd.CommandText = "SELECT TO_CHAR(TimeStamp, 'MM/DD/YYYY HH24:MI:SS'), TO_CHAR(EventType), ProvisionedUser, " +
                     "Application,TO_CHAR(ExecuteDate, 'MM/DD/YYYY HH24:MI:SS'), ProvisioningAgent, CommandGuid FROM ssoPMEventLog";
 				if (" WHERE " != strWhere)
@@ -224,7 +225,7 @@ namespace Dorvinor.Provisioning.EventLog
 						oInfo.Application = oReader.GetString(3);
 					
 					if (!oReader.IsDBNull(4))
-						oInfo.ExecuteDate = Convert.ToDateTime(oReader.GetString(4) );	
+						oInfo.ExecuteDate = Convert.ToDateTime(oReader.GetString(4), CultureInfo.InvariantCulture);	
 					else
 						oInfo.ExecuteDate = VALUE.NO_DATE;
 				
@@ -235,7 +236,7 @@ namespace Dorvinor.Provisioning.EventLog
 						oInfo.CommandGuid = oReader.GetString(6);
 
 					LogItem oItem = new LogItem();
-					oItem.TimeStamp	= Convert.ToDateTime(oReader.GetString(0)) ;
+					oItem.TimeStamp	= Convert.ToDateTime(oReader.GetString(0), CultureInfo.InvariantCulture) ;
 					oItem.EventType = (EventType) Convert.ToInt32(oReader.GetString(1) );
 					oItem.Info		= oInfo;
 
