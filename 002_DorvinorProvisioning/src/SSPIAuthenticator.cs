@@ -69,8 +69,8 @@ namespace Dorvinor.Provisioning
 		[StructLayout(LayoutKind.Sequential)]
 		private struct SecHandle
 		{
-			public int dwLower;
-			public int dwUpper;
+			public IntPtr dwLower;
+			public IntPtr dwUpper;
 		}
 
 		[StructLayout(LayoutKind.Sequential, CharSet=CharSet.Unicode)]
@@ -104,7 +104,7 @@ namespace Dorvinor.Provisioning
 		private static extern int AcquireCredentialsHandle_Server(IntPtr pszPrincipal, string pszPackage, int fCredentialUse, IntPtr pvLogonID, IntPtr pAuthData, IntPtr pGetKeyFn, IntPtr pvGetKeyArgument, out SecHandle phCredential, out TimeStamp ptsExpiry);
 
 		[DllImport("secur32.dll", CharSet=CharSet.Unicode)]
-		private static extern int CompleteAuthToken(SecHandle phContext, SecBufferDesc pToken);
+		private static extern int CompleteAuthToken(ref SecHandle phContext, ref SecBufferDesc pToken);
 
 		[DllImport("secur32.dll")]
 		private static extern int DeleteSecurityContext(ref SecHandle pCtxtHandle);
@@ -268,7 +268,7 @@ namespace Dorvinor.Provisioning
 
 			if (ret == SEC_I_COMPLETE_NEEDED || ret == SEC_I_COMPLETE_AND_CONTINUE)
 			{
-				ret = CompleteAuthToken(oAuth.hctxt, output);
+				ret = CompleteAuthToken(ref oAuth.hctxt, ref output);
 				if (ret < 0)
 				{
 					throw new Exception();
@@ -329,7 +329,7 @@ namespace Dorvinor.Provisioning
 
 			if (ret == SEC_I_COMPLETE_NEEDED || ret == SEC_I_COMPLETE_AND_CONTINUE)
 			{
-				ret = CompleteAuthToken(oAuth.hctxt, output);
+				ret = CompleteAuthToken(ref oAuth.hctxt, ref output);
 				if (ret < 0)
 				{
 					throw new Exception();

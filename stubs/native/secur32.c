@@ -1,7 +1,7 @@
 /* Stand-in for secur32.dll (SSPI) on Linux: a plain sign-in check, no NTLM. The client's last token
    carries domain, user and password; the server accepts it when they match a line
    DOMAIN\user:password[:group,...] of the file named by DORVINOR_ACCOUNTS (no DOMAIN\ = empty domain).
-   Structures follow the C# declarations; a SecHandle there is 8 bytes and holds one pointer here. */
+   Structures follow the C# declarations; a SecHandle is two pointer-sized fields and the first holds one pointer here. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -13,7 +13,7 @@ int WideCharToMultiByte(uint32_t cp, uint32_t flags, const uint16_t *w, int cw, 
 
 typedef struct { int cbBuffer, BufferType; unsigned char *pvBuffer; } SecBuffer;
 typedef struct { int ulVersion, cBuffers; SecBuffer *pBuffers; } SecBufferDesc;
-typedef struct { void *p; } SecHandle;
+typedef struct { void *p; uintptr_t upper; } SecHandle;
 typedef struct { uint16_t *User; uint32_t UserLength; uint16_t *Domain; uint32_t DomainLength;
 	uint16_t *Password; uint32_t PasswordLength; uint32_t Flags; } SEC_WINNT_AUTH_IDENTITY;
 typedef struct { uint32_t fCapabilities; uint16_t wVersion, wRPCID; uint32_t cbMaxToken; uint16_t *Name, *Comment; } SecPkgInfo;

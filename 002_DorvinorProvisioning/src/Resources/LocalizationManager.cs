@@ -3,6 +3,7 @@ using System.Collections;
 using System.Globalization;
 using System.Reflection;
 using System.Resources;
+using System.Runtime.CompilerServices;
 
 using static Dorvinor.Provisioning.Resources.LocalizedStrings;
 
@@ -44,6 +45,7 @@ namespace Dorvinor.Provisioning.Resources
 			return szString;
 		}
 
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private static void Init()
 		{
 			if(_resources == null)

@@ -282,8 +282,8 @@ namespace Dorvinor.Provisioning.Resources
 
         /// <summary>
         /// Returns a copy of the collection with the value replaced by its protected Base64 form,
-        /// or null when the node is absent, empty or protection fails; callers keep the original on
-        /// null.
+        /// or null when the node is absent or empty; callers keep the original on null. A failure
+        /// to protect is thrown, so the plain text is never written.
         /// </summary>
         private RegistryValueCollection NodeDataEncrypt(RegistryValueCollection oValues, String strStorageType, String strNodeName)
         {
@@ -298,11 +298,9 @@ namespace Dorvinor.Provisioning.Resources
             try
             {
                 DataProtector oDP = new DataProtector(DataProtector.Store.USE_USER_STORE);
-                ASCIIEncoding oAsciiEnc = new ASCIIEncoding();
+                UTF8Encoding oUtf8Enc = new UTF8Encoding();
 
-                // ASCII encoding turns any character outside ASCII into '?', so such passwords do
-                // not round-trip.
-                byte[] rgPlain = oAsciiEnc.GetBytes(oVal.Value);
+                byte[] rgPlain = oUtf8Enc.GetBytes(oVal.Value);
                 byte[] rgEncrypted = oDP.Encrypt(rgPlain, null);
                 String strTemp = System.Convert.ToBase64String(rgEncrypted);
                 oVal = new RegistryValue(strPath, strTemp);
@@ -312,9 +310,9 @@ namespace Dorvinor.Provisioning.Resources
                 oRVColl.Add(oVal);
                 return oRVColl;
             }
-            catch 
+            catch (Exception)
             {
-                return null;
+                throw; //keep the stack trace
             }
         }
 
@@ -335,11 +333,11 @@ namespace Dorvinor.Provisioning.Resources
             try
             {
                 DataProtector oDP = new DataProtector(DataProtector.Store.USE_USER_STORE);
-                ASCIIEncoding oAsciiEnc = new ASCIIEncoding();
+                UTF8Encoding oUtf8Enc = new UTF8Encoding();
 
                 byte[] rgEncrypted = System.Convert.FromBase64String(oVal.Value);
                 byte[] rgPlain = oDP.Decrypt(rgEncrypted, null);
-                String strTemp = oAsciiEnc.GetString(rgPlain);
+                String strTemp = oUtf8Enc.GetString(rgPlain);
                 oVal = new RegistryValue(strPath, strTemp);
 
                 RegistryValueCollection oRVColl = new RegistryValueCollection(oValues);

@@ -75,8 +75,7 @@ namespace Dorvinor.Provisioning.Resources
 
         /// <summary>
         /// Returns false when some value has no path segment equal to strPartPath and a value text
-        /// that also differs, ignoring case. strTmp is never reset, so after the first match every
-        /// later value passes.
+        /// that also differs, ignoring case.
         /// </summary>
         public Boolean VerifySection(String strPartPath)
         {
@@ -89,6 +88,7 @@ namespace Dorvinor.Provisioning.Resources
                 if (obj is RegistryValue)
                 {
                     RegistryValue val = obj as RegistryValue;
+                    strTmp = String.Empty;
                     String strVal = val.Path;
                     String[] paths = strVal.Split(splitchar);
                     foreach (String strPath in paths)
@@ -230,6 +230,7 @@ namespace Dorvinor.Provisioning.Resources
 			// escaped twice.
 			strOut = strOut.Replace("&", "&amp;");
 			strOut = strOut.Replace("<", "&lt;");
+			strOut = strOut.Replace("\"", "&quot;");
 
 			return strOut;
 		}
