@@ -115,9 +115,9 @@ namespace UPWebService
 							{
 								strAttr = strArr[i];
 								strAttr2 = xpIter.Current.GetAttribute(strAttr, String.Empty);
-								if (ht.ContainsKey(strAttr2))
+								if (ht.ContainsKey(strAttr))
 								{
-									throw new MalformedException("Duplicate attribute name:" + strRoot + ":" + strAttr2, GetMalformedDescription(""));
+									throw new MalformedException("Duplicate attribute name:" + strRoot + ":" + strAttr, GetMalformedDescription(""));
 								}
 								ht.Add(strAttr, strAttr2);
 							}

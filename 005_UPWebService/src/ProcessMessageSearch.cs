@@ -174,6 +174,7 @@ namespace UPWebService
                 SSODataCollection ssoCollection = userFromSearch[iUsrIdx].Logons;
                 foreach(SSOData ssoData in ssoCollection)
                 {
+                        xmlNode = xmlNodeSearchResult;
                         xmlElmt = xmlDoc.CreateElement(RESP_IDENTIFIER);
                         strMatch = "urn:oasis:names:tc:SPML:1:0#GUID";
                         xmlElmt.SetAttribute("type", strMatch);

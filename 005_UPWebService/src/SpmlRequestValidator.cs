@@ -173,7 +173,7 @@ namespace UPWebService
       /// </summary>
       public override object GetEntity(Uri absoluteUri, string role, Type ofObjectToReturn)
       {
-        return new MemoryStream(UTF8Encoding.Default.GetBytes(Resources.XMLSchemas.Attributes));
+        return new MemoryStream(Encoding.UTF8.GetBytes(Resources.XMLSchemas.Attributes));
       }
     }
   }

@@ -378,6 +378,7 @@ namespace UPWebService
 						{
 							sb.Append("Web Exception Occured: " + errorMsg);
 						}
+						wr.Close();
 					}
 					else
 					{

@@ -528,6 +528,8 @@ namespace UPWebService
             try
             {
                 System.Threading.Monitor.Enter(typeof(UserProvisioning));
+                Guid guid = Guid.NewGuid();
+                pmGetSettings = new ProcessGetRequestNonStorage("getSetting", guid.ToString());
                 RegistryValueCollection settings = new RegistryValueCollection(RegistryNodeCollection.Instance.GetMachineValues(true));
 
                 //remove the UserPass passwords if they are there
@@ -541,8 +543,6 @@ namespace UPWebService
 
                 string strTmp = settings.Serialize();
 
-                Guid guid = Guid.NewGuid();
-                pmGetSettings = new ProcessGetRequestNonStorage("getSetting", guid.ToString());
                 strReturn = ProcessMessage(strRequest, pmGetSettings,
                                strTmp, true);
 
@@ -724,7 +724,7 @@ namespace UPWebService
 
                     return null;
                 }
-                else
+                else if (oValues.VerifySection("EventLog"))
                 {
                     bResult = true;
                     return oValues;
@@ -885,8 +885,8 @@ namespace UPWebService
                 }
                 else if (string.Compare(strAlg, VALUE.CONFIG_AES_256) == 0)
                 {
-                    if (os.Version.Major >= VALUE.MAJOR_OS_VER &&
-                        os.Version.Minor >= VALUE.MINOR_OS_VER)
+                    if (os.Version.Major > VALUE.MAJOR_OS_VER || (os.Version.Major == VALUE.MAJOR_OS_VER &&
+                        os.Version.Minor >= VALUE.MINOR_OS_VER))
                     {
                         return;
                     }

@@ -148,6 +148,9 @@ namespace Dorvinor.Tests
             {
                 Stack.Call("SetSettings", Settings(user, "", @"Storage\SunOne\UserPass", ""));
             }
+            // Values of another storage type, or storage values beside the event log's, are refused.
+            Assert.NotEqual(Success, Result(Stack.Call("SetSettings", Settings(@"Storage\SunOne\UseCO", "0", @"Storage\IBM\UseCO", "0"))));
+            Assert.NotEqual(Success, Result(Stack.Call("SetSettings", Settings(@"EventLog\Server", "127.0.0.1," + Stack.SqlPort, @"Storage\SunOne\Server", "127.0.0.1:1"))));
             Assert.Equal(Success, Result(Stack.Call("GetStatus", "")));
         }
 
