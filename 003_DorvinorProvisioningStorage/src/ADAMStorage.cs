@@ -85,7 +85,7 @@ namespace Dorvinor.Provisioning.Storage
             if (oValues == null)
                 oValues = RegistryNodeCollection.Instance.GetMachineValues();
             string[] endUser = m_strAdUser.Split('\\');
-            PrepIdentity(endUser[1], m_strAdPass, endUser[0]);
+            PrepIdentity(endUser[endUser.Length - 1], m_strAdPass, endUser.Length > 1 ? endUser[0] : null);
             InitStorage(oValues);
         }
 
@@ -171,8 +171,7 @@ namespace Dorvinor.Provisioning.Storage
                 
                 if (!returnValue)
                 {
-                    Marshal.GetLastWin32Error();
-                    int ret = 5;
+                    int ret = Marshal.GetLastWin32Error();
 
                     throw new System.ComponentModel.Win32Exception(ret);
                 }
@@ -209,12 +208,12 @@ namespace Dorvinor.Provisioning.Storage
 			catch (System.Runtime.InteropServices.COMException exc)
 			{
 				// Only this one COM error code becomes UserAlreadyExistsException; any other
-				// COMException from the commit is caught here and execution goes on to grant
-				// rights.
+				// COMException from the commit is thrown on as it is.
 				if (exc.ErrorCode == -2147019886)
 				{
 					throw new UserAlreadyExistsException();
 				}
+				throw;
 			}
 			nodeUser.Close();
 
@@ -373,10 +372,11 @@ namespace Dorvinor.Provisioning.Storage
                         else
                         {
                             // The parent user has not been seen yet, so a placeholder keyed by the
-                            // parent path stands in for it. The current result is not attached to
-                            // it.
+                            // parent path stands in for it and keeps the current result until the
+                            // user entry fills it in.
                             ADAMUser user = new ADAMUser(this);
                             user.EnsureCollectionsExist();
+                            user.AddLogon(oResult);
                             oResultList.Add(parentPath, user);
                         }
 
@@ -412,6 +412,7 @@ namespace Dorvinor.Provisioning.Storage
                         {
                             ADAMUser user = new ADAMUser(this);
                             user.EnsureCollectionsExist();
+                            user.AddPendingInstruction(oResult);
                             oResultList.Add(pendingParent, user);
                         }
                     }
@@ -429,8 +430,8 @@ namespace Dorvinor.Provisioning.Storage
         /// Attaches logons and pending instructions from a per-user subtree search. Users come from
         /// in_oUserDict1, the users matched by name. A user is copied into io_oUserDict3 the first
         /// time one of its children is found. Later children go straight to the entry in
-        /// io_oUserDict3. A matched user with no secret or config below it never reaches
-        /// io_oUserDict3.
+        /// io_oUserDict3. A matched user with no secret or config below it does not reach
+        /// io_oUserDict3 here; Search adds it afterwards.
         /// </summary>
         private void ExtendUserList(SearchResultCollection in_oResultList, Dictionary<string, ADAMUser> in_oUserDict1, ref Dictionary<string, ADAMUser> io_oUserDict3)
         {
@@ -706,6 +707,8 @@ namespace Dorvinor.Provisioning.Storage
                             strSubSearch = string.Format("(&(|{0}{1})(CN=*))", "(objectClass=vGOSecret)", "(objectClass=vGOConfig)");
                             SearchResultCollection oLogonsAndInstructionsList = this.DoSearch(strSubSearch, strDn, SearchScope.Subtree);
                             ExtendUserList(oLogonsAndInstructionsList, oFoundUsers, ref oMasterList);
+                            if (!oMasterList.ContainsKey(strDn.ToUpper()))
+                                oMasterList.Add(strDn.ToUpper(), oUser);
                             oLogonsAndInstructionsList.Dispose();
                             oLogonsAndInstructionsList = null;
                         }
@@ -913,22 +916,31 @@ namespace Dorvinor.Provisioning.Storage
 
         /// <summary>
         /// Starts impersonating the service account and leaves it active. Every caller must call
-        /// m_uImpersonated.Undo() after disconnecting. As a side effect, the server fields switch
-        /// to whichever server ConnectToServer picked, so later LDAP paths point there.
+        /// m_uImpersonated.Undo() after disconnecting; a failed connect undoes it here before the
+        /// exception goes on. As a side effect, the server fields switch to whichever server
+        /// ConnectToServer picked, so later LDAP paths point there.
         /// </summary>
         private IntPtr ConnectToDirectory()
         {
             this.m_uImpersonated = m_uWho.Impersonate();
 
-            BaseStorage.Server oSvr = BaseStorage.ConnectToServer(m_Server, false);
+            try
+            {
+                BaseStorage.Server oSvr = BaseStorage.ConnectToServer(m_Server, false);
 
-            IntPtr pLdap = oSvr.intPtr;
-            this.m_strServerQualified = oSvr.strServerQualified;
-            this.m_strServer = oSvr.strServer;
-            this.m_nPort = oSvr.iPort;
+                IntPtr pLdap = oSvr.intPtr;
+                this.m_strServerQualified = oSvr.strServerQualified;
+                this.m_strServer = oSvr.strServer;
+                this.m_nPort = oSvr.iPort;
 
 
-            return pLdap;
+                return pLdap;
+            }
+            catch
+            {
+                this.m_uImpersonated.Undo();
+                throw;
+            }
         }
 
         /// <summary>
@@ -939,19 +951,27 @@ namespace Dorvinor.Provisioning.Storage
         {
             this.m_uImpersonated = m_uWho.Impersonate();
 
-            string strUser = GetUserName(strFQN, this.m_bPrependDomain);
-            string strDomain = GetUserDomain(strFQN, this.m_bPrependDomain);
+            try
+            {
+                string strUser = GetUserName(strFQN, this.m_bPrependDomain);
+                string strDomain = GetUserDomain(strFQN, this.m_bPrependDomain);
 
 
-            BaseStorage.Server oSvr = BaseStorage.ConnectToADAM(m_Server, strUser, strPassword, strDomain, false);
+                BaseStorage.Server oSvr = BaseStorage.ConnectToADAM(m_Server, strUser, strPassword, strDomain, false);
 
-            IntPtr pLdap = oSvr.intPtr;
-            this.m_strServerQualified = oSvr.strServerQualified;
-            this.m_strServer = oSvr.strServer;
-            this.m_nPort = oSvr.iPort;
+                IntPtr pLdap = oSvr.intPtr;
+                this.m_strServerQualified = oSvr.strServerQualified;
+                this.m_strServer = oSvr.strServer;
+                this.m_nPort = oSvr.iPort;
 
 
-            return pLdap;
+                return pLdap;
+            }
+            catch
+            {
+                this.m_uImpersonated.Undo();
+                throw;
+            }
         }
 
         /// <summary>

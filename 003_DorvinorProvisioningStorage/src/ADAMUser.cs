@@ -142,13 +142,10 @@ namespace Dorvinor.Provisioning.Storage
 		/// </summary>
 		public virtual string UserPath
 		{
-			// An object for a missing user also drops its entry reference here, so a later search
-			// uses a null root.
 			get
 			{
 				if (!m_bExists)
 				{
-					m_oEntry = null;
 					return string.Empty;
 				}
 				if (m_oEntry == null)
@@ -269,9 +266,8 @@ namespace Dorvinor.Provisioning.Storage
 			if (!result.Properties.Contains("vGOSecretData"))
 				return false;
 			string data = result.Properties["vGOSecretData"][0] as String;
-			// Only a match after the first character rejects the logon; a secret whose data starts
-			// with the deleted-UIDs section text gets through this check.
-			if (data.IndexOf(SECTION_DELETED_UIDS) > 0)
+			// A secret holding the deleted-UIDs section is not a logon.
+			if (data.IndexOf(SECTION_DELETED_UIDS) >= 0)
 				return false;
 			if (data.IndexOf("ConfigKey") < 0 && data.IndexOf("ConfigName") < 0)
 				return false;
@@ -655,6 +651,8 @@ namespace Dorvinor.Provisioning.Storage
 
 				keyGen.Dispose();
 			}
+			results.Dispose();
+			dirSSOFolder.Close();
 			return m_arrPublicKey;
 		}
 

@@ -157,7 +157,7 @@ namespace Dorvinor.Provisioning.Storage
 
             if (strUserName.Length == 1)
             {
-                this.PrepIdentity("", m_strAdPass, strUserName[0]);
+                this.PrepIdentity(strUserName[0], m_strAdPass, null);
             }
             else
             {
@@ -379,10 +379,7 @@ namespace Dorvinor.Provisioning.Storage
                 if (!returnValue)
                 {
                     int ret = Marshal.GetLastWin32Error();
-                    int nTemp = 5;	//ERROR_ACCESS_DENIED
-                    // Access denied. Try to restart the agent with administrative privileges.
-                    // Access denied. Try to restart the host program with administrative privileges.
-                    throw new Win32Exception(nTemp);
+                    throw new Win32Exception(ret);
                 }
 
                 // Create a WindowsIdentity object using the logon token.
@@ -479,110 +476,118 @@ namespace Dorvinor.Provisioning.Storage
             logonName = username;       // for now.
 
             m_uImpersonated = m_uWho.Impersonate();
-            // Preps
-            IntPtr ldap = ConnectToDirectory();
-
-            // Before adding the name, do some checking
-            // to make sure its is a valid container
-            if ( !DirectoryEntryExists(m_strServerQualified + m_strPeopleDN))
-            {
-                LdapHelper.Disconnect(ldap);
-                m_uImpersonated.Undo();
-                throw new RepositoryConfigurationException();          
-            }
-
             try
-            {      
-                if (!m_bLocateInUser) 
+            {
+                // Preps
+                IntPtr ldap = ConnectToDirectory();
+
+                // Before adding the name, do some checking
+                // to make sure its is a valid container
+                if ( !DirectoryEntryExists(m_strServerQualified + m_strPeopleDN))
                 {
-                    FindFullName(ldap, m_strPeopleDN, ref fullName);
+                    LdapHelper.Disconnect(ldap);
+                    m_uImpersonated.Undo();
+                    throw new RepositoryConfigurationException();          
                 }
-                else
-                { 
-                    string paths = string.Copy(m_strPeopleDN);
-                    MoveUpTheTree(ref paths, string.Empty);
 
-                    FindFullName(ldap, paths,  ref fullName);
-                    FindLogonName(ldap, ref logonName);
+                try
+                {      
+                    if (!m_bLocateInUser) 
+                    {
+                        FindFullName(ldap, m_strPeopleDN, ref fullName);
+                    }
+                    else
+                    { 
+                        string paths = string.Copy(m_strPeopleDN);
+                        MoveUpTheTree(ref paths, string.Empty);
+
+                        FindFullName(ldap, paths,  ref fullName);
+                        FindLogonName(ldap, ref logonName);
+                    }
+                    fullName = EscapeUserName(fullName);
+                } 
+                catch 
+                {
+                    m_uImpersonated.Undo();
+                    throw new RepositoryConfigurationException();
+                }  
+                finally 
+                {
+                    LdapHelper.Disconnect(ldap);
                 }
-                fullName = EscapeUserName(fullName);
-            } 
-            catch 
-            {
-                m_uImpersonated.Undo();
-                throw new RepositoryConfigurationException();
-            }  
-            finally 
-            {
-                LdapHelper.Disconnect(ldap);
-            }
 
-            string strRelativeDN = "CN=" + GetUserContainerName(fullName, m_bPrependDomain);
+                string strRelativeDN = "CN=" + GetUserContainerName(fullName, m_bPrependDomain);
 
-            DirectoryEntry root = new DirectoryEntry(
-                m_strServerQualified + m_strPeopleDN, 
-                null, 
-                null, 
-                AuthenticationTypes.Secure | AuthenticationTypes.ServerBind);
+                DirectoryEntry root = new DirectoryEntry(
+                    m_strServerQualified + m_strPeopleDN, 
+                    null, 
+                    null, 
+                    AuthenticationTypes.Secure | AuthenticationTypes.ServerBind);
 
 
-            DirectoryEntry newEntry = null;
-            newEntry = root.Children.Add(strRelativeDN, "vGOUserData");
+                DirectoryEntry newEntry = null;
+                newEntry = root.Children.Add(strRelativeDN, "vGOUserData");
             
-            // Create the object
-            try
-            {
-                newEntry.CommitChanges();
-                m_uImpersonated.Undo();
-           }
-            catch (System.Runtime.InteropServices.COMException cex)
-            {
-                m_uImpersonated.Undo();
-
-                // this exception means its already enrolled
-                if (cex.ErrorCode == -2147019886)
-                {
-                    throw new UserAlreadyExistsException();
-                }         
-            }
-
-            
-            newEntry.Close();
-
-            try
-            {
-                string fullDN = string.Format(@"{0},{1}", strRelativeDN, m_strPeopleDN);
-                this.GrantRightsToUser(GetDomainUsername(logonName, m_bPrependDomain), 
-                    fullDN, m_strServer, m_nPort, m_bUseSSL);
-
-                // Set up vGODS account with same permissions as the owner of the DataShield object
-                string strOwner = LdapHelper.AdsGetOwner(newEntry);
-
-                if ((strOwner != null) && (strOwner != String.Empty))
-                {
-                    GrantRightsToUser(strOwner, fullDN, m_strServer, m_nPort, m_bUseSSL);
-                }
-
-                // re-get the DirectoryEntry (Add method does not return an attached entry)
-                newEntry = root.Children.Find(strRelativeDN, "vGOUserData");
-                return new ADUser(newEntry, this, fullName);
-            }
-            catch (Exception e)
-            {
-                // Cleanup attempt 
+                // Create the object
                 try
                 {
-                    root.Children.Find(strRelativeDN).DeleteTree(); 
-                }
-                catch
+                    newEntry.CommitChanges();
+                    m_uImpersonated.Undo();
+               }
+                catch (System.Runtime.InteropServices.COMException cex)
                 {
+                    m_uImpersonated.Undo();
+
+                    // this exception means its already enrolled
+                    if (cex.ErrorCode == -2147019886)
+                    {
+                        throw new UserAlreadyExistsException();
+                    }         
+                    throw;
                 }
-                throw e;
+
+            
+                newEntry.Close();
+
+                try
+                {
+                    string fullDN = string.Format(@"{0},{1}", strRelativeDN, m_strPeopleDN);
+                    this.GrantRightsToUser(GetDomainUsername(logonName, m_bPrependDomain), 
+                        fullDN, m_strServer, m_nPort, m_bUseSSL);
+
+                    // Set up vGODS account with same permissions as the owner of the DataShield object
+                    string strOwner = LdapHelper.AdsGetOwner(newEntry);
+
+                    if ((strOwner != null) && (strOwner != String.Empty))
+                    {
+                        GrantRightsToUser(strOwner, fullDN, m_strServer, m_nPort, m_bUseSSL);
+                    }
+
+                    // re-get the DirectoryEntry (Add method does not return an attached entry)
+                    newEntry = root.Children.Find(strRelativeDN, "vGOUserData");
+                    return new ADUser(newEntry, this, fullName);
+                }
+                catch (Exception e)
+                {
+                    // Cleanup attempt 
+                    try
+                    {
+                        root.Children.Find(strRelativeDN).DeleteTree(); 
+                    }
+                    catch
+                    {
+                    }
+                    throw e;
+                }
+                finally 
+                {
+                    m_uImpersonated.Undo();
+                    root.Close();
+                }
             }
-            finally 
+            finally
             {
                 m_uImpersonated.Undo();
-                root.Close();
             }
 
         }
@@ -697,60 +702,68 @@ namespace Dorvinor.Provisioning.Storage
             string strLocator = string.Empty;
 
             // Preps
+            WindowsImpersonationContext uOuter = m_uImpersonated;   // a caller's own impersonation, if any
             m_uImpersonated = m_uWho.Impersonate();         // Change to ve GO User
-            string strFullname = GetUserContainerName(username, m_bPrependDomain);
-            m_strUserName = username;
-
-            IntPtr ldap = ConnectToDirectory();
-
             try
             {
-                ProcessLocateUser(ldap, out strRootDN, out strLocator, ref strFullname);
-            }
-            catch
-            {
-                throw new UserNotFoundException(LocalizationManager.GetString("Storage~Error.LDAPUserNotFound"));
-            }
-            finally 
-            {
-	            LdapHelper.Disconnect(ldap);
-            }
+                m_strUserName = username;
+                string strFullname = GetUserContainerName(username, m_bPrependDomain);
 
-		        if (m_bLocateInUser)
-		        {
-                    m_strContainerName = GetUserContainerName(strFullname, m_bPrependDomain);
-		        }
-		        else
-		        {
-			        m_strContainerName = GetUserContainerName(username, m_bPrependDomain);
-			        if (strLocator.Length > 0)
-			        {
-				        strRootDN = strLocator;
-			        }
-		        }
-	            
-                if (strRootDN.Length == 0)
+                IntPtr ldap = ConnectToDirectory();
+
+                try
                 {
-                    strRootDN = m_strRootDN;
+                    ProcessLocateUser(ldap, out strRootDN, out strLocator, ref strFullname);
+                }
+                catch
+                {
+                    throw new UserNotFoundException(LocalizationManager.GetString("Storage~Error.LDAPUserNotFound"));
+                }
+                finally 
+                {
+    	            LdapHelper.Disconnect(ldap);
                 }
 
-            if (DirectoryEntryExists(m_strServerQualified + @"ou=People,"+ strRootDN))
-            {
-                m_strPeopleDN = @"ou=People,"+ strRootDN;
-            }
-            else if (DirectoryEntryExists(m_strServerQualified + strRootDN))
-            {
-                m_strPeopleDN = strRootDN;
-            }
-            else
-            {
-                throw new RepositoryConfigurationException(LocalizationManager.GetString("Storage~Error.MissingLogonName"));
-            }
+    		        if (m_bLocateInUser)
+    		        {
+                        m_strContainerName = GetUserContainerName(strFullname, m_bPrependDomain);
+    		        }
+    		        else
+    		        {
+    			        m_strContainerName = GetUserContainerName(username, m_bPrependDomain);
+    			        if (strLocator.Length > 0)
+    			        {
+    				        strRootDN = strLocator;
+    			        }
+    		        }
+	            
+                    if (strRootDN.Length == 0)
+                    {
+                        strRootDN = m_strRootDN;
+                    }
 
-            m_strUserRoot = m_strPeopleDN;
+                if (DirectoryEntryExists(m_strServerQualified + @"ou=People,"+ strRootDN))
+                {
+                    m_strPeopleDN = @"ou=People,"+ strRootDN;
+                }
+                else if (DirectoryEntryExists(m_strServerQualified + strRootDN))
+                {
+                    m_strPeopleDN = strRootDN;
+                }
+                else
+                {
+                    throw new RepositoryConfigurationException(LocalizationManager.GetString("Storage~Error.MissingLogonName"));
+                }
+
+                m_strUserRoot = m_strPeopleDN;
      
-            m_uImpersonated.Undo();
-            return (m_strUserRoot);
+                return (m_strUserRoot);
+            }
+            finally
+            {
+                m_uImpersonated.Undo();
+                m_uImpersonated = uOuter;
+            }
         }
 
         /// <summary>
@@ -1256,144 +1269,150 @@ namespace Dorvinor.Provisioning.Storage
 
             m_uImpersonated = m_uWho.Impersonate();         // Change to ve GO User
 
-            IntPtr ldap = ConnectToDirectory();
-         
-            ArrayList arPath = null;
-            this.ProcessLocateSearchPath(ldap, out arPath);
-            LdapHelper.Disconnect(ldap);
-           
-            StringCollection apps = new StringCollection();
-
-            string filter = string.Empty;
-           
-            foreach (SearchCriteria criterion in criteria)
+            try
             {
-                SearchByUserId crit1;
-                if (criterion is SearchByUserId)
+                IntPtr ldap = ConnectToDirectory();
+         
+                ArrayList arPath = null;
+                this.ProcessLocateSearchPath(ldap, out arPath);
+                LdapHelper.Disconnect(ldap);
+           
+                StringCollection apps = new StringCollection();
+
+                string filter = string.Empty;
+           
+                foreach (SearchCriteria criterion in criteria)
                 {
-                    crit1 = criterion as SearchByUserId;
-                    string id = crit1.UserId;
-
-                    if (!string.IsNullOrEmpty(id))
+                    SearchByUserId crit1;
+                    if (criterion is SearchByUserId)
                     {
-                        id = EscapeName(GetUserContainerName(id, m_bPrependDomain));
+                        crit1 = criterion as SearchByUserId;
+                        string id = crit1.UserId;
 
-                        if (crit1.SubstringMatch)
+                        if (!string.IsNullOrEmpty(id))
                         {
-                            id = '*' + id + '*';
+                            id = EscapeName(GetUserContainerName(id, m_bPrependDomain));
+
+                            if (crit1.SubstringMatch)
+                            {
+                                id = '*' + id + '*';
+                            }
+                            id = id.Replace(',', ' ');
+                            id = id.Replace('\\', '.');
+                            filter += string.Format("({0}={1})", "CN", id);
                         }
-                        id = id.Replace(',', ' ');
-                        id = id.Replace('\\', '.');
-                        filter += string.Format("({0}={1})", "CN", id);
-                    }
 
-                }
-                else if (criterion is SearchByLogons)
-                {
-                    SearchByLogons crit4 = criterion as SearchByLogons;
-                    foreach (string a in crit4.Applications)
+                    }
+                    else if (criterion is SearchByLogons)
                     {
-                        apps.Add(a);
+                        SearchByLogons crit4 = criterion as SearchByLogons;
+                        foreach (string a in crit4.Applications)
+                        {
+                            apps.Add(a);
+                        }
                     }
                 }
-            }
 
-            filter = (filter.Length == 0) ?
-                "(objectClass=vGOUserData)" : 
-                string.Format("( & {0} ( | {1} ) )", "(objectClass=vGOUserData)", filter);
+                filter = (filter.Length == 0) ?
+                    "(objectClass=vGOUserData)" : 
+                    string.Format("( & {0} ( | {1} ) )", "(objectClass=vGOUserData)", filter);
 			
 
-			// Search in both the LDAP and Dir user containers
-            StringDictionary sc = new StringDictionary();             
+    			// Search in both the LDAP and Dir user containers
+                StringDictionary sc = new StringDictionary();             
                 
-	        DirectorySearcher ds = new DirectorySearcher(filter);
-            ds.SearchScope = m_bLocateInUser ?
-                SearchScope.Subtree : SearchScope.OneLevel;
+    	        DirectorySearcher ds = new DirectorySearcher(filter);
+                ds.SearchScope = m_bLocateInUser ?
+                    SearchScope.Subtree : SearchScope.OneLevel;
 	        
-	        ds.CacheResults = false;    // don't want to cache large resultsets
-            ds.PageSize = 1000; //get pagedresults for better performance
+    	        ds.CacheResults = false;    // don't want to cache large resultsets
+                ds.PageSize = 1000; //get pagedresults for better performance
 
-            long hits = 0;
+                long hits = 0;
 
-            foreach (string strPath in arPath)
-            {
-                ds.SearchRoot = new DirectoryEntry(m_strServerQualified + strPath);
-
-                SearchResultCollection results = ds.FindAll();
-                try
+                foreach (string strPath in arPath)
                 {
-                    foreach( SearchResult result in results )
+                    ds.SearchRoot = new DirectoryEntry(m_strServerQualified + strPath);
+
+                    SearchResultCollection results = ds.FindAll();
+                    try
                     {
-                        bool match = true;
-
-                        ADUser theuser = null;
-                        DirectoryEntry entry = result.GetDirectoryEntry();
-                        if (m_bLocateInUser)
+                        foreach( SearchResult result in results )
                         {
-                            DirectoryEntry par = entry.Parent;
+                            bool match = true;
 
-                            string fullName;
-                            if (!GetFullNameFromUserCN(par, out fullName))
+                            ADUser theuser = null;
+                            DirectoryEntry entry = result.GetDirectoryEntry();
+                            if (m_bLocateInUser)
                             {
-                                throw new RepositoryConfigurationException(LocalizationManager.GetString("Storage~Error.MissingLogonName"));
-                            }
-                            theuser = new ADUser(entry, this, fullName);
-                        }
-                        else
-                        {
-                            theuser = new ADUser(entry, this);
-                        }
+                                DirectoryEntry par = entry.Parent;
 
-                        hits++;
-
-                        if ( apps.Count > 0 )
-                        {
-                            sc.Clear();
-
-                            foreach( SSOData logon in theuser.Logons )
-                            {
-                                string appname = logon.GetString( "_APP_NAME" );
-                                if (!sc.ContainsKey(appname))
+                                string fullName;
+                                if (!GetFullNameFromUserCN(par, out fullName))
                                 {
-                                    sc.Add(appname,string.Empty);
-                                }   
+                                    throw new RepositoryConfigurationException(LocalizationManager.GetString("Storage~Error.MissingLogonName"));
+                                }
+                                theuser = new ADUser(entry, this, fullName);
+                            }
+                            else
+                            {
+                                theuser = new ADUser(entry, this);
                             }
 
-                            foreach( string a in apps )
+                            hits++;
+
+                            if ( apps.Count > 0 )
                             {
-                                if ( !sc.ContainsKey( a ))
+                                sc.Clear();
+
+                                foreach( SSOData logon in theuser.Logons )
                                 {
-                                    match = false;
-                                    break;
+                                    string appname = logon.GetString( "_APP_NAME" );
+                                    if (!sc.ContainsKey(appname))
+                                    {
+                                        sc.Add(appname,string.Empty);
+                                    }   
+                                }
+
+                                foreach( string a in apps )
+                                {
+                                    if ( !sc.ContainsKey( a ))
+                                    {
+                                        match = false;
+                                        break;
+                                    }
                                 }
                             }
-                        }
                         
-                        try
-                        {
-                            if ( match && !tmp.ExistsUserPath(theuser) )
+                            try
                             {
-                                tmp.Add( theuser );
+                                if ( match && !tmp.ExistsUserPath(theuser) )
+                                {
+                                    tmp.Add( theuser );
+                                }
+                            }
+                            catch
+                            {
+                                // In this case its an exception from IUserCollection.Add(iuser) (Duplicate userpath exception after userpath exists)
+                                // Since the IUserCollection.Add(iuser) did not watch the exception type, the conflict can not be created
+                                // since SearchResult results does not have Path information.
+                                // The workaround is to add a temporary check before call the Add function.
+                                throw new RepositoryConfigurationException( LocalizationManager.GetString( "Storage~Error.DuplicateUser" ) + string.Format("{0} at {1}", theuser.UserId, theuser.UserPath));
                             }
                         }
-                        catch
-                        {
-                            // In this case its an exception from IUserCollection.Add(iuser) (Duplicate userpath exception after userpath exists)
-                            // Since the IUserCollection.Add(iuser) did not watch the exception type, the conflict can not be created
-                            // since SearchResult results does not have Path information.
-                            // The workaround is to add a temporary check before call the Add function.
-                            throw new RepositoryConfigurationException( LocalizationManager.GetString( "Storage~Error.DuplicateUser" ) + string.Format("{0} at {1}", theuser.UserId, theuser.UserPath));
-                        }
+                    }
+                    finally
+                    {
+                        results.Dispose();
                     }
                 }
-                finally
-                {
-                    results.Dispose();
-                }
-            }
 
-			m_uImpersonated.Undo();
-			return tmp;
+                return tmp;
+            }
+            finally
+            {
+                m_uImpersonated.Undo();
+            }
         }
         
         #endregion
@@ -1993,122 +2012,128 @@ namespace Dorvinor.Provisioning.Storage
 
             // Impersonate 
             m_uImpersonated = m_uWho.Impersonate();         // Change to ve GO User
-            // Preps
+            try
+            {
+                // Preps
 
-            // Connect to the server
-            IntPtr ldap = ConnectToDirectory();
+                // Connect to the server
+                IntPtr ldap = ConnectToDirectory();
 
-            ArrayList arPath = null;
-            this.ProcessLocateSearchPath(ldap, out arPath);
+                ArrayList arPath = null;
+                this.ProcessLocateSearchPath(ldap, out arPath);
 
-            LdapHelper.Disconnect(ldap);
+                LdapHelper.Disconnect(ldap);
             
-            if (m_bLocateInUser)
-            {
-                if (arPath.Count == 0)
+                if (m_bLocateInUser)
                 {
-                    throw new RepositoryConfigurationException(
-                        LocalizationManager.GetString("Storage~Error.MissingDirObject").Replace(BaseStorage.TOKEN_SETTING, LocalizationManager.GetString("Storage~Error.MissingDirUserPath")));
-                }
-            }
-            else if (m_strRootDN.Length == 0)
-            {
-                throw new RepositoryConfigurationException(LocalizationManager.GetString("Storage~Error.MissingRootDN"));
-            }
-            
-            if  (m_bUseCO || m_bRoleGroup)
-            {
-                if  (!DirectoryEntryExists(m_strServerQualified + m_strCODN))
-                {
-                    throw new RepositoryConfigurationException(
-                        LocalizationManager.GetString("Storage~Error.MissingDirObject").Replace(BaseStorage.TOKEN_SETTING, LocalizationManager.GetString("Storage~Error.MissingDirCODN")));
-                }
-
-            }
-  
-            // Validate enough leaf elements but drop out as soon as first success
-            bool fApps = false;
-
-            if (m_bLocateInUser)
-            {
-                foreach (string s in arPath)
-                {
-                    if (!DirectoryEntryExists(m_strServerQualified + s))
+                    if (arPath.Count == 0)
                     {
                         throw new RepositoryConfigurationException(
                             LocalizationManager.GetString("Storage~Error.MissingDirObject").Replace(BaseStorage.TOKEN_SETTING, LocalizationManager.GetString("Storage~Error.MissingDirUserPath")));
                     }
+                }
+                else if (m_strRootDN.Length == 0)
+                {
+                    throw new RepositoryConfigurationException(LocalizationManager.GetString("Storage~Error.MissingRootDN"));
+                }
+            
+                if  (m_bUseCO || m_bRoleGroup)
+                {
+                    if  (!DirectoryEntryExists(m_strServerQualified + m_strCODN))
+                    {
+                        throw new RepositoryConfigurationException(
+                            LocalizationManager.GetString("Storage~Error.MissingDirObject").Replace(BaseStorage.TOKEN_SETTING, LocalizationManager.GetString("Storage~Error.MissingDirCODN")));
+                    }
+
+                }
+  
+                // Validate enough leaf elements but drop out as soon as first success
+                bool fApps = false;
+
+                if (m_bLocateInUser)
+                {
+                    foreach (string s in arPath)
+                    {
+                        if (!DirectoryEntryExists(m_strServerQualified + s))
+                        {
+                            throw new RepositoryConfigurationException(
+                                LocalizationManager.GetString("Storage~Error.MissingDirObject").Replace(BaseStorage.TOKEN_SETTING, LocalizationManager.GetString("Storage~Error.MissingDirUserPath")));
+                        }
 
                     
-                    try
-                    {
-                        ApplicationCollection appcol = GetApplicationList(s);
-                        if (appcol.Count > 0)
+                        try
                         {
-                            fApps = true;
+                            ApplicationCollection appcol = GetApplicationList(s);
+                            if (appcol.Count > 0)
+                            {
+                                fApps = true;
+                            }
+                        }
+                        catch(Exception e)
+                        {
+                            strErrMsg = e.Message;
                         }
                     }
-                    catch(Exception e)
+                }
+                else
+                {
+                    if (!DirectoryEntryExists(m_strServerQualified + m_strRootDN))
                     {
-                        strErrMsg = e.Message;
+                        throw new RepositoryConfigurationException(
+                            LocalizationManager.GetString("Storage~Error.MissingDirObject").Replace(BaseStorage.TOKEN_SETTING, LocalizationManager.GetString("Storage~Error.MissingDirRootDN")));
+                    }
+
+                    foreach (string thePath in arPath)
+                    {
+
+                        string strPath = thePath;
+                        if (strPath.ToUpper().IndexOf("ou=People,".ToUpper()) > -1)
+                        {
+                            if (!DirectoryEntryExists(m_strServerQualified + strPath))
+                            {
+                                throw new RepositoryConfigurationException(LocalizationManager.GetString("Storage~Error.MissingPeople"));
+                            }
+
+                            MoveUpTheTree(ref strPath, string.Empty);
+                        }
+
+                        try
+                        {
+                            ApplicationCollection appcol = GetApplicationList(strPath);
+                            if (appcol.Count > 0)
+                            {
+                                fApps = true;
+                            }
+                        }
+                        catch(Exception Ex)
+                        {
+                            strErrMsg = Ex.Message;
+                        }
                     }
                 }
+
+                if  (!fApps)
+                {
+                    if ( strErrMsg.Length == 0)
+                    {
+                        if (m_bUseCO)
+                        {
+                            strErrMsg = LocalizationManager.GetString( "Storage~Error.NoCOFound");
+                        }
+                        else
+                        {
+                            strErrMsg = LocalizationManager.GetString( "Storage~Error.EmptyEntlist");
+                        }
+                    }
+                    throw new RepositoryConfigurationException(strErrMsg);
+                }
+
+                return (true);
             }
-            else
+            finally
             {
-                if (!DirectoryEntryExists(m_strServerQualified + m_strRootDN))
-                {
-                    throw new RepositoryConfigurationException(
-                        LocalizationManager.GetString("Storage~Error.MissingDirObject").Replace(BaseStorage.TOKEN_SETTING, LocalizationManager.GetString("Storage~Error.MissingDirRootDN")));
-                }
-
-                foreach (string thePath in arPath)
-                {
-
-                    string strPath = thePath;
-                    if (strPath.ToUpper().IndexOf("ou=People,".ToUpper()) > -1)
-                    {
-                        if (!DirectoryEntryExists(m_strServerQualified + strPath))
-                        {
-                            throw new RepositoryConfigurationException(LocalizationManager.GetString("Storage~Error.MissingPeople"));
-                        }
-
-                        MoveUpTheTree(ref strPath, string.Empty);
-                    }
-
-                    try
-                    {
-                        ApplicationCollection appcol = GetApplicationList(strPath);
-                        if (appcol.Count > 0)
-                        {
-                            fApps = true;
-                        }
-                    }
-                    catch(Exception Ex)
-                    {
-                        strErrMsg = Ex.Message;
-                    }
-                }
+                m_uImpersonated.Undo();
             }
-
-            if  (!fApps)
-            {
-                if ( strErrMsg.Length == 0)
-                {
-                    if (m_bUseCO)
-                    {
-                        strErrMsg = LocalizationManager.GetString( "Storage~Error.NoCOFound");
-                    }
-                    else
-                    {
-                        strErrMsg = LocalizationManager.GetString( "Storage~Error.EmptyEntlist");
-                    }
-                }
-                throw new RepositoryConfigurationException(strErrMsg);
-            }
-
-            m_uImpersonated.Undo();    
-            return (true);
         }
         #endregion
 
@@ -2141,13 +2166,18 @@ namespace Dorvinor.Provisioning.Storage
             // Impersonate 
             m_uImpersonated = m_uWho.Impersonate();         // Change to ve GO User
 
-            BaseStorage.Server svr = BaseStorage.ConnectToServer(m_Server, strName, strPass, m_bUseSSL);
-            IntPtr ldap = svr.intPtr;
-            LdapHelper.Disconnect(ldap);  // Disconnect
+            try
+            {
+                BaseStorage.Server svr = BaseStorage.ConnectToServer(m_Server, strName, strPass, m_bUseSSL);
+                IntPtr ldap = svr.intPtr;
+                LdapHelper.Disconnect(ldap);  // Disconnect
 
-            m_uImpersonated.Undo();    
-
-            return strName;
+                return strName;
+            }
+            finally
+            {
+                m_uImpersonated.Undo();
+            }
         }
 
         #endregion
@@ -2168,36 +2198,41 @@ namespace Dorvinor.Provisioning.Storage
             // Impersonate 
             m_uImpersonated = m_uWho.Impersonate();         //Change to ve GO User
 
-            // Connect - Do we need the Config/naming context? If we stay in the same naming context, no.
-            IntPtr ldap = IntPtr.Zero;
-            BaseStorage.Server svr = new BaseStorage.Server();
+            try
+            {
+                // Connect - Do we need the Config/naming context? If we stay in the same naming context, no.
+                IntPtr ldap = IntPtr.Zero;
+                BaseStorage.Server svr = new BaseStorage.Server();
 
-            svr = BaseStorage.ConnectToServer(m_Server, m_strAdUser, m_strAdPass, m_bUseSSL);
+                svr = BaseStorage.ConnectToServer(m_Server, m_strAdUser, m_strAdPass, m_bUseSSL);
 
-            ldap = svr.intPtr;
+                ldap = svr.intPtr;
 
-            m_strServerQualified = svr.strServerQualified;
-            m_strServer = svr.strServer;
-            m_nPort = svr.iPort;
+                m_strServerQualified = svr.strServerQualified;
+                m_strServer = svr.strServer;
+                m_nPort = svr.iPort;
 
-            LdapHelper.Disconnect(ldap);
+                LdapHelper.Disconnect(ldap);
 
-            // Role groups: From DN to the DD GUID, get the DD root from the allowed list
-            SortedList appInfo = new SortedList(); // our sorted list of apps and guids
+                // Role groups: From DN to the DD GUID, get the DD root from the allowed list
+                SortedList appInfo = new SortedList(); // our sorted list of apps and guids
 
-            string GUID = string.Empty;		// The DD entry GUID
+                string GUID = string.Empty;		// The DD entry GUID
 
-            // Define types
-            // ApplicationConfig, CO_RightsList, MainFrameApplicationConfig, //vGOConfigType=ProvisioningRights
+                // Define types
+                // ApplicationConfig, CO_RightsList, MainFrameApplicationConfig, //vGOConfigType=ProvisioningRights
 
-            RightsCollection tmpRights = new RightsCollection();
+                RightsCollection tmpRights = new RightsCollection();
             
-            GetCOAppGuid(out GUID, strAppName);
-            GetPermissionRights(GUID, ref tmpRights);
+                GetCOAppGuid(out GUID, strAppName);
+                GetPermissionRights(GUID, ref tmpRights);
 
-            m_uImpersonated.Undo();    
-
-            return tmpRights.Rights;
+                return tmpRights.Rights;
+            }
+            finally
+            {
+                m_uImpersonated.Undo();
+            }
         }
 
 
@@ -2218,52 +2253,58 @@ namespace Dorvinor.Provisioning.Storage
 
             // Impersonate 
             m_uImpersonated = m_uWho.Impersonate();         //Change to ve GO User
-            
-            // Connect - Do we need the Config/naming context? If we stay in the same naming context, no.
-            IntPtr ldap = IntPtr.Zero;
-            BaseStorage.Server svr = new BaseStorage.Server();
 
-            svr = BaseStorage.ConnectToServer(m_Server, m_strAdUser, m_strAdPass, m_bUseSSL);
-
-            ldap = svr.intPtr;
-
-            m_strServerQualified = svr.strServerQualified;
-            m_strServer = svr.strServer;
-            m_nPort = svr.iPort;
-
-            LdapHelper.Disconnect(ldap);
-            
-            // Define types
-            // ApplicationConfig, CO_RightsList, MainFrameApplicationConfig, //vGOConfigType=ProvisioningRights
-            string ldapFilter      = "vGOConfigType=ProvisioningRights";
-            
             try
             {
-                string theData = String.Empty;
+                // Connect - Do we need the Config/naming context? If we stay in the same naming context, no.
+                IntPtr ldap = IntPtr.Zero;
+                BaseStorage.Server svr = new BaseStorage.Server();
 
-                DirectoryEntry root = new DirectoryEntry(m_strServerQualified + m_strCODN, m_strAdUser, m_strAdPass);
-                DirectorySearcher ds = new DirectorySearcher(root, ldapFilter, new string[2] { "CN", "vGOConfigData" },  SearchScope.Subtree);
+                svr = BaseStorage.ConnectToServer(m_Server, m_strAdUser, m_strAdPass, m_bUseSSL);
 
-                SearchResultCollection results;
-                results = ds.FindAll();
+                ldap = svr.intPtr;
 
-                foreach (SearchResult searchResult in results)
+                m_strServerQualified = svr.strServerQualified;
+                m_strServer = svr.strServer;
+                m_nPort = svr.iPort;
+
+                LdapHelper.Disconnect(ldap);
+            
+                // Define types
+                // ApplicationConfig, CO_RightsList, MainFrameApplicationConfig, //vGOConfigType=ProvisioningRights
+                string ldapFilter      = "vGOConfigType=ProvisioningRights";
+            
+                try
                 {
-                    theData = searchResult.Properties["CN"][0].ToString();
-                    if (theData.ToLower() == "deletessouser")
-                    {
-                        hasIt= true;
-                        break;
-                    }
-                 }
-            }
-            catch (Exception ex)
-            {
-                string goHere = ex.Message;
-            }
+                    string theData = String.Empty;
 
-            m_uImpersonated.Undo();    
-            return hasIt;
+                    DirectoryEntry root = new DirectoryEntry(m_strServerQualified + m_strCODN, m_strAdUser, m_strAdPass);
+                    DirectorySearcher ds = new DirectorySearcher(root, ldapFilter, new string[2] { "CN", "vGOConfigData" },  SearchScope.Subtree);
+
+                    SearchResultCollection results;
+                    results = ds.FindAll();
+
+                    foreach (SearchResult searchResult in results)
+                    {
+                        theData = searchResult.Properties["CN"][0].ToString();
+                        if (theData.ToLower() == "deletessouser")
+                        {
+                            hasIt= true;
+                            break;
+                        }
+                     }
+                }
+                catch (Exception ex)
+                {
+                    string goHere = ex.Message;
+                }
+
+                return hasIt;
+            }
+            finally
+            {
+                m_uImpersonated.Undo();
+            }
         }
         #endregion
     }

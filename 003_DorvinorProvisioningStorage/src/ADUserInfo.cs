@@ -102,6 +102,7 @@ namespace Dorvinor.Provisioning.Storage
                     {
                         oSearcher.SearchRoot = new DirectoryEntry(strFQPath + strSearchPath);
                         oResult = oSearcher.FindOne();
+                        oSearcher.SearchRoot.Dispose();
 
                         if (oResult != null)
                             break;
@@ -159,6 +160,10 @@ namespace Dorvinor.Provisioning.Storage
             catch 
             {
                 
+            }
+            finally
+            {
+                oSearcher.Dispose();
             }
 
             return null;
