@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Dorvinor.Provisioning;
+using Dorvinor.Provisioning.Resources;
 using Xunit;
 using ConsoleUtils = Dorvinor.Provisioning.Utils;
 
@@ -55,6 +56,23 @@ namespace Dorvinor.Tests
             WebResult result = Proxy().AddCredential("jsmith", "Nowhere", "", "x", "y", null, null, DateTime.UtcNow);
             Assert.False(result.Success);
             Assert.Contains("Nowhere", result.ErrorMessage);
+        }
+
+        [Fact]
+        public void PostedSettingsKeepTheirPathAndPassValidation()
+        {
+            var nodes = new RegistryNodeCollection();
+            nodes.LoadXml(@"<RegistryTree><RegistryNode><Path>Storage\Sun_One</Path><RegistryEntries><Entry><RegPath>Storage\Sun_One</RegPath>"
+                + "<RegName>Bind_DN</RegName><RegType>string</RegType><RegDefault></RegDefault><DisplayName>Bind DN</DisplayName>"
+                + "<DisplayDesc></DisplayDesc><DataType>string</DataType></Entry></RegistryEntries></RegistryNode></RegistryTree>");
+            RegistryEntry entry = nodes.FindEntry(@"Storage\Sun_One\Bind_DN");
+            var form = new System.Collections.Specialized.NameValueCollection { { "AdminFrame1$ctl00$" + RegistryUI.GetIDFromRegEntry(entry), "cn=x" } };
+            string error;
+            RegistryValueCollection values = RegistryUI.GetRegistryValues(form, null, out error);
+            Assert.Equal(@"Storage\Sun_One\Bind_DN", values.Cast<RegistryValue>().Single().Path);
+            Assert.Equal("", RegistryUI.ValidatePage(nodes, values));
+            values.Add(new RegistryValue(@"Storage\Sun_One\Other", "1"));
+            Assert.Equal("", RegistryUI.ValidatePage(nodes, values));
         }
 
         [Fact]

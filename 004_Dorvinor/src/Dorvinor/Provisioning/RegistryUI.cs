@@ -208,8 +208,8 @@ namespace Dorvinor.Provisioning
         public static string GetIDFromRegEntry(RegistryEntry oEntry)
         {
             // The path backslashes become underscores, e.g. path "A\B" and name "C" give
-            // "_PM_A_B_C".
-            return CONTROL_PREFIX + oEntry.RegPath.Replace("\\","_") + "_" + oEntry.RegName;
+            // "_PM_A_B_C"; an underscore of the path or name is doubled, e.g. "A_B" gives "A__B".
+            return CONTROL_PREFIX + oEntry.RegPath.Replace("_","__").Replace("\\","_") + "_" + oEntry.RegName.Replace("_","__");
         }
 
         /// <summary>
@@ -236,9 +236,9 @@ namespace Dorvinor.Provisioning
             }
 
             string strResult = strControlName.Substring(index + CONTROL_PREFIX.Length);
-            // Every underscore turns into a backslash, including any that were in the path or
-            // name, e.g. "_PM_A_B_C" gives "A\B\C".
-            strResult = strResult.Replace("_", "\\");
+            // A doubled underscore turns back into one underscore and every other underscore into
+            // a backslash, e.g. "_PM_A_B__C" gives "A\B_C".
+            strResult = strResult.Replace("__", "\0").Replace("_", "\\").Replace("\0", "_");
 
             return strResult;
         }
@@ -395,9 +395,9 @@ namespace Dorvinor.Provisioning
                 {
                     // numeric validation
                     RegistryEntry oEntry = nodes.FindEntry(oValue.Path);
-                    // FindEntry is assumed to find the entry here; a path that matches no schema
-                    // entry would throw on oEntry.DataType.
-                    if (oEntry.DataType == PMDataType.Int && (! AdminFrame.IsNumeric(oValue.Value)))
+                    // A path that matches no schema entry is not checked, as in the required check
+                    // below.
+                    if (oEntry != null && oEntry.DataType == PMDataType.Int && (! AdminFrame.IsNumeric(oValue.Value)))
                     {
                         // Process the replacements of token values
                         return LM.GetString("Storage~Error.NumericValue").Replace(TOKEN_SETTING, oEntry.DisplayName);

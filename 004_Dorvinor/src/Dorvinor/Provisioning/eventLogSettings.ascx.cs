@@ -23,7 +23,7 @@ protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Con
 		protected System.Web.UI.WebControls.Table tableSettings;
 		protected System.Web.UI.WebControls.Panel panel1;
     
-		private RegistryValueCollection m_oValues;
+		private RegistryValueCollection m_oValues = new RegistryValueCollection();
 		private RegistryNodeCollection m_oNodes;
 
 		protected void Page_Load(object sender, System.EventArgs e)
@@ -42,7 +42,7 @@ protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Con
 				return;
 			}
 			// Values are read from the posted form only when the schema has an EventLog node, so
-			// m_oValues stays null otherwise.
+			// m_oValues stays empty otherwise.
 			RegistryNode el = m_oNodes["EventLog"];
 			if( el != null )
 			{

@@ -16,7 +16,7 @@ namespace Dorvinor.Provisioning
 	public class storage : System.Web.UI.UserControl
 	{
 		private const string KEY_STORAGE_SETTINGS = "STORAGE_SETTINGS";
-		private RegistryValueCollection m_oValues;
+		private RegistryValueCollection m_oValues = new RegistryValueCollection();
 		private RegistryNodeCollection m_oNodes;
 		private System.Web.UI.WebControls.ListBox m_oStorageTypeLB;
 		protected System.Web.Profile.DefaultProfile Profile { get { return (System.Web.Profile.DefaultProfile)Context.Profile; } }
