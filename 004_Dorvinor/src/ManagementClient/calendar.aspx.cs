@@ -50,7 +50,7 @@ namespace ManagementClient
 		{
 			// The tag is escaped because it is echoed into a script string; the date is always
 			// two-digit month and day with a four-digit year, e.g. 03/07/2024.
-			Response.Write("<script>window.opener.controlCallback('"+EncodeJsString(Request.QueryString["tag"])+"','"+oCalendar.SelectedDate.ToString("MM/dd/yyyy")+"');window.close();</script>");
+			Response.Write("<script>window.opener.controlCallback('"+EncodeJsString(Request.QueryString["tag"])+"','"+oCalendar.SelectedDate.ToString("MM/dd/yyyy", System.Globalization.CultureInfo.InvariantCulture)+"');window.close();</script>");
 		} 
 
 		private static string EncodeJsString(string value)

@@ -32,8 +32,8 @@ namespace Dorvinor.Provisioning
 		{
 			get{return m_strFullUserName;}
 			// Re-parses on every set so the user and domain stay in step with the full name. An
-			// unacceptable name throws ArgumentException.
-			set{m_strFullUserName = value; ParseUserName();}
+			// unacceptable name throws ArgumentException and leaves the previous name in place.
+			set{string strOld = m_strFullUserName; m_strFullUserName = value; try{ParseUserName();} catch{m_strFullUserName = strOld; throw;}}
 		}
 		
 		public string Password 

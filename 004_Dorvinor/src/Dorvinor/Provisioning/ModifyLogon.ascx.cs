@@ -139,9 +139,9 @@ namespace Dorvinor.Provisioning {
 			// to the user list.
 			string redirect = (string) Request.QueryString["r"];
 			if (redirect == "edit")
-				Response.Redirect("userProfile.aspx?u=" + Request.QueryString["u"], true);
+				Response.Redirect("userProfile.aspx?u=" + Server.UrlEncode(Request.QueryString["u"]), true);
 			if (redirect == "add")
-				Response.Redirect("addNewUser.aspx?u=" + Request.QueryString["u"], true);
+				Response.Redirect("addNewUser.aspx?u=" + Server.UrlEncode(Request.QueryString["u"]), true);
 			Response.Redirect("users.aspx", true);
 		}
 

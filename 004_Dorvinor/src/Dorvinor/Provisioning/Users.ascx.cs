@@ -253,9 +253,10 @@ namespace Dorvinor.Provisioning {
 			try {
 				// Looks up the user's pending instructions first, so repeated clicks do not queue
 				// duplicate delete requests. The check applies only when exactly one user matches.
-				// If the lookup fails, nothing is sent.
+				// If the lookup fails, nothing is sent and its error is shown.
 				WebResult csr = new WebServiceProxy(ConsoleLogon.GetLogon(Session)).GetUsers(strUserId, false, null, false, true);
 				if (csr.Success == false) {
+					ShowError(Utils.GetFirstLine(csr.ErrorMessage));
 					return;
 				}
 				UserCollection users = (UserCollection)csr.Object;
@@ -353,7 +354,7 @@ namespace Dorvinor.Provisioning {
 					lbDeleteUser.Text = strImgDeleteUser.Replace("$NAME", strEncUser);
 					tdUserDelete.Controls.Add(lbDeleteUser);
 
-          tdUserDelete.Controls.Add(new LiteralControl("<a href='userProfile.aspx?u=$NAME' class='pmLink'>$NAME</a>".Replace("$NAME", AdminFrame.EscapeHtmlString(oUser.Name))));
+          tdUserDelete.Controls.Add(new LiteralControl("<a href='userProfile.aspx?u=$URL' class='pmLink'>$NAME</a>".Replace("$URL", AdminFrame.EscapeHtmlString(Server.UrlEncode(oUser.Name))).Replace("$NAME", AdminFrame.EscapeHtmlString(oUser.Name))));
 
 					tdUserDelete.CssClass = CSS_HLINE;
 					tr.Cells.Add(tdUserDelete);
@@ -382,7 +383,8 @@ namespace Dorvinor.Provisioning {
 							tdLogons.Controls.Add(lbModifyLogon);
 
 							LinkButton lbDeleteLogon = new LinkButton();
-							lbDeleteLogon.ID = "DeleteLogon:" + strEncUser + ":" + strDummy;
+							// The delete carries the stored application name, marker included.
+							lbDeleteLogon.ID = "DeleteLogon:" + strEncUser + ":" + AdminFrame.EncodeName((string)oEntry.Key);
 							lbDeleteLogon.Text = strImgDeleteLogon.Replace("$NAME", strDummy);
 							lbDeleteLogon.Visible = true;
 							tdLogons.Controls.Add(lbDeleteLogon);
@@ -438,7 +440,7 @@ namespace Dorvinor.Provisioning {
 			if (args != btSubmit.ID) {
 				args = args.Replace(this.IdSeparator, ':');
 				string[] strParts = args.Split(':');
-				if (strParts.Length < 2) return;
+				if (strParts.Length < 3) return;
 
 				string strUserId = "";
 				if (strParts.Length > 3) strUserId = AdminFrame.DecodeName(strParts[3]);

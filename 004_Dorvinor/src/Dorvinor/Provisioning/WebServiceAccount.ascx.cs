@@ -34,11 +34,14 @@ namespace Dorvinor.Provisioning {
 		}
 		protected void Page_Load(object sender, System.EventArgs e) {
 			InitializePage();
+			// A success message of an earlier save left the label blue in view state.
+			labelError.ForeColor = Color.Red;
 			// Access is checked on the site instance path, but the account is read from the
-			// application path. Without access, the name box is cleared and an error is shown.
+			// application path, on the first load only so a name typed before Save is kept.
+			// Without access, the name box is cleared and an error is shown.
 			if (WebServiceAccountHelper.HasAccess(Request.ServerVariables[INSTANCE_META_PATH])) {
 				try {
-					txtUserName.Text = WebServiceAccountHelper.GetAccountName(Request.ServerVariables[APPL_MD_PATH]);
+					if (!IsPostBack) txtUserName.Text = WebServiceAccountHelper.GetAccountName(Request.ServerVariables[APPL_MD_PATH]);
 				} catch (WebServiceNotFoundException) {
 					labelError.Text = LM.GetString("WebServiceAccount~NotInstalled");
 				}

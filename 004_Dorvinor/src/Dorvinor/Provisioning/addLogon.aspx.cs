@@ -113,11 +113,11 @@ namespace Dorvinor.Provisioning
 			string strRedir = Request.QueryString["r"];
 			if (strRedir == "edit")
 			{
-				Response.Redirect("userProfile.aspx?u=" + Request.QueryString["u"], true);
+				Response.Redirect("userProfile.aspx?u=" + Server.UrlEncode(Request.QueryString["u"]), true);
 			}
 			if (strRedir == INSTRUCTION_TYPE_ADD)
 			{
-				Response.Redirect("addNewUser.aspx?u=" + Request.QueryString["u"], true);
+				Response.Redirect("addNewUser.aspx?u=" + Server.UrlEncode(Request.QueryString["u"]), true);
 			}
 		    // Reached when "r" is missing or unknown; the redirects above end the response, so at
 		    // most one runs.

@@ -46,9 +46,9 @@ namespace Dorvinor.Provisioning
 				labelMessage.Text = LM.GetString("AddNewUser~Error.EnterName");
 				return;
 			}
-			// The name is trimmed but not URL-encoded before it goes into the query; "r=add" makes
+			// The name is trimmed and URL-encoded before it goes into the query; "r=add" makes
 			// Cancel on the next page return here.
-			string strUrl = "addLogon.aspx?u=" + txtUserName.Text.Trim() + "&r=add";
+			string strUrl = "addLogon.aspx?u=" + Server.UrlEncode(txtUserName.Text.Trim()) + "&r=add";
 			Response.Redirect(strUrl, true);
 		}
 

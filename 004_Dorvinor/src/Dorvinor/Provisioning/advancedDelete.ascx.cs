@@ -158,6 +158,7 @@ namespace Dorvinor.Provisioning
 			}
 			if(!wr.Success)
 			{
+				ShowError( Utils.GetFirstLine(wr.ErrorMessage) );
 				return;
 			}
 			ApplicationCollection apps = (ApplicationCollection)wr.Object;

@@ -115,16 +115,37 @@ protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Con
 		}
 
 		/// <summary>
-		/// Unlike btSubmit_Click, date parse errors are not caught here and the start is not
-		/// checked against the end.
+		/// Unlike btSubmit_Click, the start is not checked against the end.
 		/// </summary>
 		private void btExportLog_Click(object sender, System.EventArgs e)
 		{
 			this.labelMessage.Visible = false;
 			this.labelMessage.Text = String.Empty;
 
+			DateTime dtFrom;
+			try
+			{
+				dtFrom = this.GetStartDate();
+			}
+			catch
+			{
+				this.ShowError( LM.GetString("EventLog~Error.InvalidStartDate") );
+				return;
+			}
+
+			DateTime dtTo;
+			try
+			{
+				dtTo = this.GetEndDate();
+			}
+			catch
+			{
+				this.ShowError( LM.GetString("EventLog~Error.InvalidEndDate") );
+				return;
+			}
+
 			WebServiceProxy oService = new WebServiceProxy( ConsoleLogon.GetLogon(Session) );
-			WebResult oResult = oService.GetEventLog( this.GetStartDate(), this.GetEndDate(), this.GetEventType() );
+			WebResult oResult = oService.GetEventLog( dtFrom, dtTo, this.GetEventType() );
 			if( oResult.Success == false )
 			{
 				this.ShowError( Utils.GetFirstLine(oResult.ErrorMessage) );
@@ -229,7 +250,7 @@ protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Con
 				args = args.Replace( IdSeparator, ':' );
 				string[] aArgs = args.Split( ':' );
 
-				if( aArgs.Length < 2 )
+				if( aArgs.Length < 3 )
 				{
 					return;
 				}
@@ -338,7 +359,7 @@ protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Con
 
 			// Input must match MM/dd/yyyy exactly or ParseExact throws; for 03/15/2024 the end
 			// becomes 03/15/2024 23:59:59 local before conversion to UTC.
-			DateTime dt = DateTime.ParseExact( txtToDate.Text, INPUT_DATE_FORMAT, null );
+			DateTime dt = DateTime.ParseExact( txtToDate.Text, INPUT_DATE_FORMAT, System.Globalization.CultureInfo.InvariantCulture );
 			dt = dt.AddSeconds( SECONDS_IN_DAY - 1 );
 
 			return dt.ToUniversalTime();
@@ -351,7 +372,7 @@ protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Con
 				return VALUE.NO_DATE;
 			}
 
-			return DateTime.ParseExact( txtFromDate.Text, INPUT_DATE_FORMAT, null ).ToUniversalTime();
+			return DateTime.ParseExact( txtFromDate.Text, INPUT_DATE_FORMAT, System.Globalization.CultureInfo.InvariantCulture ).ToUniversalTime();
 		}
 
 		private EventLog.EventType GetEventType()

@@ -84,7 +84,7 @@ namespace Dorvinor.Provisioning {
 
 		private void btAddLogon_Click(object sender, System.EventArgs e)
 		{
-			string url = "addLogon.aspx?u=" + Request.QueryString.Get("u") + "&r=edit";   
+			string url = "addLogon.aspx?u=" + Server.UrlEncode(Request.QueryString.Get("u")) + "&r=edit";   
 			Response.Redirect(url, true);
 		}
 
@@ -177,7 +177,8 @@ namespace Dorvinor.Provisioning {
 				cellApplicationName.Controls.Add(linkModify);
 
 				System.Web.UI.WebControls.LinkButton linkDelete = new LinkButton();
-				linkDelete.ID = "DeleteLogon" + ':' + encodedUser + ':' + encodedLogon;
+				// The delete carries the stored application name, marker included, not the name shown.
+				linkDelete.ID = "DeleteLogon" + ':' + encodedUser + ':' + AdminFrame.EncodeName(logon.AppName);
 				linkDelete.Text = ("<img class='miniButton' src='i/delete_off.gif' onmouseover='this.src=imgDelete.src' onmouseout='this.src=imgDeleteOff.src' onclick='" + "return ConfirmDelete(\"$NAME\")'" + " alt='$ALT'>").Replace("$NAME", encodedLogon).Replace("$ALT", LM.GetString("FindUsers~Button.DeleteLogon"));
 				linkDelete.Visible = true;
 				cellApplicationName.Controls.Add(linkDelete);
@@ -305,7 +306,9 @@ namespace Dorvinor.Provisioning {
 
 		private void CancelRequest(string strUserId, string strGuid)
 		{
-			new WebServiceProxy(ConsoleLogon.GetLogon(Session)).CancelRequest(strUserId, strGuid, DateTime.UtcNow);
+			WebResult oResult = new WebServiceProxy(ConsoleLogon.GetLogon(Session)).CancelRequest(strUserId, strGuid, DateTime.UtcNow);
+			if (!oResult.Success)
+				ShowMessagePage(Utils.GetFirstLine(oResult.ErrorMessage), true);
 		}
 
 		private void ReloadPage()
