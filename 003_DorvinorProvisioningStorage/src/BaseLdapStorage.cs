@@ -908,6 +908,10 @@ namespace Dorvinor.Provisioning.Storage
 					}
 				}
 			}
+			catch (RepositoryConfigurationException)
+			{
+				throw;
+			}
 			catch (Exception exc)
 			{
 				string foo = exc.Message;

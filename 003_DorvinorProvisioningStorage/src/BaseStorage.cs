@@ -734,9 +734,9 @@ namespace Dorvinor.Provisioning.Storage
 				IntPtr ehEntry = LdapHelper.GetFirstEntry(ldap, ehSearchResult);
 				if (ehEntry == IntPtr.Zero)
 				{
-					// The search result is also freed in the finally block once ehSearchResult is
-					// set, so this path frees it twice.
+					// Cleared once freed, so the finally block does not free it a second time.
 					LdapHelper.Free(ehSearchResult);
+					ehSearchResult = IntPtr.Zero;
 					throw new SetSecurityException();
 				}
 
@@ -846,9 +846,9 @@ namespace Dorvinor.Provisioning.Storage
 
         protected LdapHelper.ACE GetACE(string strUser)
         {
-            // A name with neither '@' nor '\' gets the computer's domain appended. For example,
-            // "jsmith" becomes "jsmith@<computer domain>" before the account lookup.
-            if (strUser.IndexOfAny(new char[] { '@', '\\' }) < 0)
+            // A name with neither '@' nor '\' gets the computer's domain appended, unless it is a SID
+            // string. For example, "jsmith" becomes "jsmith@<computer domain>" before the account lookup.
+            if (!strUser.StartsWith(SID_PREFIX) && strUser.IndexOfAny(new char[] { '@', '\\' }) < 0)
             {
                 // while adding security descriptor on the storages we know that all the existing objects in any storage must belongs to some domain.
                 // hence provide correct default value while getting ACE. 
@@ -921,9 +921,9 @@ namespace Dorvinor.Provisioning.Storage
 
 		public virtual bool DirectoryEntryExists(string strPath, string strName, string strPass)
 		{
+			DirectoryEntry entry = null;
 			try
 			{
-				DirectoryEntry entry;
 				if (strName != null && strPass != null)
 				{
 					entry = new DirectoryEntry(strPath, strName, strPass);
@@ -938,6 +938,11 @@ namespace Dorvinor.Provisioning.Storage
 			catch
 			{
 				return false;
+			}
+			finally
+			{
+				if (entry != null)
+					entry.Dispose();
 			}
 			// Object exists.
 			return true;

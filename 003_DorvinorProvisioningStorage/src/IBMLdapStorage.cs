@@ -144,6 +144,10 @@ namespace Dorvinor.Provisioning.Storage
                 {
                     throw new UserAlreadyExistsException();
                 }
+                if (ldapResult != LdapHelper.LDAP_SUCCESS)
+                {
+                    throw new LDAPException();
+                }
             }
             catch (Exception)
             {
@@ -230,8 +234,9 @@ namespace Dorvinor.Provisioning.Storage
             // Upper-cased so the root check matches regardless of case; the returned name is
             // upper-case too.
             strName = strName.ToUpper();
-            // check to see if the root is already in the username
-            if (strName.IndexOf(strRoot) == -1)
+            // check to see if the username is the root itself (its first RDN value)
+            string[] arrRdn = strName.Split(',')[0].Split('=');
+            if (arrRdn[arrRdn.Length - 1].Trim() != strRoot)
             {
 
                 strName = string.Format("{0},{1}", strName, CheckUsersDir(strName, fAnonymous));
@@ -271,7 +276,7 @@ namespace Dorvinor.Provisioning.Storage
             // Expects "attr=value"; a name without '=' makes index 1 out of range.
             strName1 = strFilter.Split('=');
             // A root user counts as being in any group.
-            if (strName1[1].Trim() == IBM_ROOT.ToLower())
+            if (string.Compare(strName1[1].Trim(), IBM_ROOT, true) == 0)
             {
                 return true;
             }

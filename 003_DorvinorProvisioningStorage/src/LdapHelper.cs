@@ -151,7 +151,7 @@ namespace Dorvinor.Provisioning.Storage {
 			}
 
 			public ACE(GCHandle ace, IntPtr sid, bool stringSid):this(ace, sid) {
-				this.bStringSid = true;
+				this.bStringSid = stringSid;
 			}
 
 			/// <summary>
@@ -544,8 +544,11 @@ namespace Dorvinor.Provisioning.Storage {
 			GCHandle cred = GCHandle.Alloc(identity, GCHandleType.Pinned);
 			ret = ldap_bind_s(ldap, IntPtr.Zero, cred.AddrOfPinnedObject(), 0x0486/*LDAP_AUTH_SASL|LDAP_AUTH_OTHERKIND|LDAP_AUTH_NEGOTIATE*/);
 			// The identity only has to stay pinned for the synchronous bind, so it is released
-			// right after.
+			// right after, with the strings it points to.
 			cred.Free();
+			Marshal.FreeHGlobal(identity.user);
+			Marshal.FreeHGlobal(identity.password);
+			Marshal.FreeHGlobal(identity.domain);
 
 			if(ret!=LDAP_SUCCESS)
 			{
@@ -613,9 +616,8 @@ namespace Dorvinor.Provisioning.Storage {
 
 
 		/// <summary>
-		/// Returns only the first value of the attribute. An absent attribute gives "", and any
-		/// exception gives its message text instead of a value, so callers cannot tell an error
-		/// from data.
+		/// Returns only the first value of the attribute. An absent attribute or any exception
+		/// gives "".
 		/// </summary>
 		public static string GetValue(IntPtr ldap, IntPtr entry, string attribute) {
 			try {
@@ -626,8 +628,8 @@ namespace Dorvinor.Provisioning.Storage {
 
 				return data;
 			}
-			catch (Exception e) { 
-				return e.Message;
+			catch {
+				return "";
 			}
 		}
 
@@ -949,17 +951,13 @@ namespace Dorvinor.Provisioning.Storage {
 		#region Private Methods
 
 		/// <summary>
-		/// Copies each char into one byte via Convert.ToByte, which throws OverflowException for
-		/// any char above 255. A trailing zero byte is added so native code sees a C string, e.g.
+		/// Encodes the string in the ANSI code page, as the DN and filter strings passed beside it
+		/// are marshalled. A trailing zero byte is added so native code sees a C string, e.g.
 		/// "cn" becomes {0x63,0x6E,0x00}. The array is pinned, so the caller owns the handle and
 		/// must Free it.
 		/// </summary>
 		private static GCHandle GetGCHandle(string str) {
-			byte[] bytes = new byte[str.Length + 1];
-			for (int i=0; i < str.Length; i++) {
-				bytes[i] = Convert.ToByte(str[i]);
-			}
-			bytes[str.Length] = 0;
+			byte[] bytes = System.Text.Encoding.Default.GetBytes(str + '\0');
 			return GCHandle.Alloc(bytes, GCHandleType.Pinned);
 		}
 

@@ -114,8 +114,11 @@ namespace Dorvinor.Provisioning.Storage
                 pcol.Add("CN".ToLower(), GetUserContainerName(username, m_bPrependDomain).ToLower());
                 string str = string.Format(NOVACI_ENTRY_ALLOWME, strUserDirectory);
 
-                if (LdapHelper.LdapAdd(ldap, strContainer + "," + m_strPeopleDN, pcol) == 68)
+                int ret = LdapHelper.LdapAdd(ldap, strContainer + "," + m_strPeopleDN, pcol);
+                if (ret == 68)
                     throw new UserAlreadyExistsException();
+                if (ret != LdapHelper.LDAP_SUCCESS)
+                    throw new LDAPException();
             }
             catch (UserAlreadyExistsException)
             {
@@ -190,7 +193,9 @@ namespace Dorvinor.Provisioning.Storage
 
         private string GetFullUserName(string strName, bool fAnonymous)
         {
-            if (strName.IndexOf(NOVELL_ROOT, StringComparison.CurrentCultureIgnoreCase) == -1)
+            // Only the root account itself (its first RDN value, e.g. "cn=Admin") is used as given.
+            string[] arrRdn = strName.Split(',')[0].Split('=');
+            if (string.Compare(arrRdn[arrRdn.Length - 1].Trim(), NOVELL_ROOT, true) != 0)
             {
                 strName = string.Format("{0},{1}", strName, this.CheckUsersDir(strName, fAnonymous));
             }
@@ -329,8 +334,12 @@ namespace Dorvinor.Provisioning.Storage
             pcol.Add("vGOConfigData", data.ToINIString());
 
             string strDN = "CN=" + data.Guid.ToString() + "," + "CN=SSOProvisioning," + m_strDN;
-            LdapHelper.LdapAdd(ldap, strDN, pcol);
+            int iRetCode = LdapHelper.LdapAdd(ldap, strDN, pcol);
             m_oStorage.Disconnect(ldap);
+            if (iRetCode != LdapHelper.LDAP_SUCCESS)
+            {
+                throw new LDAPException();
+            }
         }
 
         // Return stored key or generate and store a key if not yet stored.
@@ -601,7 +610,7 @@ namespace Dorvinor.Provisioning.Storage
                         try
                         {
                             DateTime creationTime = DateTime.ParseExact(
-                                item.GetString("EXECUTIONTIME"), "yyyy'-'MM'-'dd HH':'mm':'ss.fff'Z'",
+                                item.GetString("CREATIONTIME"), "yyyy'-'MM'-'dd HH':'mm':'ss.fff'Z'",
                                 null);
                             item.Add("PM_SORT_DATE", creationTime.ToString("u"));
                         }

@@ -77,10 +77,11 @@ namespace Dorvinor.Provisioning.Storage {
 					}
 					catch (COMException e) {
 						// An entry that already exists is reported as UserAlreadyExistsException;
-						// any other COM error is swallowed, and a user object is still returned.
+						// any other COM error is thrown on as it is.
 						if (e.ErrorCode == -2147019886) {
 							throw new UserAlreadyExistsException();
 						}
+						throw;
 					}
 				}
 
@@ -115,9 +116,10 @@ namespace Dorvinor.Provisioning.Storage {
 		private string GetFullUserName(string strName, bool fAnonymous) {
 			string root = SUN_ROOT.ToLower();
 			strName = strName.ToLower();
-			// Names that contain the root account name are used as given, since that account is
-			// not under the users directory.
-			if (strName.IndexOf(root) == -1) {
+			// The root account itself (its first RDN value) is used as given, since that account
+			// is not under the users directory.
+			string[] rdn = strName.Split(',')[0].Split('=');
+			if (rdn[rdn.Length - 1].Trim() != root) {
 				strName = string.Format("{0},{1}", strName, this.CheckUsersDir(strName, fAnonymous));
 			}
 			return strName;

@@ -16,10 +16,10 @@ namespace Dorvinor.Tests
     {
         const string Base = "dc=dorvinor,dc=test";
 
-        public static IStorage Open(string roleGroup = "0", string user = "uid=admin", string password = "AdminPass1")
+        public static IStorage Open(string roleGroup = "0", string user = "uid=admin", string password = "AdminPass1", string type = "SunOne")
         {
-            const string s = @"Storage\SunOne\";
-            Stack.Settings(@"Storage\StorageType", "SunOne", s + "Server", "127.0.0.1:" + Stack.LdapPort, s + "Root", Base,
+            string s = @"Storage\" + type + @"\";
+            Stack.Settings(@"Storage\StorageType", type, s + "Server", "127.0.0.1:" + Stack.LdapPort, s + "Root", Base,
                 s + "UserPath", "ou=Users," + Base, s + "RootCO", "ou=Credentials," + Base, s + "GroupDN", "cn=PMAdmins,ou=Groups," + Base,
                 s + "RoleGroup", roleGroup, s + "UseCO", roleGroup);
             return BaseStorage.GetStorage(new ConnectAsId { usrName = user, usrPass = password });
@@ -112,6 +112,8 @@ namespace Dorvinor.Tests
                 Assert.Equal("Pw1!", Decrypt("jdoe", read, KEYS.PASSWORD));
                 Assert.Equal("Sales", Decrypt("jdoe", read, KEYS.THIRD_FIELD));
                 Assert.Equal("Pw2!", Decrypt("jdoe", user.ReadInstruction(modify.Guid), KEYS.PASSWORD));
+                // The operator may only read: the directory refuses the instruction, and the caller is told.
+                Assert.Throws<LDAPException>(() => Open(user: "uid=operator", password: "OperatorPass1").GetUser("jdoe").AddInstruction(Instruction(VALUE.INSTR_TYPE_DEL)));
                 Assert.Equal(new[] { "ADD", "DELETE", "MODIFY" },
                     user.Instructions.Cast<SSOData>().Select(d => d.GetString(KEYS.INSTRUCTION_TYPE)).OrderBy(t => t));
 
@@ -158,6 +160,11 @@ namespace Dorvinor.Tests
             IStorage storage = Open();
             Assert.NotNull(storage.IsValidUser("uid=operator", "OperatorPass1"));
             Assert.ThrowsAny<Exception>(() => storage.IsValidUser("uid=operator", "wrong"));
+            // The other LDAP types on the same directory: a name that merely holds the Novell root's name
+            // is still looked up, and a user entry the directory refuses to the operator is not reported as made.
+            Assert.NotNull(Open(user: "uid=admin,ou=Users," + Base, type: "NovellED").IsValidUser("uid=sysadmin", "SysadminPass1"));
+            foreach (string type in new[] { "NovellED", "IBMTivoli" })
+                Assert.Throws<LDAPException>(() => Open(user: "uid=operator", password: "OperatorPass1", type: type).CreateUser("uid=jdoe"));
 
             storage = Open("1");
             // Bits of AT_RightsGranted: 0x10000 add, 0x40000 delete.
