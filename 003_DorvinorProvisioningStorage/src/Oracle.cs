@@ -128,8 +128,11 @@ namespace Dorvinor.Provisioning.Storage
                 pcol.Add("orclaci", ORCLACI_ENTRY_DENYALL);
                 pcol.Add("orclaci", ORCLACI_ATTR_DENYALL);
 
-                if (LdapHelper.LdapAdd(ldap, strContainer + "," + m_strPeopleDN, pcol) == 68)
+                int ret = LdapHelper.LdapAdd(ldap, strContainer + "," + m_strPeopleDN, pcol);
+                if (ret == 68)
                     throw new UserAlreadyExistsException();
+                if (ret != LdapHelper.LDAP_SUCCESS)
+                    throw new LDAPException();
             }
             catch (UserAlreadyExistsException)
             {
@@ -204,7 +207,9 @@ namespace Dorvinor.Provisioning.Storage
 
         private string GetFullUserName(string strName, bool fAnonymous)
         {
-            if (strName.IndexOf(ORACLE_ROOT, StringComparison.CurrentCultureIgnoreCase) == -1)
+            // Only the root account itself (its first RDN value, e.g. "cn=orcladmin") is used as given.
+            string[] arrRdn = strName.Split(',')[0].Split('=');
+            if (string.Compare(arrRdn[arrRdn.Length - 1].Trim(), ORACLE_ROOT, true) != 0)
             {
                 strName = strName + "," + this.CheckUsersDir(strName, fAnonymous);
             }

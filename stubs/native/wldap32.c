@@ -21,6 +21,12 @@ LDAP *ldap_sslinit(const char *host, int port, int secure)
 	return ld;
 }
 
+/* libldap asserts on a missing result (a search that failed leaves none); wldap32 answers NULL. */
+LDAPMessage *ldap_first_entry(LDAP *ld, LDAPMessage *res)
+{
+	return res ? ((LDAPMessage *(*)(LDAP *, LDAPMessage *))dlsym(RTLD_NEXT, "ldap_first_entry"))(ld, res) : NULL;
+}
+
 static int real_get(LDAP *ld, int opt, void *out)
 {
 	return ((int (*)(LDAP *, int, void *))dlsym(RTLD_NEXT, "ldap_get_option"))(ld, opt, out);

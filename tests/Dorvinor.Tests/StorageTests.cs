@@ -100,6 +100,8 @@ namespace Dorvinor.Tests
             try
             {
                 Assert.True(storage.GetUser("jdoe").Exists);
+                // The operator may only read: the directory refuses the instruction, and the caller is told.
+                Assert.Throws<LDAPException>(() => Open(user: "uid=operator", password: "OperatorPass1").GetUser("jdoe").AddInstruction(Instruction(VALUE.INSTR_TYPE_DEL)));
                 SSOData add = Instruction(VALUE.INSTR_TYPE_ADD, KEYS.USERID, "jdoe01", KEYS.PASSWORD, "Pw1!", KEYS.THIRD_FIELD, "Sales");
                 SSOData modify = Instruction(VALUE.INSTR_TYPE_MOD, KEYS.PASSWORD, "Pw2!");
                 SSOData delete = Instruction(VALUE.INSTR_TYPE_DEL);
@@ -112,8 +114,6 @@ namespace Dorvinor.Tests
                 Assert.Equal("Pw1!", Decrypt("jdoe", read, KEYS.PASSWORD));
                 Assert.Equal("Sales", Decrypt("jdoe", read, KEYS.THIRD_FIELD));
                 Assert.Equal("Pw2!", Decrypt("jdoe", user.ReadInstruction(modify.Guid), KEYS.PASSWORD));
-                // The operator may only read: the directory refuses the instruction, and the caller is told.
-                Assert.Throws<LDAPException>(() => Open(user: "uid=operator", password: "OperatorPass1").GetUser("jdoe").AddInstruction(Instruction(VALUE.INSTR_TYPE_DEL)));
                 Assert.Equal(new[] { "ADD", "DELETE", "MODIFY" },
                     user.Instructions.Cast<SSOData>().Select(d => d.GetString(KEYS.INSTRUCTION_TYPE)).OrderBy(t => t));
 
@@ -163,7 +163,7 @@ namespace Dorvinor.Tests
             // The other LDAP types on the same directory: a name that merely holds the Novell root's name
             // is still looked up, and a user entry the directory refuses to the operator is not reported as made.
             Assert.NotNull(Open(user: "uid=admin,ou=Users," + Base, type: "NovellED").IsValidUser("uid=sysadmin", "SysadminPass1"));
-            foreach (string type in new[] { "NovellED", "IBMTivoli" })
+            foreach (string type in new[] { "NovellED", "IBMTivoli", "OracleID" })
                 Assert.Throws<LDAPException>(() => Open(user: "uid=operator", password: "OperatorPass1", type: type).CreateUser("uid=jdoe"));
 
             storage = Open("1");
