@@ -11,6 +11,14 @@ void SetLastError(uint32_t e) { last_error = e; }
    every other code page (CP_ACP included) is taken as Latin-1. */
 static int utf8(uint32_t cp) { return cp == 65001 || cp == 1200; }
 
+/* As on Windows, CP_UTF8 takes no flags but the one that rejects invalid characters. */
+static int badflags(uint32_t cp, uint32_t flags, uint32_t allowed)
+{
+	if (cp != 65001 || !(flags & ~allowed)) return 0;
+	SetLastError(1004); /* ERROR_INVALID_FLAGS */
+	return 1;
+}
+
 static int put(void *dst, int cap, int n, const void *src, int len)
 {
 	if (cap && n + len > cap) { SetLastError(122); return -1; } /* ERROR_INSUFFICIENT_BUFFER */
@@ -22,6 +30,7 @@ int WideCharToMultiByte(uint32_t cp, uint32_t flags, const uint16_t *w, int cw, 
 	const char *defchar, int *useddef)
 {
 	int i, n = 0, len;
+	if (badflags(cp, flags, 0x80)) return 0; /* WC_ERR_INVALID_CHARS */
 	if (cw < 0) for (cw = 0; w[cw++];);
 	for (i = 0; i < cw && n >= 0; i++) {
 		uint32_t c = w[i];
@@ -43,6 +52,7 @@ int WideCharToMultiByte(uint32_t cp, uint32_t flags, const uint16_t *w, int cw, 
 int MultiByteToWideChar(uint32_t cp, uint32_t flags, const unsigned char *mb, int cb, uint16_t *w, int cw)
 {
 	int i, n = 0, k;
+	if (badflags(cp, flags, 8)) return 0; /* MB_ERR_INVALID_CHARS */
 	if (cb < 0) cb = strlen((const char *)mb) + 1;
 	for (i = 0; i < cb && n >= 0; i++) {
 		uint32_t c = mb[i];
