@@ -339,7 +339,7 @@ namespace Dorvinor.Provisioning.Storage
 
 		/// <summary>
 		/// When the section has no PassKeyType, the value is looked up in the section that its
-		/// Section1 entry names. It is 0 if neither section has one.
+		/// Section1 entry names. It is 0 if neither section has one or that section is missing.
 		/// </summary>
 		private int GetPassKeyType(INIReader oReader, INISection s, string key)
 		{
@@ -356,7 +356,7 @@ namespace Dorvinor.Provisioning.Storage
 				}
 			}
 
-			if (s.Contains(key))
+			if (s != null && s.Contains(key))
 			{
 				try
 				{

@@ -54,6 +54,7 @@ namespace Dorvinor.Provisioning.Storage
                     {
                         // Alert user of algorithm setting and current system
                         string strNotAllowed = LocalizationManager.GetString("WebService~Error.Error_EncAlgNotAllowed");
+                        Encryption.CryptReleaseContext(hProv, 0);
                         throw new WebSrvException(strNotAllowed);
                     }
                 }

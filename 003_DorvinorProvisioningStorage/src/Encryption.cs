@@ -277,9 +277,9 @@ namespace Dorvinor.Provisioning.Storage
     			byte[] arrUnicode = rawData.MultibyteConvert( strRaw );
     	
     			uint nSize = (uint)arrUnicode.Length;
-    			// Reserves four times the plaintext length for the first call, whose returned
-    			// nSize sets the final buffer size.
-    			encryptedData = new byte[nSize * 4];
+    			// Reserves the plaintext length and one cipher block (as long as the IV) for the
+    			// padding of the first call, whose returned nSize sets the final buffer size.
+    			encryptedData = new byte[nSize + m_SizeIV];
     			uint nBufSize = (uint)encryptedData.Length;
     			// This first pass only learns the output length; its ciphertext is thrown away.
     			bWorked = Encryption.CryptEncrypt( hSymKey, IntPtr.Zero, true, 0, encryptedData, ref nSize, nBufSize );
@@ -342,7 +342,7 @@ namespace Dorvinor.Provisioning.Storage
                     else
                     {
                         nTempVal = SizeToEncrypt;
-                        Encryption.CryptEncrypt(theKey, IntPtr.Zero, false, 0, null, ref nTempVal, 0);
+                        Encryption.CryptEncrypt(theKey, IntPtr.Zero, true, 0, null, ref nTempVal, 0);
                         nBufferSize += nTempVal;
                     }
                     // sizeData is unsigned, so the subtraction also runs after the last chunk; the

@@ -174,12 +174,15 @@ namespace Dorvinor.Provisioning.Storage {
 		/// <param name="chunk_size">Size of the chunk.</param>
 		public void Add(string key, byte[] data, int chunk_size) {
 			// Splits data into chunks stored as key0, key1, ...; e.g. 10 bytes with chunk_size 4
-			// give key0 (4), key1 (4), key2 (2). Only the plain key is removed first, so leftover
-			// chunks from an earlier, longer value stay behind. Empty data stores nothing, and
-			// chunk_size must be positive or the loop never advances.
+			// give key0 (4), key1 (4), key2 (2). The plain key and the chunks of an earlier value
+			// are removed first. Empty data stores nothing, and chunk_size must be positive or the
+			// loop never advances.
 			string strKey = (key);
 			if (m_oHashTable.Contains(strKey)) {
 				m_oHashTable.Remove(strKey);
+			}
+			for (int i = 0; m_oHashTable.Contains(strKey + i.ToString()); i++) {
+				m_oHashTable.Remove(strKey + i.ToString());
 			}
 			int iKey = 0;
 			for (int i = 0; i < data.Length; ) {

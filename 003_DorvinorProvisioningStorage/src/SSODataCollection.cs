@@ -8,7 +8,7 @@ namespace Dorvinor.Provisioning.Storage {
 	public class SSODataCollection : IEnumerable {
 		/// <summary>
 		/// Orders entries by the decoded string of one key; an entry that lacks the key yields
-		/// null, and CompareTo then throws.
+		/// null, which sorts first.
 		/// </summary>
 		class SortByKey : IComparer {
 			string m_strKey;
@@ -20,7 +20,7 @@ namespace Dorvinor.Provisioning.Storage {
 				SSOData yy = (SSOData) y;
 				string xs = xx.GetString(m_strKey);
 				string ys = yy.GetString(m_strKey);
-				int retval = xs.CompareTo(ys);
+				int retval = String.Compare(xs, ys);
 				return retval;
 			}
 		}

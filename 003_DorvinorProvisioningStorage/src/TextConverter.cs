@@ -81,6 +81,10 @@ namespace Dorvinor.Provisioning.Storage {
 			iOutBytes = WideCharToMultiByte(this.iCodePage, WC_COMPOSITECHECK,
 				btUTFIn, strIn.Length, btMB, btMB.Length,
 				IntPtr.Zero, IntPtr.Zero);
+			// UTF-8 and some other code pages take no conversion flags and fail with them.
+			if (iOutBytes == 0)
+				iOutBytes = WideCharToMultiByte(this.iCodePage, 0, btUTFIn, strIn.Length, btMB, btMB.Length,
+					IntPtr.Zero, IntPtr.Zero);
 			
 			// Only the bytes actually written are returned; a failed conversion returns 0 and
 			// gives an empty array.
@@ -100,9 +104,12 @@ namespace Dorvinor.Provisioning.Storage {
 		/// <returns></returns>
 		public string UnicodeConvert(byte[] bIn) {
 			string strOut = null;
+			// One byte gives at most one UTF-16 unit, so bIn.Length units are room enough.
+			byte[] btUTF = new byte[bIn.Length * 2];
 
-			//convert to unicode
-			strOut = Encoding.Default.GetString(bIn);
+			//convert to unicode from the converter's code page
+			int iChars = MultiByteToWideChar(this.iCodePage, 0, bIn, bIn.Length, btUTF, bIn.Length);
+			strOut = Encoding.Unicode.GetString(btUTF, 0, iChars * 2);
 			return strOut;
 		}
 	}

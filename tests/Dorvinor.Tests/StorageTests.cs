@@ -102,8 +102,8 @@ namespace Dorvinor.Tests
                 Assert.True(storage.GetUser("jdoe").Exists);
                 // The operator may only read: the directory refuses the instruction, and the caller is told.
                 Assert.Throws<LDAPException>(() => Open(user: "uid=operator", password: "OperatorPass1").GetUser("jdoe").AddInstruction(Instruction(VALUE.INSTR_TYPE_DEL)));
-                SSOData add = Instruction(VALUE.INSTR_TYPE_ADD, KEYS.USERID, "jdoe01", KEYS.PASSWORD, "Pw1!", KEYS.THIRD_FIELD, "Sales");
-                SSOData modify = Instruction(VALUE.INSTR_TYPE_MOD, KEYS.PASSWORD, "Pw2!");
+                SSOData add = Instruction(VALUE.INSTR_TYPE_ADD, KEYS.USERID, "jdoe01", KEYS.PASSWORD, "Pw1!", KEYS.THIRD_FIELD, "Sales", KEYS.FOURTH_FIELD, "");
+                SSOData modify = Instruction(VALUE.INSTR_TYPE_MOD, KEYS.PASSWORD, "Pw2!", KEYS.THIRD_FIELD, "ab");
                 SSOData delete = Instruction(VALUE.INSTR_TYPE_DEL);
                 foreach (SSOData data in new[] { add, modify, delete })
                     user.AddInstruction(data);
@@ -113,7 +113,9 @@ namespace Dorvinor.Tests
                 Assert.Equal("jdoe01", Decrypt("jdoe", read, KEYS.USERID));
                 Assert.Equal("Pw1!", Decrypt("jdoe", read, KEYS.PASSWORD));
                 Assert.Equal("Sales", Decrypt("jdoe", read, KEYS.THIRD_FIELD));
+                Assert.Equal("", Decrypt("jdoe", read, KEYS.FOURTH_FIELD));
                 Assert.Equal("Pw2!", Decrypt("jdoe", user.ReadInstruction(modify.Guid), KEYS.PASSWORD));
+                Assert.Equal("ab", Decrypt("jdoe", user.ReadInstruction(modify.Guid), KEYS.THIRD_FIELD));
                 Assert.Equal(new[] { "ADD", "DELETE", "MODIFY" },
                     user.Instructions.Cast<SSOData>().Select(d => d.GetString(KEYS.INSTRUCTION_TYPE)).OrderBy(t => t));
 
@@ -126,6 +128,30 @@ namespace Dorvinor.Tests
             }
             Assert.False(storage.GetUser("jdoe").Exists);
             Assert.Empty(Ldap("ou=People," + Base, "(cn=jdoe)", "cn"));
+        }
+
+        [Fact]
+        public void InstructionDataIsReplacedSortedAndConverted()
+        {
+            // A second chunked value for a key replaces the first one.
+            SSOData data = new SSOData(Guid.NewGuid());
+            data.Add(KEYS.INSTRUCTION_KEY, new byte[300], 150);
+            data.Add(KEYS.INSTRUCTION_KEY, new byte[] { 1, 2, 3 }, 150);
+            Assert.Equal(new byte[] { 1, 2, 3 }, data.GetBytes(KEYS.INSTRUCTION_KEY));
+
+            // An entry without the sort key comes first.
+            var list = new SSODataCollection();
+            list.Add(data);
+            list.Add(Instruction(VALUE.INSTR_TYPE_ADD));
+            list.Sort(KEYS.INSTRUCTION_TYPE);
+            Assert.Same(data, list.Cast<SSOData>().First());
+
+            // Text goes to and from the converter's code page, UTF-8 included.
+            foreach (uint codePage in new uint[] { 1252, 65001 })
+            {
+                var converter = new TextConverter(codePage);
+                Assert.Equal("Caf\u00e9", converter.UnicodeConvert(converter.MultibyteConvert("Caf\u00e9")));
+            }
         }
 
         [Fact]
@@ -152,6 +178,9 @@ namespace Dorvinor.Tests
             Assert.True(intranet.HasThirdField);
             Assert.False(payroll.HasThirdField);
             Assert.True(payroll.HasUserId && payroll.HasPassword);
+            // No PassKeyType, and Section1 names a section that is not there.
+            var apps = new ApplicationCollection("[*Other Apps]\nSection1=Mail\n[Mail]\nIDCtrl=1\nSection1=Missing\n");
+            Assert.Equal(0, Assert.Single(apps.Cast<Application>()).PassKeyType);
         }
 
         [Fact]
