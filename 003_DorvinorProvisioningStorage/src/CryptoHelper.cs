@@ -34,7 +34,7 @@ namespace Dorvinor.Provisioning.Storage
             int nMajor = ver.Major;
             int nMinor = ver.Minor;
             // Windows Vista and Windows 2008 -- OK to try RSA/AES
-            if (nMajor >= VALUE.MAJOR_OS_VER && nMinor >= VALUE.MINOR_OS_VER)
+            if (nMajor > VALUE.MAJOR_OS_VER || (nMajor == VALUE.MAJOR_OS_VER && nMinor >= VALUE.MINOR_OS_VER))
             {
                 try
                 {
