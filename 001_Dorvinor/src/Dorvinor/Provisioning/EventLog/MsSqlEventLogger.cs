@@ -10,7 +10,7 @@ namespace Dorvinor.Provisioning.EventLog
 	/// <summary>
 	/// This class logs events from the Provisioning Manager in a remote MS Sql Server Database.
 	/// 
-	/// The following registry values are required under HKLM\Software\Dorvinor\ProvisioningManager\EventLog:
+	/// The following registry values are required under HKLM\Software\Dorvinor\PM\Server\EventLog:
 	///		Server: String containing the name of the server hosting the Database.
 	///		ConnectionString: String containing the connection to the Database.  The token %SERVER%
 	///			will be replaced with the actual server name that the Database resides on.
@@ -191,28 +191,28 @@ namespace Dorvinor.Provisioning.EventLog
 					
 					// Column ordinals follow the order of the AddColumn call above; reordering
 					// that list breaks every GetString index here.
-					if (!oReader.IsDBNull(2)) // In this type of the order this function is written!
-						oInfo.User				= oReader.GetString(2);
+					if (!oReader.IsDBNull(IDX_USER)) // In this type of the order this function is written!
+						oInfo.User				= oReader.GetString(IDX_USER);
 					
-					if (!oReader.IsDBNull(3)) // In this type of the order this function is written!
-						oInfo.Application		= oReader.GetString(3);
+					if (!oReader.IsDBNull(IDX_APPLICATION)) // In this type of the order this function is written!
+						oInfo.Application		= oReader.GetString(IDX_APPLICATION);
 
-					if (!oReader.IsDBNull(4))
-						oInfo.ExecuteDate		= oReader.GetSqlDateTime(4).Value;	
+					if (!oReader.IsDBNull(IDX_EXECUTE_DATE))
+						oInfo.ExecuteDate		= oReader.GetSqlDateTime(IDX_EXECUTE_DATE).Value;	
 					else
 						oInfo.ExecuteDate		= VALUE.NO_DATE;
 
-					if (!oReader.IsDBNull(5)) // In this type of the order this function is written!
-						oInfo.ProvisioningAgent	= oReader.GetString(5);
+					if (!oReader.IsDBNull(IDX_PROV_AGENT)) // In this type of the order this function is written!
+						oInfo.ProvisioningAgent	= oReader.GetString(IDX_PROV_AGENT);
 
-					if (!oReader.IsDBNull(6)) // In this type of the order this function is written!
-						oInfo.CommandGuid		= oReader.GetString(6);
+					if (!oReader.IsDBNull(IDX_CMD_GUID)) // In this type of the order this function is written!
+						oInfo.CommandGuid		= oReader.GetString(IDX_CMD_GUID);
 
 					LogItem oItem = new LogItem();
 					// TimeStamp and EventType are read without null checks, so rows with nulls in
 					// those columns throw.
-					oItem.TimeStamp	= oReader.GetSqlDateTime(0).Value;
-					oItem.EventType = (EventType) oReader.GetSqlInt32(1).Value;
+					oItem.TimeStamp	= oReader.GetSqlDateTime(IDX_TIME_STAMP).Value;
+					oItem.EventType = (EventType) oReader.GetSqlInt32(IDX_EVENT_TYPE).Value;
 					oItem.Info		= oInfo;
 
 					oItems.Add(oItem);

@@ -10,7 +10,7 @@ namespace Dorvinor.Provisioning.EventLog
 	/// <summary>
 	/// This class log events from the Provisioning Manager in a remote Oracle Database.
 	/// 
-	/// The following registry values are required under HKLM\Software\Dorvinor\ProvisioningManager\EventLog:
+	/// The following registry values are required under HKLM\Software\Dorvinor\PM\Server\EventLog:
 	///		Server: String in the format: (DESCRIPTION=(ADDRESS=(PROTOCOL=TCP)(HOST=hostname)(PORT=1521))(CONNECT_DATA=(SID=TestDB)))
 	///					This string is used as a valid datasource name (ADO) to make the connections to the Database.
 	///		ConnectionString: String containing the connection to the Database.
@@ -218,26 +218,26 @@ namespace Dorvinor.Provisioning.EventLog
 				{
 					LogItemInfo oInfo = new LogItemInfo();
 					
-					if (!oReader.IsDBNull(2))
-						oInfo.User = oReader.GetString(2); 
+					if (!oReader.IsDBNull(IDX_USER))
+						oInfo.User = oReader.GetString(IDX_USER); 
 					
-					if (!oReader.IsDBNull(3)) 
-						oInfo.Application = oReader.GetString(3);
+					if (!oReader.IsDBNull(IDX_APPLICATION)) 
+						oInfo.Application = oReader.GetString(IDX_APPLICATION);
 					
-					if (!oReader.IsDBNull(4))
-						oInfo.ExecuteDate = Convert.ToDateTime(oReader.GetString(4), CultureInfo.InvariantCulture);	
+					if (!oReader.IsDBNull(IDX_EXECUTE_DATE))
+						oInfo.ExecuteDate = Convert.ToDateTime(oReader.GetString(IDX_EXECUTE_DATE), CultureInfo.InvariantCulture);	
 					else
 						oInfo.ExecuteDate = VALUE.NO_DATE;
 				
-					if (!oReader.IsDBNull(5))
-						oInfo.ProvisioningAgent = oReader.GetString(5);
+					if (!oReader.IsDBNull(IDX_PROV_AGENT))
+						oInfo.ProvisioningAgent = oReader.GetString(IDX_PROV_AGENT);
 					
-					if (!oReader.IsDBNull(6))
-						oInfo.CommandGuid = oReader.GetString(6);
+					if (!oReader.IsDBNull(IDX_CMD_GUID))
+						oInfo.CommandGuid = oReader.GetString(IDX_CMD_GUID);
 
 					LogItem oItem = new LogItem();
-					oItem.TimeStamp	= Convert.ToDateTime(oReader.GetString(0), CultureInfo.InvariantCulture) ;
-					oItem.EventType = (EventType) Convert.ToInt32(oReader.GetString(1) );
+					oItem.TimeStamp	= Convert.ToDateTime(oReader.GetString(IDX_TIME_STAMP), CultureInfo.InvariantCulture) ;
+					oItem.EventType = (EventType) Convert.ToInt32(oReader.GetString(IDX_EVENT_TYPE) );
 					oItem.Info		= oInfo;
 
 					oItems.Add(oItem);
