@@ -209,7 +209,7 @@ namespace Dorvinor.Provisioning.Storage
 			{
 				// Only this one COM error code becomes UserAlreadyExistsException; any other
 				// COMException from the commit is thrown on as it is.
-				if (exc.ErrorCode == -2147019886)
+				if (exc.ErrorCode == LDAP.ADS_ALREADY_EXIST)
 				{
 					throw new UserAlreadyExistsException();
 				}
@@ -1067,7 +1067,6 @@ namespace Dorvinor.Provisioning.Storage
                 LdapHelper.Disconnect(pLdap);
                 this.m_uImpersonated.Undo();
 
-                new SortedList();
                 string strAGuid = String.Empty;
                 string strGuid = String.Empty;
                 RightsCollection rCollection = new RightsCollection();

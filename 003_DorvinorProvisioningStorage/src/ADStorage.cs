@@ -539,7 +539,7 @@ namespace Dorvinor.Provisioning.Storage
                     m_uImpersonated.Undo();
 
                     // this exception means its already enrolled
-                    if (cex.ErrorCode == -2147019886)
+                    if (cex.ErrorCode == LDAP.ADS_ALREADY_EXIST)
                     {
                         throw new UserAlreadyExistsException();
                     }         
@@ -1283,17 +1283,17 @@ namespace Dorvinor.Provisioning.Storage
            
                 foreach (SearchCriteria criterion in criteria)
                 {
-                    SearchByUserId crit1;
+                    SearchByUserId userIdCrit;
                     if (criterion is SearchByUserId)
                     {
-                        crit1 = criterion as SearchByUserId;
-                        string id = crit1.UserId;
+                        userIdCrit = criterion as SearchByUserId;
+                        string id = userIdCrit.UserId;
 
                         if (!string.IsNullOrEmpty(id))
                         {
                             id = EscapeName(GetUserContainerName(id, m_bPrependDomain));
 
-                            if (crit1.SubstringMatch)
+                            if (userIdCrit.SubstringMatch)
                             {
                                 id = '*' + id + '*';
                             }
@@ -1305,8 +1305,8 @@ namespace Dorvinor.Provisioning.Storage
                     }
                     else if (criterion is SearchByLogons)
                     {
-                        SearchByLogons crit4 = criterion as SearchByLogons;
-                        foreach (string a in crit4.Applications)
+                        SearchByLogons logonsCrit = criterion as SearchByLogons;
+                        foreach (string a in logonsCrit.Applications)
                         {
                             apps.Add(a);
                         }
@@ -1640,7 +1640,7 @@ namespace Dorvinor.Provisioning.Storage
         /// </returns>
         public override ApplicationCollection GetApplicationList(string path)
         {
-            return GetApplicationList(path, (string)null);
+            return GetApplicationList(path, null);
         }
 
         /// <summary>
@@ -1693,7 +1693,7 @@ namespace Dorvinor.Provisioning.Storage
                 return tmp;
             }
 
-            string GetError = LocalizationManager.GetString("Storage~Error.MissingEntlist");
+            string strError = LocalizationManager.GetString("Storage~Error.MissingEntlist");
             try
             {
                 ApplicationCollection apps = new ApplicationCollection();
@@ -1720,7 +1720,7 @@ namespace Dorvinor.Provisioning.Storage
                             MoveUpTheTree(ref strPath, pstrDefault);
                             if (strPath.Length <= 0)
                             {
-                                throw new RepositoryConfigurationException(GetError);
+                                throw new RepositoryConfigurationException(strError);
                             }
                             ds.SearchRoot = new DirectoryEntry(m_strServerQualified + strPath);
                             oResult = ds.FindOne();
@@ -1729,7 +1729,7 @@ namespace Dorvinor.Provisioning.Storage
 
                     if (oResult == null)
                     {                    
-                        throw new RepositoryConfigurationException(GetError);
+                        throw new RepositoryConfigurationException(strError);
                     }
                 }
 
@@ -1738,7 +1738,6 @@ namespace Dorvinor.Provisioning.Storage
                     string strData = oResult.Properties["vGOConfigData"][0] as string;
                     if (!string.IsNullOrEmpty(strData))
                     {
-                        string.IsNullOrEmpty(oResult.Path);
                         ApplicationCollection tmpapps = new ApplicationCollection(strData);
                         apps.Add(tmpapps);
                         tmpapps.Clear(); // help GC
@@ -1749,13 +1748,11 @@ namespace Dorvinor.Provisioning.Storage
                     ds.SearchScope = SearchScope.Subtree;
                     SearchResultCollection oResults = ds.FindAll();
 
-                    foreach (SearchResult score in oResults)
+                    foreach (SearchResult result in oResults)
                     {
-                        string strData = score.Properties["vGOConfigData"][0] as string;
+                        string strData = result.Properties["vGOConfigData"][0] as string;
                         if (!string.IsNullOrEmpty(strData))
                         {
-                            string.IsNullOrEmpty(score.Path);
-
                             ApplicationCollection tmpapps = new ApplicationCollection(strData);
                             apps.Add(tmpapps);
                             tmpapps.Clear(); // help GC
@@ -1815,28 +1812,28 @@ namespace Dorvinor.Provisioning.Storage
 
                     //MSDN's recommendation is that:   any " ", "#",  "+",  ",",  "\",  
                     //                                "<",  ">",  ";"  and  "\0"  need to be escaped
-                    StringBuilder sb1 = new StringBuilder(EscapeUserName(fullname));
-                    for (int nPos = 0; nPos < sb1.Length; nPos++)
+                    StringBuilder sb = new StringBuilder(EscapeUserName(fullname));
+                    for (int nPos = 0; nPos < sb.Length; nPos++)
                     {
-                        char ch = sb1[nPos];
+                        char ch = sb[nPos];
                         if (ch == '\\')
                         {
                             int temp = nPos + 1;
-                            if ((temp < sb1.Length) && sb1[temp] == ',')
+                            if ((temp < sb.Length) && sb[temp] == ',')
                             {
-                                sb1.Remove(nPos, 1);
-                                sb1[nPos] = ' ';
+                                sb.Remove(nPos, 1);
+                                sb[nPos] = ' ';
                             }
                         }
                       }
-                    logonName = sb1.ToString();
+                    logonName = sb.ToString();
                 }
                 else 
                 { 
-                    string strDenome = GetUserNameFilter(logonName, logonDomain);
+                    string strFilter = GetUserNameFilter(logonName, logonDomain);
                     foreach (string s in m_UserPath)
                     {
-                        IntPtr resultset =  LdapHelper.SearchAD(ldap, s, (int)SearchScope.OneLevel, strDenome, new string[2] {"sAMAccountName", "CN"}, false);
+                        IntPtr resultset =  LdapHelper.SearchAD(ldap, s, (int)SearchScope.OneLevel, strFilter, new string[2] {"sAMAccountName", "CN"}, false);
                         IntPtr theData;
                         if (resultset != IntPtr.Zero)
                         {

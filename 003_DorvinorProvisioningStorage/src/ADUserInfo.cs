@@ -23,7 +23,7 @@ namespace Dorvinor.Provisioning.Storage
         private string m_strName = String.Empty;
         private string m_strUPN = String.Empty;
         private string m_strSAMAccountName = String.Empty;
-        private uint m_strSAMAccountType = 0;
+        private uint m_nSAMAccountType = 0;
         private string m_strDN = String.Empty;
         private string m_strDomain = String.Empty;
         #endregion
@@ -57,7 +57,7 @@ namespace Dorvinor.Provisioning.Storage
 
         public uint SAMAccountType
         {
-            get { return m_strSAMAccountType; }
+            get { return m_nSAMAccountType; }
         }
 
         public string DistinguishedName
@@ -131,7 +131,7 @@ namespace Dorvinor.Provisioning.Storage
                     if (oResult.Properties.Contains(ATTR_SAMACCOUNTNAME))
                         oUserInfo.m_strSAMAccountName = oResult.Properties[ATTR_SAMACCOUNTNAME][0] as String;
                     if (oResult.Properties.Contains(ATTR_SAMACCOUNTTYPE))
-                        oUserInfo.m_strSAMAccountType = Convert.ToUInt32(oResult.Properties[ATTR_SAMACCOUNTTYPE][0]);
+                        oUserInfo.m_nSAMAccountType = Convert.ToUInt32(oResult.Properties[ATTR_SAMACCOUNTTYPE][0]);
 
                     int nAtIndex = oUserInfo.UniversalPrincipalName.LastIndexOf('@');
 

@@ -308,7 +308,7 @@ namespace Dorvinor.Provisioning.Storage
 				// Find User context
 				foreach (string searchPath in m_scUserPath)
 				{
-					oResults = LdapHelper.SearchLDAP(oLdap, searchPath, 1, filter, new string [] {GetUserObjectPrefix()}, false);
+					oResults = LdapHelper.SearchLDAP(oLdap, searchPath, LDAP.LDAP_SCOPE_ONELEVEL, filter, new string [] {GetUserObjectPrefix()}, false);
 					if (!oResults.Equals(IntPtr.Zero))
 					{
 						nCount = LdapHelper.GetEntryCount(oLdap, oResults);
@@ -573,7 +573,7 @@ namespace Dorvinor.Provisioning.Storage
 				string strNewRoot = "ou=vgoLocator," + strSearchRoot;
 				try
 				{
-					IntPtr ldapSearch = LdapHelper.SearchLDAP(ldap, strNewRoot, 1, strObjectName, new string [2] {"vGoLocatorAttribute", "CN"}, false);
+					IntPtr ldapSearch = LdapHelper.SearchLDAP(ldap, strNewRoot, LDAP.LDAP_SCOPE_ONELEVEL, strObjectName, new string [2] {"vGoLocatorAttribute", "CN"}, false);
 					if (ldapSearch == IntPtr.Zero)
 					{
 						MoveUpTheTree(ref strSearchRoot, strDefaultNamingContext);
@@ -640,7 +640,7 @@ namespace Dorvinor.Provisioning.Storage
 					// Takes every child of the first vgoLocator found while walking up, and stops
 					// at that level without merging higher ones. The first value is always kept;
 					// later empty values are skipped.
-					ldapSearch = LdapHelper.SearchLDAP(ldap, searchRoot, 1, "(objectClass=*)", new string[1] { "vGoLocatorAttribute" }, false);
+					ldapSearch = LdapHelper.SearchLDAP(ldap, searchRoot, LDAP.LDAP_SCOPE_ONELEVEL, "(objectClass=*)", new string[1] { "vGoLocatorAttribute" }, false);
 					if (ldapSearch == IntPtr.Zero)
 					{
 						MoveUpTheTree(ref strNewRoot, strDefaultNamingContext);
@@ -729,11 +729,9 @@ namespace Dorvinor.Provisioning.Storage
 
 			ArrayList tmpArVgoLocatorAttribute = LocateByLocator(ldap, strNewRoot, strSearchRoot);
 						
-			string tmpVgoLocatorAttribute;
 			foreach (string locator in tmpArVgoLocatorAttribute)
 			{
-				tmpVgoLocatorAttribute = locator;
-				CheckPathAdd(ldap, tmpVgoLocatorAttribute, ref arPath);
+				CheckPathAdd(ldap, locator, ref arPath);
 			}
 		}
 
@@ -817,7 +815,7 @@ namespace Dorvinor.Provisioning.Storage
 				{
 					try
 					{
-						oResults = LdapHelper.SearchLDAP(ldap, searchDN, 2, strFilter, null, false);
+						oResults = LdapHelper.SearchLDAP(ldap, searchDN, LDAP.LDAP_SCOPE_SUBTREE, strFilter, null, false);
 					}
 					catch (Exception exc)
 					{
@@ -925,7 +923,7 @@ namespace Dorvinor.Provisioning.Storage
 			return ret;
 		}
 	
-		public void GetPermitionRights(IntPtr ldap, string strGUID, ref RightsCollection rCollection)
+		public void GetPermissionRights(IntPtr ldap, string strGUID, ref RightsCollection rCollection)
 		{
 			string strConfigData = string.Empty;
 			string strLookForType = string.Empty;
@@ -935,7 +933,7 @@ namespace Dorvinor.Provisioning.Storage
 			string strFilter1 = "vGOConfigType=ProvisioningRights";
 			try
 			{
-				results = LdapHelper.SearchLDAP(ldap, sDNPath, 2, strFilter1, new string [] {"vGOConfigData"}, false);
+				results = LdapHelper.SearchLDAP(ldap, sDNPath, LDAP.LDAP_SCOPE_SUBTREE, strFilter1, new string [] {"vGOConfigData"}, false);
 				if (results == IntPtr.Zero)
 				{
 					return;
@@ -976,7 +974,7 @@ namespace Dorvinor.Provisioning.Storage
 				int count = 0;
 				try
 				{
-					results = LdapHelper.SearchLDAP(ldap, strSearchDN, 2, strLookForType, new string [] {"OU","vGOConfigData"}, false);
+					results = LdapHelper.SearchLDAP(ldap, strSearchDN, LDAP.LDAP_SCOPE_SUBTREE, strLookForType, new string [] {"OU","vGOConfigData"}, false);
 					if (results == IntPtr.Zero)
 					{
 						break;
@@ -1027,7 +1025,7 @@ namespace Dorvinor.Provisioning.Storage
 			int count = 0;
 			try
 			{
-				results = LdapHelper.SearchLDAP(ldap, sDNPath, 2, strFilter1, new string [] {"vGOConfigData"}, false);
+				results = LdapHelper.SearchLDAP(ldap, sDNPath, LDAP.LDAP_SCOPE_SUBTREE, strFilter1, new string [] {"vGOConfigData"}, false);
 				if (results == IntPtr.Zero)
 				{
 					return;
@@ -1165,7 +1163,7 @@ namespace Dorvinor.Provisioning.Storage
 			{
 				// Scope 0 reads only the vgoentlist object itself. Its handle is passed straight
 				// to GetValue.
-				ldapSearch = LdapHelper.SearchLDAP(ldap, searchRoot, 0, "(objectClass=*)" , new string [1] {"vGOConfigData"}, false);
+				ldapSearch = LdapHelper.SearchLDAP(ldap, searchRoot, LDAP.LDAP_SCOPE_BASE, "(objectClass=*)" , new string [1] {"vGOConfigData"}, false);
 				if (ldapSearch == IntPtr.Zero)
 				{
 					throw new RepositoryConfigurationException(errMsg);
@@ -1468,7 +1466,7 @@ namespace Dorvinor.Provisioning.Storage
 			RightsCollection rCollection = new RightsCollection();
 
 			GetCOAppGuid(ldap, out strGUID, strAppName);
-			GetPermitionRights(ldap, strGUID, ref rCollection);
+			GetPermissionRights(ldap, strGUID, ref rCollection);
 			LdapHelper.Disconnect(ldap);
 			return rCollection.Rights;
 		}
@@ -1524,7 +1522,7 @@ namespace Dorvinor.Provisioning.Storage
 			string strFilter1 = "vGOConfigType=ProvisioningRights";
 			try
 			{
-				results = LdapHelper.SearchLDAP(ldap, sDNPath, 2, strFilter1, new string [] {"OU","vGOConfigData"}, false);
+				results = LdapHelper.SearchLDAP(ldap, sDNPath, LDAP.LDAP_SCOPE_SUBTREE, strFilter1, new string [] {"OU","vGOConfigData"}, false);
 				if (results == IntPtr.Zero)
 				{
 					return ret;
@@ -1630,7 +1628,7 @@ namespace Dorvinor.Provisioning.Storage
 			string[] attrValues;
 			try
 			{
-				ldapSearch = LdapHelper.SearchLDAP(ldap, strPath, 0, "(objectClass=*)" , new string [1] {strAttr}, false);
+				ldapSearch = LdapHelper.SearchLDAP(ldap, strPath, LDAP.LDAP_SCOPE_BASE, "(objectClass=*)" , new string [1] {strAttr}, false);
 				if (ldapSearch == IntPtr.Zero)
 				{
 					errMsg = LocalizationManager.GetString("Storage~Error.MissingGroup");

@@ -96,8 +96,7 @@ namespace Dorvinor.Provisioning.Storage
 				case "NovellED":
 					return new NovellLdapStorage(oValues, asID);
 				default:
-					string text = "Missing or invalid setting: StorageType";
-					throw new RepositoryConfigurationException(text);
+					throw new RepositoryConfigurationException("Missing or invalid setting: StorageType");
 			}
 		}
 
@@ -263,8 +262,7 @@ namespace Dorvinor.Provisioning.Storage
             {
                 if (m_DirName == "None")
                 {
-                    string text = LocalizationManager.GetString("WebService~Error.InvalidStorage");
-                    throw new RepositoryConfigurationException(text);
+                    throw new RepositoryConfigurationException(LocalizationManager.GetString("WebService~Error.InvalidStorage"));
                 }
                 if (m_DirName == "ADAM" || m_DirName == "AD")
                 {
@@ -600,7 +598,7 @@ namespace Dorvinor.Provisioning.Storage
         /// </summary>
         public static Server ConnectToServer(ArrayList arServer, string strAdUser, string strAdPass, bool bUseSSL)
 		{
-			IntPtr intPtr = IntPtr.Zero;
+			IntPtr ldap = IntPtr.Zero;
             Server resultServer = new Server();
 
             if (strAdUser == null )
@@ -615,13 +613,13 @@ namespace Dorvinor.Provisioning.Storage
 
 			foreach (Server server in arServer)
 			{
-				intPtr = LdapHelper.Connect(server.strServer, server.iPort, bUseSSL, strAdUser, strAdPass );
-				if (intPtr != IntPtr.Zero)
+				ldap = LdapHelper.Connect(server.strServer, server.iPort, bUseSSL, strAdUser, strAdPass );
+				if (ldap != IntPtr.Zero)
 				{
 					resultServer.strServer = server.strServer;
 					resultServer.iPort = server.iPort;
 					resultServer.strServerQualified = "LDAP://" + server.strServer + ":" + server.iPort + "/";
-					resultServer.intPtr = intPtr;
+					resultServer.intPtr = ldap;
 					return resultServer;
 				}
 			}
@@ -630,18 +628,18 @@ namespace Dorvinor.Provisioning.Storage
 
 		public static Server ConnectToServer(ArrayList arServer, bool bUseSSL)
 		{
-			IntPtr intPtr = IntPtr.Zero;
+			IntPtr ldap = IntPtr.Zero;
             Server resultServer = new Server();
 
             foreach (Server server in arServer)
 			{
-				intPtr = LdapHelper.Connect(server.strServer, server.iPort, bUseSSL );
-				if (intPtr != IntPtr.Zero)
+				ldap = LdapHelper.Connect(server.strServer, server.iPort, bUseSSL );
+				if (ldap != IntPtr.Zero)
 				{
 					resultServer.strServer = server.strServer;
 					resultServer.iPort = server.iPort;
 					resultServer.strServerQualified = "LDAP://" + server.strServer + ":" + server.iPort + "/";
-					resultServer.intPtr = intPtr;
+					resultServer.intPtr = ldap;
 					return resultServer;
 				}
 			}
@@ -650,18 +648,18 @@ namespace Dorvinor.Provisioning.Storage
 
         public static Server ConnectToServerLDAP(ArrayList arServer, bool bUseSSL)
 		{
-			IntPtr intPtr = IntPtr.Zero;
+			IntPtr ldap = IntPtr.Zero;
             Server resultServer = new Server();
 
             foreach (Server server in arServer)
 			{
-				intPtr = LdapHelper.ConnectAnonymous(server.strServer, server.iPort, bUseSSL);
-				if (intPtr != IntPtr.Zero)
+				ldap = LdapHelper.ConnectAnonymous(server.strServer, server.iPort, bUseSSL);
+				if (ldap != IntPtr.Zero)
 				{
 					resultServer.strServer = server.strServer;
 					resultServer.iPort = server.iPort;
 					resultServer.strServerQualified = "LDAP://" + server.strServer + ":" + server.iPort + "/";
-					resultServer.intPtr = intPtr;
+					resultServer.intPtr = ldap;
 					return resultServer;
 				}
 			}
@@ -670,18 +668,18 @@ namespace Dorvinor.Provisioning.Storage
 
         public static Server ConnectToADAM(ArrayList arServer, string strUserName, string strPassword, string strDomain, bool bUseSSL)
 		{
-			IntPtr intPtr = IntPtr.Zero;
+			IntPtr ldap = IntPtr.Zero;
             Server resultServer = new Server();
 
             foreach (Server server in arServer)
 			{
-				intPtr = LdapHelper.ConnectADAM(server.strServer, server.iPort, strUserName, strPassword, strDomain, bUseSSL) ;
-				if (intPtr != IntPtr.Zero)
+				ldap = LdapHelper.ConnectADAM(server.strServer, server.iPort, strUserName, strPassword, strDomain, bUseSSL) ;
+				if (ldap != IntPtr.Zero)
 				{
 					resultServer.strServer = server.strServer;
 					resultServer.iPort = server.iPort;
 					resultServer.strServerQualified = "LDAP://" + server.strServer + ":" + server.iPort + "/";
-					resultServer.intPtr = intPtr;
+					resultServer.intPtr = ldap;
 					return resultServer;
 				}
 			}
@@ -856,14 +854,14 @@ namespace Dorvinor.Provisioning.Storage
                 strUser += "@" + System.DirectoryServices.ActiveDirectory.Domain.GetComputerDomain().Name;
             }
 
-            bool isEmpty = false;
+            bool bStringSid = false;
             IntPtr secID = IntPtr.Zero;
-            // A string starting with "S-" is first tried as a SID string. If that works, isEmpty
+            // A string starting with "S-" is first tried as a SID string. If that works, bStringSid
             // is true and the SID came from ConvertStringSidToSid, so it needs a different release
             // than memory from AllocHGlobal.
-            if (strUser.StartsWith(SID_PREFIX) && ConvertStringSidToSid(strUser, out secID)) isEmpty = true;
+            if (strUser.StartsWith(SID_PREFIX) && ConvertStringSidToSid(strUser, out secID)) bStringSid = true;
 
-            if (!isEmpty)
+            if (!bStringSid)
             {
                 // get the size of the SID
                 int secIDSize = 0, domSize = 0, sidUse = 0;
@@ -903,10 +901,10 @@ namespace Dorvinor.Provisioning.Storage
             explicit_access.trustee_form = 0;
             explicit_access.trustee_type = 1;
             explicit_access.name = secID;
-            explicit_access.access_permissions = 0x000f01ff;
+            explicit_access.access_permissions = LDAP.AD_FULL_ACCESS;
             explicit_access.inheritance = 0x3;
 
-            LdapHelper.ACE res = new LdapHelper.ACE(GCHandle.Alloc(explicit_access, GCHandleType.Pinned), secID, isEmpty);
+            LdapHelper.ACE res = new LdapHelper.ACE(GCHandle.Alloc(explicit_access, GCHandleType.Pinned), secID, bStringSid);
             return res;
         }
 
@@ -953,7 +951,7 @@ namespace Dorvinor.Provisioning.Storage
             // Matches a userPrincipalName of user@domain or user@domain.*, or a sAMAccountName
             // whose sAMAccountType has this normal-user value.
             return string.Format("( | ({2}={0}@{1}) ({2}={0}@{1}.*) ( & ({3}={0}) ({4}={5}) ) )", EscapeName(strUserName ?? string.Empty), EscapeName(strDomain ?? string.Empty),
-                "userPrincipalName", "sAMAccountName", "sAMAccountType", 805306368
+                "userPrincipalName", "sAMAccountName", "sAMAccountType", LDAP.LDAP_SAM_USER_OBJECT
             );
         }
 		#endregion DirectoryEntry

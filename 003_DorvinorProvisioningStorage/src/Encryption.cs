@@ -193,17 +193,17 @@ namespace Dorvinor.Provisioning.Storage
             }
             else
             {
-                bool bQuit = true;
+                bool bContinue = true;
                 uint nOffset = 0;
                 uint nEncOffset = 0;
                 uint nTempSize = 0;
                 // Loop order copies a chunk, encrypts it in place, appends the ciphertext at
                 // nEncOffset, then advances both offsets; a trailing partial chunk ends the loop.
-                while (bQuit)
+                while (bContinue)
                 {
                     if (sizeData < SizeToEncrypt)
                     {
-                        bQuit = false;
+                        bContinue = false;
                         if (sizeData > 0)
                         {
                             Array.Copy(DataToEncrypt, nOffset, tempKey, 0, sizeData);
@@ -273,8 +273,8 @@ namespace Dorvinor.Provisioning.Storage
     		// Encrypt the extrae fields (if any)
     		if (bWorked)
     		{
-    			TextConverter rawData = new TextConverter();
-    			byte[] arrUnicode = rawData.MultibyteConvert( strRaw );
+    			TextConverter tc = new TextConverter();
+    			byte[] arrUnicode = tc.MultibyteConvert( strRaw );
     	
     			uint nSize = (uint)arrUnicode.Length;
     			// Reserves the plaintext length and one cipher block (as long as the IV) for the
@@ -325,13 +325,13 @@ namespace Dorvinor.Provisioning.Storage
             }
             else
             {
-                bool bQuit = true;
+                bool bContinue = true;
                 uint nTempVal = 0;
-                while (bQuit)
+                while (bContinue)
                 {
                     if (sizeData < SizeToEncrypt)
                     {
-                        bQuit = false;
+                        bContinue = false;
                         if (sizeData > 0)
                         {
                             nTempVal = sizeData;
@@ -372,7 +372,7 @@ namespace Dorvinor.Provisioning.Storage
 
 
             // The first two random bytes are overwritten with the version value 1.
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < SIZE_CRYPT_VER; i++)
                 m_arrInstructionKey[i] = 1;
 
             // Encrypt and export the key
@@ -382,13 +382,13 @@ namespace Dorvinor.Provisioning.Storage
             bool bWorked = CryptImportKey(m_hProvider, m_arrPublicKey, (uint)m_arrPublicKey.Length, IntPtr.Zero, CRYPT_NO_SALT, ref hPublicKey);
             uint val = 0;
             uint valSize = 4; // Size of KP_BLOCKLEN
-            bWorked = CryptGetKeyParam(hPublicKey, (uint)KP_BLOCKLEN, ref val, ref valSize, 0);
+            bWorked = CryptGetKeyParam(hPublicKey, KP_BLOCKLEN, ref val, ref valSize, 0);
             if (bWorked)
             {
                 // KP_BLOCKLEN is the returned block size in bits
                 // We're encrypting data in two parts, so we only
                 // use the first half of it right now.
-                uint nSizeToEncrypt = ((uint)(val / 8 / 2));
+                uint nSizeToEncrypt = val / 8 / 2;
                 uint nBufferSize = GetFinalBufferSize(nSizeToEncrypt, m_arrInstructionKey, hPublicKey);
                 m_arrEncryptedInstructionKey = EncryptData(nSizeToEncrypt, m_arrInstructionKey, hPublicKey, nBufferSize);
             }

@@ -139,8 +139,7 @@ namespace Dorvinor.Provisioning.Storage
                 // attempt to create the user
                 ldapResult = LdapHelper.LdapAdd(hDir, strUserCN + ',' + m_strPeopleDN, nvc);
 
-                // 68 is LDAP_ALREADY_EXISTS
-                if (ldapResult == 68)
+                if (ldapResult == LDAP.LDAP_ALREADY_EXIST)
                 {
                     throw new UserAlreadyExistsException();
                 }
@@ -153,8 +152,7 @@ namespace Dorvinor.Provisioning.Storage
             {
                 LdapHelper.Disconnect(hDir);
 
-                // 68 is LDAP_ALREADY_EXISTS
-                if (ldapResult == 68)
+                if (ldapResult == LDAP.LDAP_ALREADY_EXIST)
                 {
                     throw new UserAlreadyExistsException();
                 }
@@ -163,9 +161,7 @@ namespace Dorvinor.Provisioning.Storage
             }
 
             LdapHelper.Disconnect(hDir);
-            IBMLdapUser u = new IBMLdapUser(username, strUserCN + ',' + m_strPeopleDN, this);
-
-            return u;
+            return new IBMLdapUser(username, strUserCN + ',' + m_strPeopleDN, this);
         }
         public IUser GetUser(string username)
         {
@@ -176,10 +172,7 @@ namespace Dorvinor.Provisioning.Storage
 
             // The DN is built from m_strContainerName, which GetUserBase is expected to set.
             string strDN = "CN=" + EscapeUserName(m_strContainerName) + "," + m_strPeopleDN;
-            IBMLdapUser u = new IBMLdapUser(username, strDN, this);
-
-
-            return u;
+            return new IBMLdapUser(username, strDN, this);
         }
         #endregion
 
@@ -253,35 +246,34 @@ namespace Dorvinor.Provisioning.Storage
         #region IValidation
         public bool IsValidGroup(string strName, string strGroup)
         {
-            string strfilterredName1 = "";
-            String strName2 = strName.ToLower().Trim();
-            string[] temp;
+            string strFilteredName = "";
+            String strLowerName = strName.ToLower().Trim();
+            string[] arrWords;
             // Spaces are removed only when the name contains one; the lower-cased form is used
             // only in that case.
-            temp = strName2.Split(' ');
-            if (temp.Length > 1)
+            arrWords = strLowerName.Split(' ');
+            if (arrWords.Length > 1)
             {
-                foreach (string token in temp)
+                foreach (string token in arrWords)
                 {
-                    strfilterredName1 += token;
+                    strFilteredName += token;
                 }
             }
             else
             {
-                strfilterredName1 = strName;
+                strFilteredName = strName;
             }
 
-            String strFilter = strfilterredName1;
-            string[] strName1;
+            string[] arrParts;
             // Expects "attr=value"; a name without '=' makes index 1 out of range.
-            strName1 = strFilter.Split('=');
+            arrParts = strFilteredName.Split('=');
             // A root user counts as being in any group.
-            if (string.Compare(strName1[1].Trim(), IBM_ROOT, true) == 0)
+            if (string.Compare(arrParts[1].Trim(), IBM_ROOT, true) == 0)
             {
                 return true;
             }
            
-            return base.IsValidLdapGroup(strfilterredName1, strGroup, "member");
+            return base.IsValidLdapGroup(strFilteredName, strGroup, "member");
 
            
         }

@@ -447,8 +447,8 @@ namespace Dorvinor.Provisioning.Storage {
 			if(ldap == IntPtr.Zero)  return IntPtr.Zero;
 
 			IntPtr pValue = IntPtr.Zero;
-			pValue                        = new IntPtr(3);
-			ret = ldap_set_option(ldap, 0x11, ref pValue);			// LDAP_OPT_VERSION
+			pValue                        = new IntPtr(LDAP.LDAP_PROTOCOL_VERSION3);
+			ret = ldap_set_option(ldap, LDAP.LDAP_OPT_PROTOCOL_VERSION, ref pValue);
 			if (ret!= LDAP_SUCCESS) {
 				Disconnect(ldap);
 				return IntPtr.Zero;
@@ -462,7 +462,7 @@ namespace Dorvinor.Provisioning.Storage {
 
 			if(bUseSSL) {
 				pValue = IntPtr.Zero;
-				ret = ldap_get_option(ldap, 0xA, out pValue);			// LDAP_OPT_SSL
+				ret = ldap_get_option(ldap, LDAP.LDAP_OPT_SSL, out pValue);
 				if(ret!=LDAP_SUCCESS) {
 					Disconnect(ldap);
 					return IntPtr.Zero;
@@ -471,7 +471,7 @@ namespace Dorvinor.Provisioning.Storage {
 				// is left alone.
 				if(pValue==IntPtr.Zero) {
 					pValue = new IntPtr(1);
-					ret = ldap_set_option(ldap, 0xA, ref pValue);
+					ret = ldap_set_option(ldap, LDAP.LDAP_OPT_SSL, ref pValue);
 					if(ret!=LDAP_SUCCESS) {
 						Disconnect(ldap);
 						return IntPtr.Zero;
@@ -498,7 +498,7 @@ namespace Dorvinor.Provisioning.Storage {
 
 			// Null dn and credentials with negotiate auth binds as the calling process's Windows
 			// identity.
-			ret = ldap_bind_s(ldap, IntPtr.Zero, IntPtr.Zero, 0x0486/*LDAP_AUTH_SASL|LDAP_AUTH_OTHERKIND|LDAP_AUTH_NEGOTIATE*/);
+			ret = ldap_bind_s(ldap, IntPtr.Zero, IntPtr.Zero, LDAP.LDAP_AUTH_NEGOTIATE);
 
 			
 			if (ret != LDAP_SUCCESS) {
@@ -542,7 +542,7 @@ namespace Dorvinor.Provisioning.Storage {
 			identity.flags = SEC_WINNT_AUTH_IDENTITY_UNICODE;
 
 			GCHandle cred = GCHandle.Alloc(identity, GCHandleType.Pinned);
-			ret = ldap_bind_s(ldap, IntPtr.Zero, cred.AddrOfPinnedObject(), 0x0486/*LDAP_AUTH_SASL|LDAP_AUTH_OTHERKIND|LDAP_AUTH_NEGOTIATE*/);
+			ret = ldap_bind_s(ldap, IntPtr.Zero, cred.AddrOfPinnedObject(), LDAP.LDAP_AUTH_NEGOTIATE);
 			// The identity only has to stay pinned for the synchronous bind, so it is released
 			// right after, with the strings it points to.
 			cred.Free();
@@ -569,21 +569,21 @@ namespace Dorvinor.Provisioning.Storage {
 
 			int ret;
 
-			IntPtr pValue = new IntPtr(3);
-			ret = ldap_set_option(ldap, 0x11, ref pValue);			// LDAP_OPT_VERSION
+			IntPtr pValue = new IntPtr(LDAP.LDAP_PROTOCOL_VERSION3);
+			ret = ldap_set_option(ldap, LDAP.LDAP_OPT_PROTOCOL_VERSION, ref pValue);
 			pValue = new IntPtr(0);
 			ret = ldap_set_option(ldap, 0x03, ref pValue);			// LDAP_OPT_REFERRALS
 
 			if(ssl) {
 				pValue = IntPtr.Zero;
-				ret = ldap_get_option(ldap, 0xA, out pValue);			// LDAP_OPT_SSL
+				ret = ldap_get_option(ldap, LDAP.LDAP_OPT_SSL, out pValue);
 				if(ret!=LDAP_SUCCESS) {
 					Disconnect(ldap);
 					return IntPtr.Zero;
 				}
 				if(pValue==IntPtr.Zero) {
 					pValue = new IntPtr(1);
-					ret = ldap_set_option(ldap, 0xA, ref pValue);
+					ret = ldap_set_option(ldap, LDAP.LDAP_OPT_SSL, ref pValue);
 					if(ret!=LDAP_SUCCESS) {
 						Disconnect(ldap);
 						return IntPtr.Zero;
@@ -597,8 +597,8 @@ namespace Dorvinor.Provisioning.Storage {
 			// are tried once more; only a second failure closes the handle.
 			if(ret!=LDAP_SUCCESS) {
 				// If that fails retry the Simple Bind with LDAP version 2
-				pValue = new IntPtr(2);
-				ret = ldap_set_option(ldap, 0x11, ref pValue);
+				pValue = new IntPtr(LDAP.LDAP_PROTOCOL_VERSION2);
+				ret = ldap_set_option(ldap, LDAP.LDAP_OPT_PROTOCOL_VERSION, ref pValue);
 				ret = ldap_simple_bind_s(ldap, user, pass);
 				if(ret!=LDAP_SUCCESS)
 				{
@@ -645,7 +645,7 @@ namespace Dorvinor.Provisioning.Storage {
 				IntPtr offset = data_ptr;
 				// The value array is NULL-terminated; the walk steps by IntPtr.Size so it works on
 				// both 32- and 64-bit processes.
-				while ((IntPtr)Marshal.ReadIntPtr(offset) != IntPtr.Zero) {
+				while (Marshal.ReadIntPtr(offset) != IntPtr.Zero) {
 					data_list.Add(Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(offset)));
 					offset = new IntPtr(offset.ToInt64() + IntPtr.Size);
 				}
@@ -710,7 +710,7 @@ namespace Dorvinor.Provisioning.Storage {
 
 			int ret = 0;
 			if(bIsAD) {
-				LDAPControlHelper helper = new LDAPControlHelper(LDAP_SERVER_SD_FLAGS_OID, 0x4);
+				LDAPControlHelper helper = new LDAPControlHelper(LDAP_SERVER_SD_FLAGS_OID, DACL_SECURITY_INFORMATION);
 				ret = ldap_search_ext_s(ldap, szDN, nScope, szFilter, pAttributes, 0, helper.GetAddrOfArray(), IntPtr.Zero, IntPtr.Zero, 0, out pRes);
 				helper.Free();
 			}
@@ -752,7 +752,7 @@ namespace Dorvinor.Provisioning.Storage {
 
 			LDAPMOD ldapmod = new LDAPMOD();
 			ldapmod.vals = hVals.AddrOfPinnedObject();
-			ldapmod.operation = 0x80 | 0x02;
+			ldapmod.operation = LDAP.LDAP_MOD_BER | LDAP.LDAP_MOD_REPLACE;
 			ldapmod.attribute = hAttribute.AddrOfPinnedObject();
 
 			GCHandle hLDAPMod = GCHandle.Alloc(ldapmod, GCHandleType.Pinned);
@@ -764,7 +764,7 @@ namespace Dorvinor.Provisioning.Storage {
 			int ret = 0;
 
 			if(strAttribute=="nTSecurityDescriptor") {
-				LDAPControlHelper helper = new LDAPControlHelper(LDAP_SERVER_SD_FLAGS_OID, 0x4);
+				LDAPControlHelper helper = new LDAPControlHelper(LDAP_SERVER_SD_FLAGS_OID, DACL_SECURITY_INFORMATION);
 				ret = ldap_modify_ext_s(ldap, strDN, hModList.AddrOfPinnedObject(), helper.GetAddrOfArray(), IntPtr.Zero);
 				helper.Free();
 			}
@@ -827,14 +827,14 @@ namespace Dorvinor.Provisioning.Storage {
 				pRes = SearchLDAP(ldap, szDN, LDAP.LDAP_SCOPE_ONELEVEL, filter, null, true);
 			}
 			if(pRes!=IntPtr.Zero) {
-				pEntry = (IntPtr)ldap_first_entry(ldap, pRes);
+				pEntry = ldap_first_entry(ldap, pRes);
 				while (pEntry != IntPtr.Zero) {
 					IntPtr pDN = ldap_get_dn(ldap, pEntry);
 					if (pDN != IntPtr.Zero) {
 						oDNList.Add(Marshal.PtrToStringAnsi(pDN));
 						ldap_memfree(pDN);
 					}
-					pEntry = (IntPtr)ldap_next_entry(ldap, pEntry);
+					pEntry = ldap_next_entry(ldap, pEntry);
 				}
 			}
 			// Runs even when pRes is zero, so ldap_msgfree must accept a zero handle here.
@@ -919,7 +919,7 @@ namespace Dorvinor.Provisioning.Storage {
 		public static int LdapAdd(IntPtr ldap, string strDN, NameValueCollection attrValues) {
 			IntPtr pModList = IntPtr.Zero;
 			// Operation 0 is add; the list is freed whether or not the add succeeds.
-			pModList = AllocLDAPMod(0, attrValues);
+			pModList = AllocLDAPMod(LDAP.LDAP_MOD_ADD, attrValues);
 			int ret = ldap_add_s(ldap, strDN, pModList);
 			FreeLDAPMod(pModList);	
 			return ret;

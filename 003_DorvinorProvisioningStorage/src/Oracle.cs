@@ -57,9 +57,9 @@ namespace Dorvinor.Provisioning.Storage
             string[] arrTok1 = str.Split(new char[] { ' ' });
             if (arrTok1.Length > 1)
             {
-                foreach (string arrTok2 in arrTok1)
+                foreach (string strTok in arrTok1)
                 {
-                    strLdapName += arrTok2;
+                    strLdapName += strTok;
                 }
             }
             else
@@ -129,7 +129,7 @@ namespace Dorvinor.Provisioning.Storage
                 pcol.Add("orclaci", ORCLACI_ATTR_DENYALL);
 
                 int ret = LdapHelper.LdapAdd(ldap, strContainer + "," + m_strPeopleDN, pcol);
-                if (ret == 68)
+                if (ret == LDAP.LDAP_ALREADY_EXIST)
                     throw new UserAlreadyExistsException();
                 if (ret != LdapHelper.LDAP_SUCCESS)
                     throw new LDAPException();

@@ -127,7 +127,7 @@ namespace Dorvinor.Provisioning.Storage {
 		/// <param name="key">The key.</param>
 		/// <param name="data">The data.</param>
 		public void Add(string key, string data) {
-			string strKey = (key);
+			string strKey = key;
 			if (m_oHashTable.Contains(strKey)) {
 				m_oHashTable.Remove(strKey);
 			}
@@ -142,7 +142,7 @@ namespace Dorvinor.Provisioning.Storage {
 		/// <param name="key">The key.</param>
 		/// <param name="date">The date.</param>
 		public void Add(string key, DateTime date) {
-			string strKey = (key);
+			string strKey = key;
 			if (m_oHashTable.Contains(strKey)) {
 				m_oHashTable.Remove(strKey);
 			}
@@ -158,7 +158,7 @@ namespace Dorvinor.Provisioning.Storage {
 		/// <param name="key">The key.</param>
 		/// <param name="data">The data.</param>
 		public void Add(string key, byte[] data) {
-			string strKey = (key);
+			string strKey = key;
 			if (m_oHashTable.Contains(strKey)) {
 				m_oHashTable.Remove(strKey);
 			}
@@ -177,7 +177,7 @@ namespace Dorvinor.Provisioning.Storage {
 			// give key0 (4), key1 (4), key2 (2). The plain key and the chunks of an earlier value
 			// are removed first. Empty data stores nothing, and chunk_size must be positive or the
 			// loop never advances.
-			string strKey = (key);
+			string strKey = key;
 			if (m_oHashTable.Contains(strKey)) {
 				m_oHashTable.Remove(strKey);
 			}

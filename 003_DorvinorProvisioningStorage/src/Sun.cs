@@ -58,9 +58,9 @@ namespace Dorvinor.Provisioning.Storage
             string[] arrTok1 = str.Split(new char[] { ' ' });
             if (arrTok1.Length > 1)
             {
-                foreach (string arrTok2 in arrTok1)
+                foreach (string strTok in arrTok1)
                 {
-                    strLdapName += arrTok2;
+                    strLdapName += strTok;
                 }
             }
             else
@@ -115,7 +115,7 @@ namespace Dorvinor.Provisioning.Storage
                 string str = string.Format(NOVACI_ENTRY_ALLOWME, strUserDirectory);
 
                 int ret = LdapHelper.LdapAdd(ldap, strContainer + "," + m_strPeopleDN, pcol);
-                if (ret == 68)
+                if (ret == LDAP.LDAP_ALREADY_EXIST)
                     throw new UserAlreadyExistsException();
                 if (ret != LdapHelper.LDAP_SUCCESS)
                     throw new LDAPException();
@@ -322,7 +322,7 @@ namespace Dorvinor.Provisioning.Storage
             }
             data.Add("SSOUSERID", this.UserId);
             data.Add("INSTRUCTIONCSP", enc.InstructionCSP);
-            data.Add("INSTRUCTIONKEY", enc.EncryptedInstructionKey, 150);
+            data.Add("INSTRUCTIONKEY", enc.EncryptedInstructionKey, MAX_KEY_LENGTH);
             data.Add("ConfigName", string.Empty);
 
             System.Collections.Specialized.NameValueCollection pcol = new System.Collections.Specialized.NameValueCollection();
@@ -435,8 +435,8 @@ namespace Dorvinor.Provisioning.Storage
             data.Add("MainSectionName", "ProvManager");
             data.Add("ResultCode", "KEYS");
             data.Add("KEYTYPE", "TEMP");
-            data.Add("PublicKey", arrPublicKey, 150);
-            data.Add("PrivateKey", arrPrivateKey, 150);
+            data.Add("PublicKey", arrPublicKey, MAX_KEY_LENGTH);
+            data.Add("PrivateKey", arrPrivateKey, MAX_KEY_LENGTH);
             System.Collections.Specialized.NameValueCollection pcol = new System.Collections.Specialized.NameValueCollection();
 
             pcol.Add("objectClass", "top");

@@ -78,7 +78,7 @@ namespace Dorvinor.Provisioning.Storage {
 					catch (COMException e) {
 						// An entry that already exists is reported as UserAlreadyExistsException;
 						// any other COM error is thrown on as it is.
-						if (e.ErrorCode == -2147019886) {
+						if (e.ErrorCode == LDAP.ADS_ALREADY_EXIST) {
 							throw new UserAlreadyExistsException();
 						}
 						throw;
@@ -107,7 +107,7 @@ namespace Dorvinor.Provisioning.Storage {
 			string strName = GetFullUserName(strNameIn);
 			// Binding is the credential check; a failed bind is left to ConnectToServer to report.
 			// The connection is closed at once.
-			BaseStorage.Server oSrv = (Server)BaseStorage.ConnectToServer(m_Server, strName, strPass, m_bUseSSL);
+			BaseStorage.Server oSrv = BaseStorage.ConnectToServer(m_Server, strName, strPass, m_bUseSSL);
 			IntPtr ld = oSrv.intPtr;
             LdapHelper.Disconnect(ld);
 			return strName;
