@@ -76,10 +76,10 @@ namespace Dorvinor.Provisioning {
 			InitializePage();
 
 			// get the sso user from the url
-			string strSSOUser = (string) Request.QueryString["u"];
+			string strSSOUser = Request.QueryString["u"];
 
 			// application id should always be in the url
-			string strApp = (string) Request.QueryString["a"];
+			string strApp = Request.QueryString["a"];
 
 			// if a user or app does not exist, redirect to User's page
 			if ((strSSOUser == null) || (strSSOUser == "") || (strApp == null) || (strApp == "")) {
@@ -115,8 +115,8 @@ namespace Dorvinor.Provisioning {
 				return;
 			
 			// Hidden fields still send their text, which is empty because they are never shown.
-			WebResult res = new WebServiceProxy(ConsoleLogon.GetLogon(Session)).ModifyCredential((string) Request.QueryString["u"], 
-				(string) Request.QueryString["a"], txtDesc.Text, txtUserId.Text, txtPassword.Text, 
+			WebResult res = new WebServiceProxy(ConsoleLogon.GetLogon(Session)).ModifyCredential(Request.QueryString["u"], 
+				Request.QueryString["a"], txtDesc.Text, txtUserId.Text, txtPassword.Text, 
 				txtThirdField.Text, txtFourthField.Text, DateTime.UtcNow);
 
 			if (res.Success)
@@ -137,7 +137,7 @@ namespace Dorvinor.Provisioning {
 		{
 			// "r" names the page that opened this one. Anything other than "edit" or "add" returns
 			// to the user list.
-			string redirect = (string) Request.QueryString["r"];
+			string redirect = Request.QueryString["r"];
 			if (redirect == "edit")
 				Response.Redirect("userProfile.aspx?u=" + Server.UrlEncode(Request.QueryString["u"]), true);
 			if (redirect == "add")

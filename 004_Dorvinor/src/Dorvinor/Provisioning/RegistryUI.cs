@@ -108,27 +108,27 @@ namespace Dorvinor.Provisioning
         {
             TableRow oRow = new TableRow();
             bool bRequired = oEntry.Required;
-            string S1 = "";
-            string S2 = "";
-            string S3 = "";
+            string strSpanOpen = "";
+            string strStar = "";
+            string strSpanClose = "";
 
             TableCell oCell = new TableCell();
             if (bRequired)
             {
                 // Required rows get the star and also wrap the label in the same span, so both
                 // cells share the required style.
-                S1 = "<span class=\"required\">";
-                S2 = "*";
-                S3 = "</span>";
+                strSpanOpen = "<span class=\"required\">";
+                strStar = "*";
+                strSpanClose = "</span>";
             }
-            oCell.Controls.Add(new LiteralControl(S1 + S2 + S3));
+            oCell.Controls.Add(new LiteralControl(strSpanOpen + strStar + strSpanClose));
             // Cell IDs build on the control ID with a suffix, so the cells stay unique per entry
             // within the table.
             oCell.ID = GetIDFromRegEntry(oEntry) + "_star";
             oCell.Font.Bold = true;
             oRow.Cells.Add(oCell);
             oCell = new TableCell();
-            oCell.Controls.Add(new LiteralControl(S1 + oEntry.DisplayName + ":" + S3));
+            oCell.Controls.Add(new LiteralControl(strSpanOpen + oEntry.DisplayName + ":" + strSpanClose));
             oCell.ID = GetIDFromRegEntry(oEntry) + "_lbl";
             oCell.Font.Bold = true;
             oRow.Cells.Add(oCell);

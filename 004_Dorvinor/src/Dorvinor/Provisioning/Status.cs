@@ -27,7 +27,7 @@ namespace Dorvinor.Provisioning
         /// </summary>
         private static string XPATH_INSTRUCTION_RESULT_VALUE = "//attr[@name='" + RESULT_CODE + "']/value";
         private static string XPATH_INSTRUCTION_RESULT_DESCRIPTION_VALUE = "//attr[@name='" + RESULT_DESCRIPTION + "']/value";
-        private static string XPATH_INSTRUCTION_OPERATION_TYPE_VALUE = "//attr[@name='" + OPERATION_STATE + "']/value";
+        private static string XPATH_INSTRUCTION_OPERATION_STATE_VALUE = "//attr[@name='" + OPERATION_STATE + "']/value";
 
         private static string XPATH_INSTRUCTION_MODIFIED_VALUE = "//attr[@name='" + MODIFIED + "']/value";
 #pragma warning restore 0067
@@ -62,7 +62,7 @@ namespace Dorvinor.Provisioning
             XmlNode xmlNode;
 
             // Process the instruction state xml node
-            xmlNode = xmlDoc.SelectSingleNode(XPATH_INSTRUCTION_OPERATION_TYPE_VALUE);
+            xmlNode = xmlDoc.SelectSingleNode(XPATH_INSTRUCTION_OPERATION_STATE_VALUE);
 
             if (xmlNode != null)
             {

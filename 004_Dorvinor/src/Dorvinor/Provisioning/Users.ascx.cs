@@ -134,7 +134,7 @@ namespace Dorvinor.Provisioning {
 			bt_Click(SEARCH_MODE.EXT_SEARCH, sender, e);
 			// Exactly 1000 hits also enables Next. bt_Click only advances when the new start is
 			// within Count.
-			btNext.Enabled = iUsersCount < 1000 ? false : true;
+			btNext.Enabled = iUsersCount < MAX_USERS ? false : true;
 			btPrev.Enabled = false;
 		}
 
@@ -328,7 +328,7 @@ namespace Dorvinor.Provisioning {
 			string strImgModifyLogon = "<img class='miniButton' src='i/modify_off.gif' onmouseover='this.src=imgModify.src' onmouseout='this.src=imgModifyOff.src' alt='$ALT'>".Replace("$ALT", LM.GetString("FindUsers~Button.ModifyLogon"));
 			string strImgDeleteLogon = "<img class='miniButton' src='i/delete_off.gif' onmouseover='this.src=imgDelete.src' onmouseout='this.src=imgDeleteOff.src' onclick='return ConfirmDelete(\"$NAME\")' alt='$ALT'>".Replace("$ALT", LM.GetString("FindUsers~Button.DeleteLogon"));
 			string strImgCancelRequest = "<img class='miniButton' src='i/delete_off.gif' onmouseover='this.src=imgDelete.src' onmouseout='this.src=imgDeleteOff.src' onclick='return ConfirmCancellation(\"$NAME\")' alt='$ALT'>".Replace("$ALT", LM.GetString("FindUsers~Button.CancelRequest"));
-			string strDummy = string.Empty;
+			string strEncApp = string.Empty;
 			int iCount = 0;
 			foreach(User oUser in oUsers) {
 				iCount++;
@@ -363,7 +363,7 @@ namespace Dorvinor.Provisioning {
 						foreach (DictionaryEntry oEntry in oUser.Logons.GetLogonInstances()) {
 							string strAppName = (string)oEntry.Key;
 							int iInstances = (int)oEntry.Value;
-							bool fDelete = true;
+							bool fEditable = true;
 							// "-local-" entries are shown by the name after that marker, with one
 							// leading "~" dropped. These entries can be deleted but not modified.
 							int unmanagedPos = strAppName.IndexOf(STR_LOCAL_APPS);
@@ -372,20 +372,20 @@ namespace Dorvinor.Provisioning {
 								if (strAppName.StartsWith("~")) {
 									strAppName = strAppName.Remove(0, 1);
 								}
-								fDelete = false;
+								fEditable = false;
 							} 
-							strDummy = AdminFrame.EncodeName(strAppName);
+							strEncApp = AdminFrame.EncodeName(strAppName);
 
 							LinkButton lbModifyLogon = new LinkButton();
-							lbModifyLogon.ID = "ModifyLogon:" + strEncUser + ":" + strDummy;
+							lbModifyLogon.ID = "ModifyLogon:" + strEncUser + ":" + strEncApp;
 							lbModifyLogon.Text = strImgModifyLogon;
-							lbModifyLogon.Visible = fDelete;
+							lbModifyLogon.Visible = fEditable;
 							tdLogons.Controls.Add(lbModifyLogon);
 
 							LinkButton lbDeleteLogon = new LinkButton();
 							// The delete carries the stored application name, marker included.
 							lbDeleteLogon.ID = "DeleteLogon:" + strEncUser + ":" + AdminFrame.EncodeName((string)oEntry.Key);
-							lbDeleteLogon.Text = strImgDeleteLogon.Replace("$NAME", strDummy);
+							lbDeleteLogon.Text = strImgDeleteLogon.Replace("$NAME", strEncApp);
 							lbDeleteLogon.Visible = true;
 							tdLogons.Controls.Add(lbDeleteLogon);
 
@@ -412,7 +412,7 @@ namespace Dorvinor.Provisioning {
 								strInstruction += oInstruction.InstructionType + " \"" + oInstruction.AppName + "\"";
 							}
 							if (strInstruction == "") strInstruction = "-";
-							strDummy = AdminFrame.EncodeName(oInstruction.AppName);
+							strEncApp = AdminFrame.EncodeName(oInstruction.AppName);
 
 							LinkButton lbCancelRequest = new LinkButton();
 							// For cancel, the fifth part carries the instruction Guid instead of

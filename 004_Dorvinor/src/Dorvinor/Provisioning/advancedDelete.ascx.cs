@@ -164,7 +164,7 @@ namespace Dorvinor.Provisioning
 			ApplicationCollection apps = (ApplicationCollection)wr.Object;
 			// Index 0 is the "any application" text, which normally matches no application, so the
 			// fields are hidden for it.
-			Application app = (Application)apps[cbApps.SelectedValue];
+			Application app = apps[cbApps.SelectedValue];
 			if(app != null)
 			{
 				if(!app.IsSecurID)

@@ -119,12 +119,11 @@ namespace Dorvinor.Provisioning {
 
 
         /// <summary>
-        /// Despite the name oLocal, no time zone conversion is done. The value is formatted with
-        /// the current culture's short date and short time patterns.
+        /// No time zone conversion is done. The value is formatted with the current culture's
+        /// short date and short time patterns.
         /// </summary>
         private string GetDateString(DateTime oUtc) {
-            DateTime oLocal = oUtc;
-            return oLocal.ToString("d") + " " + oLocal.ToString("t");
+            return oUtc.ToString("d") + " " + oUtc.ToString("t");
         }
 
         private void ShowError(string msg) {

@@ -77,7 +77,7 @@ protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Con
 				return;
 			}
 
-			//-- [128049:128062] PrependDomain/LocateInUser
+			//-- PrependDomain/LocateInUser
 			try
 			{
 				// For AD storage, PrependDomain and LocateInUser may not both be "1"; a missing
@@ -178,7 +178,7 @@ protected v_GO_PM_Console.Global ApplicationInstance { get { return (v_GO_PM_Con
 			// selection is restored by SetStorageType.
 			m_oStorageTypeLB.EnableViewState = false;
 			m_oStorageTypeLB.Rows = 1;
-			m_oStorageTypeLB.Width = Unit.Pixel( 225 );
+			m_oStorageTypeLB.Width = Unit.Pixel( RegistryUI.TEXTBOX_WIDTH );
 
 			foreach( DictionaryEntry de in oEntry.Enums )
 			{
