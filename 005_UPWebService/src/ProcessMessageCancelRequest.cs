@@ -67,10 +67,9 @@ namespace UPWebService
 		public override string CreateXmlResponseSuccess(string strRespMsg)
 		{
 			string strCmd = Command;
-			string strPrIguid = Guid;
+			string strProvGuid = Guid;
 			
 			XmlDocument xmlDoc = CreateXmlDoc();
-			string NAME_PROVIGUID = RESP_PROVIGUID;
 			string strData = RESP_COMMAND + strCmd;
 			string strResp = strCmd + RESP_RESPONSE;
 			XmlElement rootElement = xmlDoc.CreateElement(strResp);
@@ -92,16 +91,14 @@ namespace UPWebService
 			rootElement = xmlDoc.CreateElement(RESP_ATTRIBUTES);
 			xmlNode = xmlUIDNode.AppendChild(rootElement);
 			rootElement = xmlDoc.CreateElement(RESP_ATTR);
-			rootElement.SetAttribute(NAME_NAME, NAME_PROVIGUID);
+			rootElement.SetAttribute(NAME_NAME, RESP_PROVIGUID);
 			xmlNode = xmlNode.AppendChild(rootElement);
 
 			rootElement = xmlDoc.CreateElement(NAME_VALUE);
-			rootElement.InnerText = strPrIguid;
+			rootElement.InnerText = strProvGuid;
 			xmlNode = xmlNode.AppendChild(rootElement);
 
-			string strRetValue = xmlDoc.InnerXml;
-
-			return strRetValue;
+			return xmlDoc.InnerXml;
 
 		}
 		

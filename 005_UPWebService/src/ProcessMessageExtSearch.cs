@@ -492,15 +492,11 @@ namespace UPWebService
 		/// </summary>
 		public override string CreateXmlResponseSuccess(string strRespMsg)
 		{
-			string strCmd = Command;
-			string strPrIguid = Guid;
-
 			string strRetValue = string.Empty;
 			XmlNode xmlNode;
 			
 			XmlDocument xmlDoc = CreateXmlDoc();
-			string strData = RESP_EXTSEARCHRESULTS;
-			XmlElement rootElement = xmlDoc.CreateElement(strData);
+			XmlElement rootElement = xmlDoc.CreateElement(RESP_EXTSEARCHRESULTS);
 
 			xmlNode = xmlDoc.AppendChild(rootElement);
 			switch (strCatalog)
@@ -524,10 +520,9 @@ namespace UPWebService
 		
 			//send the cleanup to the system and garbage collector
 			System.GC.Collect();
-			// Task cmpd0609 : memory leaks
 			System.GC.GetTotalMemory(true);
 
-			// Task cmpd0609 : memory leaks
+			// Release the users found, against memory leaks
 			if (userFromSearch != null)
 			{
 				userFromSearch.Clear();
@@ -536,7 +531,6 @@ namespace UPWebService
 
 				//send the cleanup to the system and garbage collector
 				System.GC.Collect();
-				// Task cmpd0609 : memory leaks
 				System.GC.GetTotalMemory(true);
 			}
 			return strRetValue;
@@ -549,13 +543,10 @@ namespace UPWebService
 		/// </summary>
 		public override string CreateXmlResponseError(string strRespMsg)
 		{
-			string strCmd = Command;
-			string strPrIGuid = Guid;
 			XmlNode xmlNode;
 			
 			XmlDocument xmlDoc = CreateXmlDoc();
-			string strData = RESP_EXTSEARCHRESULTS;
-			XmlElement rootElement = xmlDoc.CreateElement(strData);
+			XmlElement rootElement = xmlDoc.CreateElement(RESP_EXTSEARCHRESULTS);
 
 
 			xmlNode = xmlDoc.AppendChild(rootElement);
@@ -563,9 +554,7 @@ namespace UPWebService
 			resultEntryElem.InnerText = strRespMsg;
 			xmlNode = xmlNode.AppendChild(resultEntryElem);
 
-			string strRetValue = xmlDoc.InnerXml;
-
-			return strRetValue;
+			return xmlDoc.InnerXml;
 
 			
 		}
@@ -591,7 +580,7 @@ namespace UPWebService
 			int iCountUserProp = 0;
 			int iCountLogons = 0;			
 			// Zero asks the search for no logons and no instructions.
-			SearchOptions searchOption = 0;
+			SearchOptions searchOption = SearchOptions.None;
 
 			bool returnLogons = false;
 			bool returnInstructions = false;
@@ -731,22 +720,22 @@ namespace UPWebService
 				}
 			}
 
-			ApplicationCollection newkit;
+			ApplicationCollection appList;
 			if (agent == null)
 			{
-				newkit = iStor.GetApplicationList();
+				appList = iStor.GetApplicationList();
 			}
 			else
 			{
-				newkit = iStor.GetApplicationList(agent, userId);
+				appList = iStor.GetApplicationList(agent, userId);
 			}
 			if (arFilter.Count == 0)
 			{
 				if (appFromSearch != null)
 					appFromSearch.Clear();
 
-				appFromSearch = newkit;
-				newkit = null;
+				appFromSearch = appList;
+				appList = null;
 				return;
 			}
 			else
@@ -756,10 +745,10 @@ namespace UPWebService
 					appFromSearch.Clear();
 
 				appFromSearch = new ApplicationCollection();
-				iCount = newkit.Count;
+				iCount = appList.Count;
 				for(int i=0; i < iCount; i++) 
 				{ 
-					Application application = newkit[i];
+					Application application = appList[i];
 
 					foreach(Hashtable htFilter in arFilter)
 					{
@@ -772,8 +761,8 @@ namespace UPWebService
 						}
 					}				
 				}
-				newkit.Clear();
-				newkit = null;
+				appList.Clear();
+				appList = null;
 			}
 		}	
 	

@@ -59,8 +59,8 @@ namespace UPWebService
         /// </summary>
         private void GetAttributePair(XmlDocument xmlDoc, String strPath, String strNode, Hashtable ht)
         {
-            String strText1 ="";
-            String strText2 ="";
+            String strName ="";
+            String strValue ="";
             try
             {
                 XPath.XPathNavigator navigator = xmlDoc.CreateNavigator();
@@ -75,17 +75,17 @@ namespace UPWebService
                     XPath.XPathNodeIterator iterator = navigator.Select(expr1);
                     while (iterator.MoveNext())
                     {
-                        strText1 = iterator.Current.GetAttribute(strNode, string.Empty);
-                        strText2 = iterator.Current.Value;
-                        if (ht.ContainsKey(strText1))
+                        strName = iterator.Current.GetAttribute(strNode, string.Empty);
+                        strValue = iterator.Current.Value;
+                        if (ht.ContainsKey(strName))
                         {
-                            throw new MalformedException("Duplicate attribute name:" + strRoot + ":" + strText1, GetMalformedDescription(""));
+                            throw new MalformedException("Duplicate attribute name:" + strRoot + ":" + strName, GetMalformedDescription(""));
                         }
-                        if (strText1 == NAME_SSOUSERID)
+                        if (strName == NAME_SSOUSERID)
                         {
-                            this.strUserId = strText2;
+                            this.strUserId = strValue;
                         }
-                        ht.Add(strText1, strText2);
+                        ht.Add(strName, strValue);
                     }
                 }
             }
@@ -197,8 +197,7 @@ namespace UPWebService
                 }
             }
 
-            String strRet = xmlDoc.OuterXml;
-            return strRet;
+            return xmlDoc.OuterXml;
         }
 
         /// <summary>
@@ -207,14 +206,14 @@ namespace UPWebService
         /// </summary>
         public override void ProcessRequest(IStorage iStor)
         {
-            IUser mod = iStor.GetUser(strUserId);
-            if (mod.Exists == false)
+            IUser provUser = iStor.GetUser(strUserId);
+            if (provUser.Exists == false)
             {
                 throw new MalformedException("User problem: " + strUserId);
             }
-            SSODataCollection logons = mod.Logons;
+            SSODataCollection logons = provUser.Logons;
             userFromSearch = new IUser[1];
-            userFromSearch[0] = mod;
+            userFromSearch[0] = provUser;
         }
 
         public override Dorvinor.Provisioning.EventLog.EventType Type

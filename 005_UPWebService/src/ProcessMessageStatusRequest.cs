@@ -64,9 +64,7 @@ namespace UPWebService {
 				AddAttribute(xmlDoc, attNode, MODIFIED, instructionModifiedTime);
 			}
 
-			String strXml = xmlDoc.InnerXml;
-
-			return strXml;
+			return xmlDoc.InnerXml;
 		}
 
 		public override EventType Type {

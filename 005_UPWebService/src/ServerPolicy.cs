@@ -87,7 +87,7 @@ namespace UPWebService
                     System.Security.Cryptography.X509Certificates.X509FindType.FindBySubjectDistinguishedName
                     );
 
-                const Microsoft.Web.Services3.Security.SignatureOptions sigOptions = (Microsoft.Web.Services3.Security.SignatureOptions)(Microsoft.Web.Services3.Security.SignatureOptions.IncludeAction | Microsoft.Web.Services3.Security.SignatureOptions.IncludeAddressing |
+                const Microsoft.Web.Services3.Security.SignatureOptions sigOptions = (Microsoft.Web.Services3.Security.SignatureOptions.IncludeAction | Microsoft.Web.Services3.Security.SignatureOptions.IncludeAddressing |
                                                     Microsoft.Web.Services3.Security.SignatureOptions.IncludeSoapBody | Microsoft.Web.Services3.Security.SignatureOptions.IncludeTimestamp);
                 SecurityPolicyAssertion security = pta as SecurityPolicyAssertion;
                 security.Protection.Request.SignatureOptions = sigOptions;

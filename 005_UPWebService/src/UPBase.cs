@@ -15,7 +15,7 @@ using Dorvinor.Provisioning.Storage;
 namespace UPWebService
 {
 
-	//  命令标识
+	//  Command identifiers
 	public class UPBase
 	{
 		public UPBase()
@@ -320,8 +320,7 @@ namespace UPWebService
 
 		public static string AdjustUserPath(string strUserPath)
 		{
-			string strAdjustedUserPath = BaseStorage.AdjustUserPath(strUserPath);
-			return strAdjustedUserPath;
+			return BaseStorage.AdjustUserPath(strUserPath);
 		}
 
 		///<summary>
@@ -331,8 +330,7 @@ namespace UPWebService
 		{
 			StringBuilder strbld = new StringBuilder();
 			ProcessException(e, strbld);
-			string strError = strbld.ToString();
-			return strError;
+			return strbld.ToString();
 		}
 
 		///<summary>
@@ -383,7 +381,7 @@ namespace UPWebService
 					else
 					{
 						// With no response, ToString gives the type, the message and the stack.
-						// Line 536 then appends the message again.
+						// The message is then appended again below.
 						sb.Append("Web Exception Occured: " + e.ToString());	// Will include stack trace
 					}
 				} 
@@ -636,7 +634,7 @@ namespace UPWebService
 			{
                 if (ssoMsg.Contains(NAME_CONFIGKEY))
                 {
-                    return (String)ssoMsg.GetString(NAME_CONFIGKEY);
+                    return ssoMsg.GetString(NAME_CONFIGKEY);
                 }
                 else
                 {
@@ -661,7 +659,7 @@ namespace UPWebService
 			{
                 if (ssoMsg.Contains("CREATIONTIME"))
                 {
-                    return ((String)ssoMsg.GetString("CREATIONTIME"));
+                    return ssoMsg.GetString("CREATIONTIME");
                 }
                 else
                 {
@@ -679,7 +677,7 @@ namespace UPWebService
 			{
                 if (ssoMsg.Contains("EXECUTIONTIME"))
                 {
-                    return ((String)ssoMsg.GetString("EXECUTIONTIME"));
+                    return ssoMsg.GetString("EXECUTIONTIME");
                 }
                 else
                 {
@@ -697,7 +695,7 @@ namespace UPWebService
 			{
                 if (ssoMsg.Contains(KEY_PROVISIONINGAGENT))
                 {
-                    return ((String)ssoMsg.GetString(KEY_PROVISIONINGAGENT));
+                    return ssoMsg.GetString(KEY_PROVISIONINGAGENT);
                 }
                 else
                 {
@@ -763,7 +761,7 @@ namespace UPWebService
 			// only UTC time is acceptable
 			try
 			{
-                                System.DateTime.ParseExact(strTime, "yyyy'-'MM'-'dd HH':'mm':'ss.fff'Z'", (IFormatProvider)null);
+                                System.DateTime.ParseExact(strTime, "yyyy'-'MM'-'dd HH':'mm':'ss.fff'Z'", null);
 			}
 			catch
 			{
@@ -816,8 +814,7 @@ namespace UPWebService
 			xmlele.InnerText = strtmp;
 			node = node.AppendChild(xmlele);
 
-      string retVal = respDoc.InnerXml;
-      return retVal;
+      return respDoc.InnerXml;
     }
 
 		///<summary>
@@ -890,8 +887,7 @@ namespace UPWebService
 			xmlele.InnerText = strTmp1;
 			node = node.AppendChild(xmlele);
 
-			string strRtn = respDoc.InnerXml;
-			return strRtn;
+			return respDoc.InnerXml;
 		}
 
 		///<summary>
@@ -931,8 +927,7 @@ namespace UPWebService
 			xmlele.InnerText = strRespMsg;
 			node = node.AppendChild(xmlele);
 
-      string strRtn = respDoc.InnerXml;
-      return strRtn;
+      return respDoc.InnerXml;
 		}
 
 		/// <summary>
@@ -1007,14 +1002,12 @@ namespace UPWebService
 		/// </summary>
 		protected String GetMalformedDescription(string msg)
 		{
-			string strDesc = "Request is malformed";
-			return strDesc;
+			return "Request is malformed";
 		}
 
 		protected String GetWebSrvDescription(string msg)
 		{
-			string strDesc = " Request is rejected by storage..";
-			return strDesc;
+			return " Request is rejected by storage..";
 		}
 
 		/// <summary>

@@ -366,19 +366,19 @@ namespace UPWebService
         [WebMethod]
         public string DeleteUser(string strRequest)
         {
-            ProcessMessageBase pmMod = null;
+            ProcessMessageBase pmDelUser = null;
             string strReturn = string.Empty;
             try
             {
                 System.Threading.Monitor.Enter(typeof(UserProvisioning));
                 Guid guid = Guid.NewGuid();
-                pmMod = new ProcessMessageDelUser("extended", guid.ToString());
-                strReturn = ProcessMessage(strRequest, pmMod);
+                pmDelUser = new ProcessMessageDelUser("extended", guid.ToString());
+                strReturn = ProcessMessage(strRequest, pmDelUser);
             }
             catch (Exception ex)
             {
                 System.Threading.Monitor.Exit(typeof(UserProvisioning));
-                return pmMod.CreateXmlResponseError(ex.Message);
+                return pmDelUser.CreateXmlResponseError(ex.Message);
             }
             System.Threading.Monitor.Exit(typeof(UserProvisioning));
             return strReturn;

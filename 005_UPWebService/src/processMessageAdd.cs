@@ -42,8 +42,8 @@ namespace UPWebService
 
             String strUID = strUserId; 
 
-            IUser mod = iStor.GetUser(strUserId);
-            if (mod.Exists == false)
+            IUser provUser = iStor.GetUser(strUserId);
+            if (provUser.Exists == false)
             {
                 // Only a new user's name is checked. IsValidName takes strUID by reference, so the
                 // error shows strUID as it returns it, while CreateUser still gets strUserId.
@@ -54,10 +54,10 @@ namespace UPWebService
                 }
 
                 // create new user if not exist
-                mod = iStor.CreateUser(strUserId);
+                provUser = iStor.CreateUser(strUserId);
             }
 
-            string strUserRootPath = UPBase.AdjustUserPath(mod.UserPath);
+            string strUserRootPath = UPBase.AdjustUserPath(provUser.UserPath);
             Application app = null;
             string strAppID = ssoMsg.GetString(NAME_CONFIGKEY);
 
@@ -65,8 +65,7 @@ namespace UPWebService
             app = iStor.GetApplication(strUserRootPath, strAppID);
             if (app == null)
             {
-                string strText1 = LocalizationManager.GetString("Storage~Error.MissingApp").Replace(TOKEN_SETTING, strAppID);
-                throw new ProvisioningException(strText1);
+                throw new ProvisioningException(LocalizationManager.GetString("Storage~Error.MissingApp").Replace(TOKEN_SETTING, strAppID));
             }
 
             Debug.Assert(app != null);
@@ -75,11 +74,10 @@ namespace UPWebService
             // this application.
             if (!CheckAppFieldsForAdd(app))
             {
-                String strText33 = LocalizationManager.GetString("Storage~Error.FieldsMismatch").Replace(TOKEN_SETTING, strAppID);
-                throw new ProvisioningException(strText33);
+                throw new ProvisioningException(LocalizationManager.GetString("Storage~Error.FieldsMismatch").Replace(TOKEN_SETTING, strAppID));
             }
 
-            mod.AddInstruction(ssoMsg);
+            provUser.AddInstruction(ssoMsg);
         }
 
         public override Dorvinor.Provisioning.EventLog.EventType Type

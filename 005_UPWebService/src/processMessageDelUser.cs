@@ -204,14 +204,14 @@ namespace UPWebService
         {
             // Deletion needs an existing user; an unknown id yields UserNotFoundException and
             // nothing is deleted.
-            IUser mod = iStor.GetUser(strUserId); 
+            IUser provUser = iStor.GetUser(strUserId); 
 
-            if (mod.Exists == false)
+            if (provUser.Exists == false)
             {
                 throw new UserNotFoundException(LocalizationManager.GetString("Storage~Error.UserNotFound"));
             }
             
-            mod.Delete();
+            provUser.Delete();
         }
 
         public override Dorvinor.Provisioning.EventLog.EventType Type

@@ -38,23 +38,22 @@ namespace UPWebService
             ssoMsg.Remove(NAME_LANGUAGE);
             ssoMsg.Remove(NAME_SSOUSERID);
             ssoMsg.Add(KEY_INSTRUCTION_TYPE, VALUE.INSTR_TYPE_MOD);
-            IUser mod = iStor.GetUser(strUserId);
+            IUser provUser = iStor.GetUser(strUserId);
 
-            if (mod.Exists == false)
+            if (provUser.Exists == false)
             {
                 // create new user if not exist
-                mod = iStor.CreateUser(strUserId);
+                provUser = iStor.CreateUser(strUserId);
             }
 
-            string strUserRootPath = UPBase.AdjustUserPath(mod.UserPath);
+            string strUserRootPath = UPBase.AdjustUserPath(provUser.UserPath);
             Application app = null;
             string strAppID = ssoMsg.GetString(NAME_CONFIGKEY);
 
             app = iStor.GetApplication(strUserRootPath, strAppID);
             if (app == null)
             {
-                string strText1 = LocalizationManager.GetString("Storage~Error.MissingApp").Replace(TOKEN_SETTING, strAppID);
-                throw new ProvisioningException(strText1);
+                throw new ProvisioningException(LocalizationManager.GetString("Storage~Error.MissingApp").Replace(TOKEN_SETTING, strAppID));
             }
 
             Debug.Assert(app != null);
@@ -62,7 +61,7 @@ namespace UPWebService
             // The field check depends on whether the user already has a logon for this
             // application. Names compare case-insensitively, e.g. "App1" matches "APP1".
             bool bExist = false;
-            SSODataCollection logons = mod.Logons;
+            SSODataCollection logons = provUser.Logons;
             foreach (SSOData appUser in logons)
             {
                 if (appUser.GetString("_APP_NAME").ToUpper() == strAppID.ToUpper())
@@ -78,20 +77,18 @@ namespace UPWebService
             {
                 if (!CheckAppFieldsForModify(app))
                 {
-                    String strText32 = LocalizationManager.GetString("Storage~Error.FieldsMismatch").Replace(TOKEN_SETTING, strAppID);
-                    throw new ProvisioningException(strText32);
+                    throw new ProvisioningException(LocalizationManager.GetString("Storage~Error.FieldsMismatch").Replace(TOKEN_SETTING, strAppID));
                 }
             }
             else
             {
                 if (!CheckAppFieldsForAdd(app))
                 {
-                    String strText33 = LocalizationManager.GetString("Storage~Error.FieldsMismatch").Replace(TOKEN_SETTING, strAppID);
-                    throw new ProvisioningException(strText33);
+                    throw new ProvisioningException(LocalizationManager.GetString("Storage~Error.FieldsMismatch").Replace(TOKEN_SETTING, strAppID));
                 }
             }
 
-            mod.AddInstruction(ssoMsg);
+            provUser.AddInstruction(ssoMsg);
         }
 
         public override Dorvinor.Provisioning.EventLog.EventType Type
